@@ -1,0 +1,13 @@
+using System;
+
+namespace Libraries.Internationalization
+{
+
+    /// <summary>
+    /// Holds no texts yet.
+    /// </summary>
+    [Serializable]
+    public class SoftFoot
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Models
+{
+    /// <summary>
+    /// Plates is the default value.
+    /// </summary>
+    public enum MeasuringType
+    {
+        Plates,
+        AdjustableSupport
+    }
+}
