@@ -1,13 +1,11 @@
 using Cysharp.Threading.Tasks;
-using Models.ViewSettings;
+using static Models.ViewSettings;
 using PrimeTween;
 using Single.Main;
 using UnityEngine;
 using UnityEngine.Localization;
-using Views.ActiveSystemControls;
 using Views.Menu;
 using Views.MeasuringStandView;
-using Views.NotificationManagement;
 
 /// <summary>
 /// Slides each translatable along local X when the view turns around, and redraws the measuring

@@ -31,7 +31,8 @@ public class VisualElementTools
                 // the two sizes.
                 element.style.scale = new StyleScale(new Scale(element.style.scale.value.value.x < 1.0 ? new Vector2(1.05f, 1.05f) : new Vector2(.88f, .88f)));
             }
-        }).StartingIn(1000).Every(1600).Pause();
+        }).StartingIn(1000).Every(1600);
+        updateRotationScheduler.Pause();
         return updateRotationScheduler.Resume;
     }
 

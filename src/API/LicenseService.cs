@@ -632,6 +632,11 @@ namespace API
                    value >= 'A' && value <= 'F';
         }
 
+        private static bool IsCompleteHeadId(string value)
+        {
+            return value != null && value.Length == HeadIdLength && value.All(IsHexCharacter);
+        }
+
         private static bool IsOriginalLicenseKeyFormatValid(string value)
         {
             if (value.Length != OriginalLicenseKeyLength)

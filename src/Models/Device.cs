@@ -62,7 +62,7 @@ namespace Models
         /// -1 means no battery reading yet.
         /// </summary>
         [Atom] public float Battery { get; set; } = -1;
-        [Atom] public BluetoothConnectionQulaity ConnectionQuality { get; set; } = BluetoothConnectionQulaity.NotEstablished;
+        [Atom] public BluetoothConnectionQulaity ConnectionQuality { get; set; } = BluetoothConnectionQulaity.None;
 
         [Atom] public short Cos { get; set; } = 0;
         [Atom] public short Sin { get; set; } = 0;
@@ -81,7 +81,7 @@ namespace Models
         }
 
         [Atom] public double LaserValue { get; set; } = 0;
-        [Atom] public MeasurementQuality LaserQuality { get; set; } = MeasurementQuality.BadSignal;
+        [Atom] public MeasurementQuality LaserQuality { get; set; } = MeasurementQuality.Unreliable;
 
         public float OrthogonalAxesCorrection = 0;
         public float AxesShift = 0;

@@ -6,12 +6,10 @@ using API.UnitCommands;
 using Cysharp.Threading.Tasks;
 using Libraries;
 using Libraries.TelmeZaAlgorithms;
-using Models.Commands;
 using OneOf;
 using OneOf.Types;
 using UnityEngine;
 using UniMob;
-using VisualElementExtension = Libraries.UIToolkit.VisualElementExtension;
 
 namespace Models
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using API;
 using API.SaveSystem;
 using JetBrains.Annotations;
-using Libraries.I18n;
+using static Libraries.I18n;
 using UniMob;
 using UnityEngine;
 
@@ -93,7 +93,7 @@ namespace Models
             var locale = Language.Get().ToString();
             // Falls back to the English asset when no asset exists for the current language.
             var userAgreementAsset = Resources.Load<TextAsset>("user-agreement-" + locale) ??
-                                     Resources.Load<TextAsset>("user-agreement-English");
+                                     Resources.Load<TextAsset>("user-agreement-EN");
             return userAgreementAsset.text;
         }
 

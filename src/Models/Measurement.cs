@@ -6,7 +6,7 @@ using Cysharp.Threading.Tasks;
 using Libraries;
 using Libraries.TelmeZaAlgorithms;
 using Libraries.TelmeZaAlgorithms.MeasurementMethod;
-using Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms;
+using static Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,7 @@ namespace Models
 
         public static Measurement Instance { get; private set; }
 
-        public static readonly (float, float) LASER_VALUE_BOUNDARY = (-14.334f, 14.334f);
+        public static readonly (float min, float max) LASER_VALUE_BOUNDARY = (-14.334f, 14.334f);
 
         /// <summary>
         /// Static and shared by every Measurement, so each method object keeps its steps across

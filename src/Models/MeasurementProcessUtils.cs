@@ -19,7 +19,7 @@ namespace Models
         /// </summary>
         public static async UniTask<VLResult<BothUnitsMeasurementsSoA, Failure>> MeasureContinuous(
             SmartSpinMethod smartSpin,
-            MeasurementMethod.MethodSettings methodSettings,
+            Libraries.TelmeZaAlgorithms.MeasurementMethod.MethodSettings methodSettings,
             Action<double> gettingDataComplition,
             UnityEvent stopMeasurement
         )

@@ -393,7 +393,7 @@ namespace Models
             var limitReached = session.PointsLimit > 0 && session.RawData.Count >= session.PointsLimit;
             var data = new IntermediateMeasureData
             {
-                LastMeasure = session.LastMeasure!,
+                LastMeasure = session.LastMeasure.Value,
                 PointsCount = (short)session.RawData.Count,
                 CmdCode = cmdCode
             };
@@ -412,7 +412,7 @@ namespace Models
             return new SingleMeasureData
             {
                 Status = MeasureStatus.MockStatus(),
-                Center = (short)Math.Floor((measure + Measurement.LASER_VALUE_BOUNDARY.average) * 1000),
+                Center = (short)Math.Floor((measure + Measurement.LASER_VALUE_BOUNDARY.max) * 1000),
                 X = cosValue,
                 Y = sinValue,
                 Z = 0,

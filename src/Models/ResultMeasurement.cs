@@ -1,5 +1,6 @@
 using System;
 using Libraries.TelmeZaAlgorithms;
+using MeasurementMethod = Libraries.TelmeZaAlgorithms.MeasurementMethod;
 using UnityEngine;
 
 namespace Models

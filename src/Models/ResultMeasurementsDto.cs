@@ -34,7 +34,7 @@ namespace Models
 		public float HorizontalFissureSpacerShaft;
 		public MeasurementVector MeasurementVectorM;
 		public MeasurementVector MeasurementVectorS;
-		public MeasurementMethod.MeasurementInfo Info;
+		public Libraries.TelmeZaAlgorithms.MeasurementMethod.MeasurementInfo Info;
 		/// <summary>
 		/// Carries whether Info was present, since the serialized struct alone cannot express null.
 		/// </summary>
@@ -66,8 +66,8 @@ namespace Models
 				VerticalFissureSpacerShaft = measurement.VerticalFissureSpacerShaft,
 				HorizontalFissureSpacerShaft = measurement.HorizontalFissureSpacerShaft,
 				Quality = measurement.Quality,
-				MeasurementVectorM = measurement.MeasurementVectors.M,
-				MeasurementVectorS = measurement.MeasurementVectors.S,
+				MeasurementVectorM = measurement.MeasurementVectors.Item1,
+				MeasurementVectorS = measurement.MeasurementVectors.Item2,
 				Info = measurement.Info ?? default,
 				InfoHasValue = measurement.Info.HasValue,
 				TimeStamp = measurement.TimeStamp,

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms;
 using static Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms.CalculateMeasurementResultParams;
-using static Libraries.TelmeZaAlgorithms.MeasurementMethod;
+using Libraries.TelmeZaAlgorithms.MeasurementMethod;
 
 namespace Models
 {

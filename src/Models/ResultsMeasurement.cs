@@ -1,11 +1,11 @@
 using Cysharp.Threading.Tasks;
 using Libraries;
+using TelmeZaAlgorithms = Libraries.TelmeZaAlgorithms;
 using OneOf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UniMob;
-using Velvonix.Data;
 
 namespace Models
 {

@@ -126,6 +126,7 @@ namespace Models
 			var dto = new SettingsDto
 			{
 				unitType = UnitType,
+				useDevLog = UseDevLog,
 				filterVibrationLevel = VibrationFilterLevel,
 				couplingType = CouplingType,
 				savedAddresses = new List<string>() { SavedAddresses.mAddress, SavedAddresses.sAddress },
@@ -144,6 +145,7 @@ namespace Models
 		private void SetDataFromDto(SettingsDto dto)
 		{
 			UnitType = dto.unitType;
+			UseDevLog = dto.useDevLog;
 			VibrationFilterLevel = dto.filterVibrationLevel;
 			CouplingType = dto.couplingType;
 			// Assumes at least two entries; a stored list shorter than that throws here.

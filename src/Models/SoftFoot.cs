@@ -194,17 +194,17 @@ namespace Models
             if (firstFoot is null || secondFoot is null)
                 return CreateInvalidOpticalMeasurementFailure();
 
-            var (primaryFeetCount, secondaryFeetCount) = measurementSetup.Dimensions.GetMachinesFeetCount();
+            var (secondaryFeetCount, primaryFeetCount) = measurementSetup.Dimensions.GetMachinesFeetCount();
             var totalFeetCount = primaryFeetCount + secondaryFeetCount;
             // Bounds are checked on the first foot's lower end and the second foot's upper end
             // only.
             if (firstFoot.Value < 0 || secondFoot.Value >= totalFeetCount)
                 return CreateInvalidOpticalMeasurementFailure();
 
-            // Indices below the primary count belong to the primary machine; e.g. with 4 primary
-            // feet, index 5 is on the secondary machine.
-            var firstMachine = firstFoot.Value < primaryFeetCount ? MachineType.M : MachineType.S;
-            var secondMachine = secondFoot.Value < primaryFeetCount ? MachineType.M : MachineType.S;
+            // S feet come first (GetMachinesFeetCount returns the S count first); e.g. with 2 S
+            // feet, index 2 is on the primary machine.
+            var firstMachine = firstFoot.Value < secondaryFeetCount ? MachineType.S : MachineType.M;
+            var secondMachine = secondFoot.Value < secondaryFeetCount ? MachineType.S : MachineType.M;
             if (firstMachine != secondMachine)
                 return CreateInvalidOpticalMeasurementFailure();
 

@@ -1,7 +1,6 @@
 using System;
 using Libraries.TelmeZaAlgorithms;
 using Libraries.TelmeZaAlgorithms.MeasurementMethod;
-using Localization;
 using Models;
 using UniMob;
 

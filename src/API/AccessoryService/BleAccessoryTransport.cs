@@ -345,8 +345,8 @@ namespace API.AccessoryService
             }
 
             var reason = _requestedDisconnects.Remove(address)
-                ? AccessoryDisconnectionReason.UserRequested
-                : AccessoryDisconnectionReason.Unexpected;
+                ? AccessoryDisconnectionReason.Requested
+                : AccessoryDisconnectionReason.ConnectionLost;
             SetState(address, AccessoryConnectionState.Disconnected);
             // Waiters are failed before their entries are removed, so awaiting callers resume with
             // AccessoryDisconnected.

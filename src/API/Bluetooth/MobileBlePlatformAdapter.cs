@@ -175,7 +175,7 @@ namespace API.Bluetooth
                     return Failure(
                         "MobileBlePeripheralAlreadyConnected",
                         $"Peripheral '{normalizedId}' already has an active connection.",
-                        BleErrorCode.AlreadyConnected,
+                        BleErrorCode.InvalidState,
                         normalizedId);
                 }
 
@@ -508,7 +508,7 @@ namespace API.Bluetooth
             // treated as initiated by the remote side.
             var reason = connection.State == BleConnectionState.Disconnecting
                 ? connection.PendingDisconnectReason
-                : BleDisconnectReason.RemoteDisconnected;
+                : BleDisconnectReason.ConnectionLost;
             var failure = reason switch
             {
                 BleDisconnectReason.Requested => null,
@@ -789,12 +789,12 @@ namespace API.Bluetooth
         {
             var value = message ?? "Unknown mobile BLE plugin error.";
             // "permission" is checked before "bluetooth", so a message containing both maps to
-            // PermissionDenied.
+            // AccessDenied.
             var code = value.IndexOf("permission", StringComparison.OrdinalIgnoreCase) >= 0
-                ? BleErrorCode.PermissionDenied
+                ? BleErrorCode.AccessDenied
                 : value.IndexOf("bluetooth", StringComparison.OrdinalIgnoreCase) >= 0
                     ? BleErrorCode.BluetoothUnavailable
-                    : BleErrorCode.OperationFailed;
+                    : BleErrorCode.Unknown;
             return Failure("MobileBlePluginError", value, code);
         }
 
@@ -883,6 +883,56 @@ namespace API.Bluetooth
             public event Action<BleNotification> NotificationReceived;
 
             public event Action<BleDisconnection> Disconnected;
+
+            public async UniTask<VLResult<bool, BleFailure>> DiscoverRequiredCharacteristics(
+                IReadOnlyCollection<BleCharacteristicId> requiredCharacteristics,
+                CancellationToken cancellationToken)
+            {
+                var failure = CheckConnected();
+                if (failure != null)
+                {
+                    return failure;
+                }
+
+                var required = new HashSet<BleCharacteristicId>(requiredCharacteristics.Select(NormalizeCharacteristic));
+                if (required.Count == 0)
+                {
+                    return Failure(
+                        "MobileBleRequiredCharacteristicsMissing",
+                        "At least one required characteristic must be specified.",
+                        BleErrorCode.InvalidArgument,
+                        PeripheralId);
+                }
+
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return CancelledFailure(PeripheralId);
+                }
+
+                // The plugin reports characteristics by itself after ConnectToPeripheral
+                // (AddCharacteristic); this waits until every required one has arrived.
+                if (required.IsSubsetOf(_discoveredCharacteristics))
+                {
+                    return true;
+                }
+
+                _requiredCharacteristics = required;
+                _discovery = new UniTaskCompletionSource<VLResult<bool, BleFailure>>();
+                var result = await AwaitCallback(_discovery, OperationTimeoutMs, cancellationToken,
+                    Failure("MobileBleCharacteristicNotFound", $"Required characteristics were not found on '{PeripheralId}'.", BleErrorCode.NotFound, PeripheralId));
+                _discovery = null;
+                _requiredCharacteristics = null;
+                return result;
+            }
+
+            public void AddCharacteristic(BleCharacteristicId characteristic)
+            {
+                _discoveredCharacteristics.Add(NormalizeCharacteristic(characteristic));
+                if (_requiredCharacteristics != null && _requiredCharacteristics.IsSubsetOf(_discoveredCharacteristics))
+                {
+                    _discovery?.TrySetResult(true);
+                }
+            }
 
             public async UniTask<VLResult<bool, BleFailure>> Subscribe(
                 BleCharacteristicId characteristic,

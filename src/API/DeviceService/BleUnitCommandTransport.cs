@@ -42,11 +42,11 @@ namespace API.DeviceService
             UnitRole role,
             Models.DeviceFirmwareVersion firmwareVersion)
             : base(
-                code == UnitFeatureErrorCode.UnknownFirmwareVersion ? "UnknownFirmware" : "NotSupportedFeature",
-                code == UnitFeatureErrorCode.UnknownFirmwareVersion
+                code == UnitFeatureErrorCode.UnknownFirmware ? "UnknownFirmware" : "NotSupportedFeature",
+                code == UnitFeatureErrorCode.UnknownFirmware
                     ? $"Firmware version for '{role}' is unknown. Feature '{feature}' cannot be used safely."
                     : $"Feature '{feature}' is not supported by '{role}' firmware '{firmwareVersion}'.",
-                code == UnitFeatureErrorCode.UnknownFirmwareVersion ? FailureType.Warning : FailureType.Error)
+                code == UnitFeatureErrorCode.UnknownFirmware ? FailureType.Warning : FailureType.Error)
         {
             Code = code;
             Feature = feature;
@@ -191,9 +191,9 @@ namespace API.DeviceService
         {
             var payload = command.AsBytes().ToArray();
             var commandWithPrefix = new byte[payload.Length + 1];
-            // The first byte picks the target unit: the sender role gets one prefix and every
+            // The first byte picks the target unit: the VLM gets one prefix and every
             // other role the other.
-            commandWithPrefix[0] = _role == UnitRole.Sender ? VLM_COMMAND_PREFIX : VLS_COMMAND_PREFIX;
+            commandWithPrefix[0] = _role == UnitRole.Vlm ? VLM_COMMAND_PREFIX : VLS_COMMAND_PREFIX;
             Array.Copy(payload, 0, commandWithPrefix, 1, payload.Length);
             return commandWithPrefix;
         }

@@ -77,7 +77,7 @@ namespace API.DeviceService
             if (!firmwareResult.TryPick(out var firmwareResponse, out failure))
                 return failure;
 
-            var firmware = firmwareResponse.Data;
+            (byte HardwareVersion, byte SubVersion) firmware = firmwareResponse.Data;
             var firmwareDivider = GetFirmwareDivider(firmware.HardwareVersion);
             // The major version has to be known before the ID request, because Basic4 units take a
             // different GetId variant. It is computed here without touching the device, which is

@@ -224,8 +224,8 @@ namespace API.DeviceService
 
             connectionModal = new ConnectionModal(
                 onRetry: () => RetryConnection().Forget(),
-                onReset: () => ResetToScan().Forget(),
-                modalSoundEventName: "ModalConfirm");
+                onHome: () => ResetToScan().Forget(),
+                styleRes: "ModalConfirm");
 
             // Manual retry reconnects both units. While it runs, isManualRetryRunning makes the
             // loss handler ignore the disconnects this retry itself causes.
@@ -346,7 +346,7 @@ namespace API.DeviceService
             UnitBleService unitBleService = UnitBleService.Instance;
 
             if (!unitBleService.TryGetSelectedClient(role, out UnitClient currentClient) ||
-                currentClient.State != ConnectionState.Disconnected)
+                currentClient.State != UnitClientState.Disconnected)
             {
                 return new BluetoothError("Doesn't need reconnection or reconnecting right now",
                     FailureType.Error);
@@ -400,9 +400,9 @@ namespace API.DeviceService
 
             await UnitBleService.Instance.Disconnect(CancellationToken.None);
 
-            if (vlmClient == null || vlmClient.State == ConnectionState.Disconnected)
+            if (vlmClient == null || vlmClient.State == UnitClientState.Disconnected)
                 Devices.Instance.VLM.UnbindClient(vlmClient);
-            if (vlsClient == null || vlsClient.State == ConnectionState.Disconnected)
+            if (vlsClient == null || vlsClient.State == UnitClientState.Disconnected)
                 Devices.Instance.VLS.UnbindClient(vlsClient);
         }
     }

@@ -59,17 +59,17 @@ namespace API.DeviceService
                 vlm,
                 MEASURE_SETTINGS,
                 requestedAccumulationTime.Mm,
-                useLdm: false,
-                checkMinimumPoints: false,
-                angleProcessingLevel: angleFilterLevel,
+                recalculateAccumulationTime: false,
+                strict: false,
+                angleFilterLevel: angleFilterLevel,
                 cancellationToken);
             var rrMeasurementTask = Measure(
                 vls,
                 MEASURE_SETTINGS,
                 requestedAccumulationTime.Rr,
-                useLdm: false,
-                checkMinimumPoints: false,
-                angleProcessingLevel: angleFilterLevel,
+                recalculateAccumulationTime: false,
+                strict: false,
+                angleFilterLevel: angleFilterLevel,
                 cancellationToken);
 
             (VLResult<(MeasureData MeasureData, uint Accumulations, CommandStatus CommandStatus), Failure> mmMeasurementResult,

@@ -6,6 +6,7 @@ using API.UnitCommands;
 using Cysharp.Threading.Tasks;
 using Libraries;
 using Models;
+using TelmeZaAlgorithms = Libraries.TelmeZaAlgorithms;
 
 namespace API.DeviceService
 {
@@ -332,8 +333,8 @@ namespace API.DeviceService
             for (int attempt = 0; attempt < MAX_ACCUMULATION_TIME_ATTEMPTS; attempt++)
             {
                 VLResult<(MeasureData, uint, CommandStatus), Failure> result = await DeviceOperations.Measure(
-                    device, ACCUMULATION_MEASURE_SETTINGS, accumulationTime, specifyAngle: true,
-                    awaitAnswer: true, specifiedAngle: null, cancellationToken: cancellationToken);
+                    device, ACCUMULATION_MEASURE_SETTINGS, accumulationTime, recalculateAccumulationTime: true,
+                    strict: true, angleFilterLevel: null, cancellationToken: cancellationToken);
 
                 bool picked = result.TryPick(out (MeasureData measureData, uint accumulationTime, CommandStatus status)
                     answer, out Failure failure);

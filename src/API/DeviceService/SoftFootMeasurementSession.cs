@@ -60,7 +60,7 @@ namespace API.DeviceService
                             measurementDevice,
                             MEASURE_SETTINGS,
                             firstAccumulationTime,
-                            false,
+                            false, false, null,
                             cancellationToken: stopToken);
 
                 if (!measurement.TryPick(
@@ -112,7 +112,7 @@ namespace API.DeviceService
                 }
 
                 // A frame delay avoids flooding BLE with measurement requests.
-                UniTask.VoidResult delayResult = await UniTask
+                bool delayResult = await UniTask
                     .NextFrame(stopToken)
                     .SuppressCancellationThrow();
 
@@ -152,7 +152,7 @@ namespace API.DeviceService
                             measurementDevice,
                             MEASURE_SETTINGS,
                             accumulationTime: 1,
-                            estimateAccumulationTime: true,
+                            recalculateAccumulationTime: true, strict: false, angleFilterLevel: null,
                             cancellationToken: cancellationToken);
 
                 if (estimate.TryPick(
@@ -170,7 +170,7 @@ namespace API.DeviceService
                     return failure;
                 }
 
-                UniTask.VoidResult retryDelay = await UniTask
+                bool retryDelay = await UniTask
                     .NextFrame(cancellationToken)
                     .SuppressCancellationThrow();
 

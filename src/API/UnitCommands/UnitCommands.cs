@@ -603,7 +603,7 @@ namespace API.UnitCommands
 
             // Results are decoded without filtration. A decode error is returned as a failure
             // rather than thrown.
-            if (!MeasureData.FromBytes(parsedResponse.Data, useFiltration: false).TryPick(out MeasureData data, out BluetoothError bluetoothError))
+            if (!MeasureData.FromBytes(parsedResponse.Data, isPro: false).TryPick(out MeasureData data, out BluetoothError bluetoothError))
                 return (Failure)bluetoothError;
 
             return new ParsedResponse<MeasureData>(parsedResponse.Status, data);

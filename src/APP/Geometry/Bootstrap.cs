@@ -1,16 +1,8 @@
 using Cysharp.Threading.Tasks;
 using UnityEngine;
-using APP.Geometry.Modules;
 using APP.Geometry.Models;
 using APP.Geometry.Screens;
 using Models;
-using UI.Accounting;
-using UI.Accounting.Modals;
-using UI.Accounting.Modals.Model;
-using UI.Accounting.Models;
-using UI.Data;
-using UI.Pages;
-using UI.Utils;
 using UI.Widgets.ConnectionModal;
 
 namespace APP.Geometry {

@@ -9,6 +9,7 @@ namespace Libraries.Internationalization
     public class Setup
     {
         public SideBarSetup sideBarSetup = new();
+        public string LockFeetHint = "";
     }
 
     [Serializable]

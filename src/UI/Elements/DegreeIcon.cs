@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UIElements;
-using UI.Utilities;
 
 namespace UI.Elements
 {

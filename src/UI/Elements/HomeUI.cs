@@ -645,8 +645,8 @@ namespace UI.Elements
             public bool ShowPrecision = true;
             public bool ShowCoupling = true;
 
-            public Func<Units> GetUnit = () => Models.Settings.Instance.UnitType;
-            public Action<Units> SetUnit = (unit) => { Models.Settings.Instance.UnitType = unit; };
+            public Func<Libraries.TelmeZaAlgorithms.Units> GetUnit = () => Models.Settings.Instance.UnitType;
+            public Action<Libraries.TelmeZaAlgorithms.Units> SetUnit = (unit) => { Models.Settings.Instance.UnitType = unit; };
 
             public Func<Models.ValuePrecision> GetPrecision = () => Models.Settings.Instance.ValuesPrecision;
             public Action<Models.ValuePrecision> SetPrecision = (precision) => { Models.Settings.Instance.ValuesPrecision = precision; };

@@ -7,13 +7,10 @@ using API.DeviceService;
 using APP.BasicAlignment.Screens;
 using APP.BasicAlignment.Screens.Results;
 using Cysharp.Threading.Tasks;
-using Services;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Views;
 using Views.MeasuringStandView;
-using ViewModels.MeasuringStand;
-using ViewModels.Popups;
 using Screen = APP.BasicAlignment.Screens.Screen;
 
 namespace APP.BasicAlignment.Express

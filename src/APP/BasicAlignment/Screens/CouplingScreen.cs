@@ -1,5 +1,5 @@
 using System;
-using APP.BasicAlignment.UI.Elements;
+using UI.Elements;
 using Views.MeasuringStandView;
 using Cysharp.Threading.Tasks;
 using Libraries;

@@ -8,7 +8,6 @@ using Models;
 using Modules;
 using Newtonsoft.Json;
 using UI.Elements;
-using UI.Modals;
 using UniMob;
 using UnityEngine;
 using UnityEngine.U2D;

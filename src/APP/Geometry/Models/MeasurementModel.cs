@@ -3,7 +3,6 @@ using Cysharp.Threading.Tasks;
 using API;
 using API.CommandProtocol;
 using API.UnitCommands;
-using API.UnitData;
 using Libraries;
 using Libraries.TelmeZaAlgorithms;
 using Models;

@@ -97,10 +97,10 @@ namespace Libraries.TelmeZaAlgorithms.MeasurementMethod
 
 				foreach (SectorsPositions sector in _measuredSectors)
 				{
-					if (AngleToSector((float)startNormalizationPhase) == sector)
+					if (AngleToSector((float)(startNormalizationPhase / Math.PI * 180d)) == sector)
 					{
 						counter++;
-						startNormalizationPhase = startNormalizationPhase = phase + counter * (Math.PI / 2);
+						startNormalizationPhase = phase + counter * (Math.PI / 2);
 					}
 				}
 			}
@@ -111,16 +111,16 @@ namespace Libraries.TelmeZaAlgorithms.MeasurementMethod
 
 				foreach (SectorsPositions sector in _measuredSectors)
 				{
-					if (AngleToSector((float)startNormalizationPhase) == sector)
+					if (AngleToSector((float)(startNormalizationPhase / Math.PI * 180d)) == sector)
 					{
 						counter++;
-						startNormalizationPhase = startNormalizationPhase = phase + counter * (Math.PI / 2);
+						startNormalizationPhase = phase + counter * (Math.PI / 2);
 					}
 				}
 			}
 
-			// Converts the normalized radian value with the factor 360/π.
-			startNormalizationPhase = TelmeZaAlgorithms.NormalizeRadians(startNormalizationPhase) / Math.PI * 360d;
+			// Converts the normalized radian value to degrees with the factor 180/π.
+			startNormalizationPhase = TelmeZaAlgorithms.NormalizeRadians(startNormalizationPhase) / Math.PI * 180d;
 
 			SectorsPositions? sectorIndex = AngleToSector((float)startNormalizationPhase);
 

@@ -1,5 +1,5 @@
 using System;
-using Libraries.TelmeZaAlgorithms.Models;
+using Models;
 using UnityEngine;
 
 namespace Libraries.TelmeZaAlgorithms.MeasurementMethod

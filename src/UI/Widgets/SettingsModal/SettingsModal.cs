@@ -3,7 +3,6 @@ using Cysharp.Threading.Tasks;
 using Libraries;
 using Models;
 using UI.Elements;
-using UI.Elements.Icon;
 using UniMob;
 using UnityEngine;
 using UnityEngine.UIElements;

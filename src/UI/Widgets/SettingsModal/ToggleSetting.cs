@@ -1,6 +1,5 @@
 using System;
 using UI.Elements;
-using UI.Elements.Icon;
 using UniMob;
 using UnityEngine;
 using UnityEngine.UIElements;

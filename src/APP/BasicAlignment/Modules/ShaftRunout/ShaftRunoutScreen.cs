@@ -1,6 +1,5 @@
 using System.Threading;
 using System;
-using APP.BasicAlignment.UI.Elements;
 using APP.BasicAlignment.Screens.Setup;
 using Cysharp.Threading.Tasks;
 using Libraries;

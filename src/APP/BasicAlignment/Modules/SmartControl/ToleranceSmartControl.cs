@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using APP.BasicAlignment.UI.Elements;
+using UI.Elements;
 using Cysharp.Threading.Tasks;
 using Libraries;
 using PrimeTween;

@@ -3,7 +3,6 @@ using API.Bluetooth;
 using API.DeviceService;
 using APP.BasicAlignment.Screens.Setup.BaseBoundSwitch;
 using Cysharp.Threading.Tasks;
-using Httpss;
 using Libraries;
 using Libraries.TelmeZaAlgorithms;
 using Models;

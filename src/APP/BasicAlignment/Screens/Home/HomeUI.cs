@@ -6,7 +6,6 @@ using Cysharp.Threading.Tasks;
 using Libraries.TelmeZaAlgorithms;
 using Models;
 using UI.Elements;
-using UI.Elements.PopUps;
 using UnityEngine;
 using UnityEngine.UIElements;
 using static Libraries.I18n;

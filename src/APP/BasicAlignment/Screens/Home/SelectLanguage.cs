@@ -1,6 +1,5 @@
 using Cysharp.Threading.Tasks;
 using Libraries;
-using UI.UIElementsExt;
 using UnityEngine;
 using UnityEngine.UIElements;
 

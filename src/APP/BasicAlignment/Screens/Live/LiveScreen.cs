@@ -273,7 +273,7 @@ namespace APP.BasicAlignment.Screens.Live
                         _lastLiveResult.Value, true,
                         ResultsMeasurement.Instance.SelectedResult.Value.MeasurementVectors,
                         ResultsMeasurement.Instance.SelectedResult.Value.HasThermalGrowth);
-                    result.Info = new MeasurementMethod.MeasurementInfo
+                    result.Info = new Libraries.TelmeZaAlgorithms.MeasurementMethod.MeasurementInfo
                     {
                         Type = MeasurementMethodType.LiveAlignment
                     };

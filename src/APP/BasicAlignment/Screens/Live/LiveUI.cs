@@ -2,7 +2,7 @@ using APP.BasicAlignment.Modules.SmartControl;
 using API;
 using Cysharp.Threading.Tasks;
 using Libraries;
-using Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms.LiveAlignment;
+using static Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms.LiveAlignment;
 using Models;
 using Screens.Results.UI;
 using UnityEngine;

@@ -10,6 +10,8 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using UI.Elements;
 using VisualElement = UnityEngine.UIElements.VisualElement;
+using CouplingType = Models.CouplingType;
+using Settings = Models.Settings;
 
 namespace APP.BasicAlignment.Screens.Measurements
 {
@@ -262,7 +264,7 @@ namespace APP.BasicAlignment.Screens.Measurements
             DisplacementType vType, hType, sType, fType;
             // Every coupling type other than Coupling uses the spacer shaft symbols on both header
             // pairs.
-            if (_couplingType is not CouplingType.Coupling) {
+            if (_couplingType is not CouplingType.Standard) {
                 vType = DisplacementType.SpacerShaft; hType = DisplacementType.ReverseSpacerShaft;
                 sType = DisplacementType.SpacerShaft; fType = DisplacementType.ReverseSpacerShaft;
             } else {
@@ -521,7 +523,7 @@ namespace APP.BasicAlignment.Screens.Measurements
         private void GetResultStrings(ResultMeasurement r, out string vLeft, out string vRight, out string hLeft, out string hRight) {
             // Column order follows the header: with a plain coupling, offset then fissure;
             // otherwise the spacer shaft value takes the first column of each pair.
-            if (_couplingType == CouplingType.Coupling) {
+            if (_couplingType == CouplingType.Standard) {
                 vLeft  = PrintValue(r.VerticalOffset);
                 vRight = PrintValue(r.VerticalFissure);
                 hLeft  = PrintValue(r.HorizontalOffset);

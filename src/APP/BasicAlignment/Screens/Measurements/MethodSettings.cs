@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using APP.BasicAlignment.UI.Elements;
+using UI.Elements;
 using Libraries;
 using Libraries.Internationalization;
 using Libraries.TelmeZaAlgorithms.MeasurementMethod;
@@ -45,8 +45,8 @@ namespace APP.BasicAlignment.Screens.Measurements
 		private readonly VisualElement _root;
 		private readonly VisualElement _distanceCheckRow;
 		private readonly SettingsSlider _pollingSlider;
-		private readonly APP.BasicAlignment.UI.Elements.Switch _dataFilterSwitch;
-		private readonly APP.BasicAlignment.UI.Elements.Switch _distanceSwitch;
+		private readonly UI.Elements.Switch _dataFilterSwitch;
+		private readonly UI.Elements.Switch _distanceSwitch;
 		private readonly Label _pollingDescriptionLabel;
 		private readonly string[] _pollingDescriptionsByPosition;
 		private readonly Dictionary<MethodSettingsPresetType, VisualElement> _presetElements = new();
@@ -286,13 +286,13 @@ namespace APP.BasicAlignment.Screens.Measurements
 			return preset;
 		}
 
-		private VisualElement CreateSettingRow(string caption, out APP.BasicAlignment.UI.Elements.Switch settingSwitch)
+		private VisualElement CreateSettingRow(string caption, out UI.Elements.Switch settingSwitch)
 		{
 			var row = new VisualElement().CreateElement(USSSettingsRow);
 			var label = new Label(caption).CreateElement(USSCardTitle);
 
 			// A manual toggle makes the pending choice Custom, just as a slider move does.
-			settingSwitch = new APP.BasicAlignment.UI.Elements.Switch(false, _ =>
+			settingSwitch = new UI.Elements.Switch(false, _ =>
 			{
 				if (_suppressPresetAutoChange)
 					return;
@@ -300,7 +300,7 @@ namespace APP.BasicAlignment.Screens.Measurements
 				_pendingPreset = MethodSettingsPresetType.Custom;
 				_pendingSettings = BuildSettingsFromControls();
 				SetActivePreset(_pendingPreset);
-			}, null, APP.BasicAlignment.UI.Elements.Switch.Size.ExtraSmall);
+			}, null, UI.Elements.Switch.Size.ExtraSmall);
 			settingSwitch.AddToClassList(USSToggleSwitch);
 
 			row.Add(label);

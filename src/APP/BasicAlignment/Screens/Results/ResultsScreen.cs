@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;
-using APP.BasicAlignment.Modules;
 using APP.BasicAlignment.Screens.Live;
 using APP.BasicAlignment.Screens.Measurements;
 using Screens.Results.UI;

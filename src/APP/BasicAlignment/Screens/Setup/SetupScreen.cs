@@ -49,7 +49,7 @@ namespace APP.BasicAlignment.Screens.Setup
 
         ActionButton _measureButton = null!;
         VisualElement _screenContent = null!;
-        BaseBoundSwitch _baseBoundSwitch = null!;
+        BaseBoundSwitch.BaseBoundSwitch _baseBoundSwitch = null!;
         AccessoryConnectionDialog<DialIndicatorDevice>? _accessoryConnectionDialog;
 
         void Awake()
@@ -112,7 +112,7 @@ namespace APP.BasicAlignment.Screens.Setup
             {
                 // A new switch is made on each entry because ExitState removes and clears the
                 // previous one once its hide has finished.
-                _baseBoundSwitch = new BaseBoundSwitch(baseBoundEnabled, ToggleBaseBoundEnabled,
+                _baseBoundSwitch = new BaseBoundSwitch.BaseBoundSwitch(baseBoundEnabled, ToggleBaseBoundEnabled,
                     UpdateSidebarButtonAvailability, ViewSettings.Instance.IsTurnedAround);
                 _screenContent.Add(_baseBoundSwitch);
                 _baseBoundSwitch.Show();

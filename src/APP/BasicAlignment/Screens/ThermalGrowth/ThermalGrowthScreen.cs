@@ -1,4 +1,4 @@
-using APP.BasicAlignment.Libraries;
+using Libraries;
 using Cysharp.Threading.Tasks;
 using System;
 using UnityEngine;

@@ -1,14 +1,14 @@
 using System;
 using System.Globalization;
-using APP.Libraries.TelmeZaAlgorithms;
-using APP.Models;
+using Libraries.TelmeZaAlgorithms;
+using Models;
 using Screens.Results.UI;
 using Views.MeasuringStandView;
 using Views.MeasuringStandView.UI;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using EquipmentParameters = APP.Libraries.TelmeZaAlgorithms.EquipmentParameters;
+using EquipmentParameters = Libraries.TelmeZaAlgorithms.EquipmentParameters;
 
 namespace APP.BasicAlignment.Screens.ThermalGrowth
 {
@@ -25,7 +25,7 @@ namespace APP.BasicAlignment.Screens.ThermalGrowth
         }
         private const string StyleResource = "ThermalGrowthUI";
 
-        private readonly APP.Models.ThermalGrowth _thermalGrowth;
+        private readonly Models.ThermalGrowth _thermalGrowth;
 
         private AxisSection _vertical;
         private AxisSection _horizontal;

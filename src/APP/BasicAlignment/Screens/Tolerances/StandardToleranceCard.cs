@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
-using APP.BasicAlignment.Libraries;
-using APP.BasicAlignment.Models;
+using Libraries;
+using Models;
 using UnityEngine;
 using UnityEngine.UIElements;
 

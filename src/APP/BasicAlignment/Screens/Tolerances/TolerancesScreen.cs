@@ -1,4 +1,3 @@
-using APP.BasicAlignment.Views;
 using Cysharp.Threading.Tasks;
 using Views.MeasuringStandView;
 

@@ -1,6 +1,6 @@
-using APP.BasicAlignment.Libraries;
-using APP.BasicAlignment.Libraries.Internationalization;
-using APP.BasicAlignment.Models;
+using Libraries;
+using Libraries.Internationalization;
+using Models;
 using Cysharp.Threading.Tasks;
 using PrimeTween;
 using System;

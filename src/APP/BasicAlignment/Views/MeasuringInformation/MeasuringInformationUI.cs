@@ -5,7 +5,6 @@ using UnityEngine.UIElements;
 using UI.Widgets;
 using Libraries.TelmeZaAlgorithms;
 using Models;
-using APP.Common;
 using API;
 
 namespace APP.BasicAlignment.Views.MeasuringInformation

@@ -1,8 +1,8 @@
 using UnityEngine;
 using UnityEngine.UIElements;
 using System.Collections.Generic;
-using APP.BasicAlignment.Models;
-using APP.BasicAlignment.UI.Elements;
+using Models;
+using UI.Elements;
 using APP.BasicAlignment.Views.MeasuringInformation.Methods;
 using Cysharp.Threading.Tasks;
 using PrimeTween;

@@ -3,7 +3,7 @@
 using APP.Geometry.Models;
 using Cysharp.Threading.Tasks;
 using Libraries;
-using Libraries.I18n;
+using static Libraries.I18n;
 using UnityEngine;
 
 #endregion

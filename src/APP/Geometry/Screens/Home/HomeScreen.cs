@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Localization = Libraries.Internationalization.SessionSelect;
 using API;
 using API.Bluetooth;
 using API.DeviceService;
@@ -10,7 +9,6 @@ using Libraries;
 using Libraries.TelmeZaAlgorithms;
 using Models;
 using UI.Elements;
-using GA.Attributes;
 
 namespace APP.Geometry.Screens.Home
 {

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using APP.Geometry.Controls;
-using APP.Geometry.Messengers;
-using APP.Geometry.Messengers.Result;
 using APP.Geometry.Models;
-using APP.Geometry.Repositories;
 using PrimeTween;
 using TMPro;
 using UnityEngine;

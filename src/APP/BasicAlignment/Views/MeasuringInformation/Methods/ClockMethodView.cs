@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using APP.BasicAlignment.Models;
-using APP.UI.Elements;
+using Models;
+using UI.Elements;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,6 +1,6 @@
 using System;
-using APP.BasicAlignment.Models;
-using APP.Libraries.TelmeZaAlgorithms.MeasurementMethod;
+using Models;
+using Libraries.TelmeZaAlgorithms.MeasurementMethod;
 
 namespace APP.BasicAlignment.Views.MeasuringInformation.Methods
 {

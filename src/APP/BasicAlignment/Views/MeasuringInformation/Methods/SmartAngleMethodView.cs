@@ -1,6 +1,6 @@
 using System.Linq;
-using APP.BasicAlignment.Models;
-using APP.UI.Elements;
+using Models;
+using UI.Elements;
 using UnityEngine.UIElements;
 
 namespace APP.BasicAlignment.Views.MeasuringInformation.Methods

@@ -1,5 +1,5 @@
-using APP.BasicAlignment.Models;
-using APP.UI.Elements;
+using Models;
+using UI.Elements;
 using UnityEngine.UIElements;
 
 namespace APP.BasicAlignment.Views.MeasuringInformation.Methods

@@ -1,4 +1,3 @@
-using Libraries.TelmeZaAlgorithms.MathTools;
 using Libraries.TelmeZaAlgorithms.MeasurementMethod;
 using Models;
 using System;
