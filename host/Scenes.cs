@@ -6,7 +6,10 @@ namespace Host
     /// <summary>The scenes the host can build, one per app; each builder does what Unity's scene file would.</summary>
     public static partial class Scenes
     {
-        private static readonly Dictionary<string, Action> _builders = new Dictionary<string, Action>();
+        private static readonly Dictionary<string, Action> _builders = new Dictionary<string, Action>
+        {
+            ["basic"] = BuildBasic,
+        };
 
         public static bool Build(string app)
         {

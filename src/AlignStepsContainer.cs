@@ -124,6 +124,27 @@ public partial class AlignStepsContainer : VisualElement
         _reportStep.SetEnabled(isLiveAvailable);
     }
 
+    /// <summary>
+    /// Follows the filled state, the base-bound limits, loading and the selected result with the
+    /// steps' enabled state until UnBindModel.
+    /// </summary>
+    public void BindModel()
+    {
+        _unBindModel?.Invoke();
+
+        var reaction = UniMob.Atom.Reaction(
+            MeasurementSetup.Instance.Lifetime,
+            () => (
+                MeasurementSetup.Instance.IsFilled,
+                !MeasurementSetup.Instance.BaseBound.CustomizationEnabled || MeasurementSetup.Instance.BaseBound.IsValid(),
+                Measurement.Instance.IsLoading,
+                ResultsMeasurement.Instance.SelectedResult.HasValue
+            ),
+            UpdateSteps,
+            fireImmediately: true);
+        _unBindModel = reaction.Deactivate;
+    }
+
     public void UnBindModel()
     {
         _unBindModel?.Invoke();

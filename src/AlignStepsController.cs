@@ -45,8 +45,7 @@ public class AlignStepsController : UIController
     private void OnDestroy()
     {
         _globalState.CurrentStepNotifier -= ChangeActiveStep;
-        // Throws if destroyed before the delayed lookup assigned the container.
-        _stepsContainer.UnBindModel();
+        _stepsContainer?.UnBindModel();
     }
 
 }

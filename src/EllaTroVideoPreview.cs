@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Single.Main;
 using UnityEngine.UIElements;
 
 public class EllaTroVideoPreview : VideoPreview

@@ -101,7 +101,7 @@ public class NumPadController : UIController
             case DimensionsScreen:
                 if (unitsLabel != null)
                 {
-                    unitsLabel.text = Models.Settings.Instance.UnitType == UnitType.Millimeter ? ctx.settings.units.Mm : ctx.settings.units.Inch;
+                    unitsLabel.text = Models.Settings.Instance.UnitType == Libraries.TelmeZaAlgorithms.Units.Mm ? ctx.settings.units.Mm : ctx.settings.units.Inch;
                     //Load numpad value for corresponding dimension field
                     if (_dimensionsState.ActiveField)
                     {
@@ -119,7 +119,7 @@ public class NumPadController : UIController
             case CouplingScreen:
                 if (unitsLabel != null)
                 {
-                    unitsLabel.text = Models.Settings.Instance.UnitType == UnitType.Millimeter ? ctx.settings.units.Mm : ctx.settings.units.Inch;
+                    unitsLabel.text = Models.Settings.Instance.UnitType == Libraries.TelmeZaAlgorithms.Units.Mm ? ctx.settings.units.Mm : ctx.settings.units.Inch;
                     // Falls back to "0" when the stored coupling does not read back as an
                     // invariant-culture float.
                     _textFieldValue = float.TryParse(MeasurementSetup.Instance.Coupling.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out float couplingValue) ? MeasurementSetup.Instance.FormatCoupling() : "0";
@@ -232,7 +232,7 @@ public class NumPadController : UIController
         // against 100 does not count), and the field is one of the three that affect results.
         return ResultsMeasurement.Instance.SelectedResult != null
                && System.Math.Abs(MeasurementSetup.Instance.Dimensions.GetField(confirmedField) - result) > 1e-4f
-               && (confirmedField == DimensionsFields.V1H
+               && (confirmedField == DimensionsFields.BetweenUnits
                    || confirmedField == DimensionsFields.CouplingToVLM
                    || confirmedField == DimensionsFields.SpacerShaft);
     }
@@ -244,7 +244,7 @@ public class NumPadController : UIController
         // Switch active field to the next one, if it was the last one, go to next screen
         _dimensionsState.NextActiveField();
         // Only the V1H to CouplingToVLM step arms replacement; every other confirm clears it.
-        if (confirmedField == DimensionsFields.V1H
+        if (confirmedField == DimensionsFields.BetweenUnits
             && _dimensionsState.ActiveFieldName == DimensionsFields.CouplingToVLM)
         {
             ArmAutoFilledValueReplacement(DimensionsFields.CouplingToVLM);
@@ -356,7 +356,10 @@ public class NumPadController : UIController
     public void OnSignButtonPressed(ClickEvent evt)
     {
         ClearAutoFilledValueReplacement();
-        // Indexes the first character, so this needs non-empty text; after Cancel the text is "".
+        // After Cancel the text is "": there is no sign to toggle.
+        if (_textFieldValue == "")
+            return;
+
         if (_textFieldValue[0] == '-')
         {
             _textFieldValue = _textFieldValue.Substring(1, _textFieldValue.Length - 1);

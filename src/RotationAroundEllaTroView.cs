@@ -1,10 +1,8 @@
 using Cysharp.Threading.Tasks;
 using static Models.ViewSettings;
 using PrimeTween;
-using Single.Main;
 using UnityEngine;
 using UnityEngine.Localization;
-using Views.Menu;
 using Views.MeasuringStandView;
 
 /// <summary>

@@ -69,11 +69,11 @@ public partial class SideBar : VisualElement
 
         var ctx = I18n.Current.common.sideBarCommon; //Gets sidebar common text scruct
 
-        HomeButton = new ActionButton(onHome, button:"Home");
-        SettingsButton = new ActionButton(onSettings, button:"Settings");
+        HomeButton = new ActionButton(onHome, ctx.HomeBtn, iconName:"Home");
+        SettingsButton = new ActionButton(onSettings, ctx.SettingsBtn, iconName:"Settings");
         // HomeButton and SettingsButton are static, so the last sidebar initialized owns them.
         ActionButton[] defaultButtons = new[] {SettingsButton, HomeButton};
-        _defaultButtons = new ActionButtonsContainer(container:defaultButtons);
+        _defaultButtons = new ActionButtonsContainer(buttons:defaultButtons);
         Add(_defaultButtons);
     }
 

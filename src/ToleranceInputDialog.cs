@@ -92,7 +92,7 @@ public partial class ToleranceInputDialog : CustomVisualElement
         rpmField.Add(rpnLabel);
         // Prefilled with the current setup speed using invariant culture, so the decimal separator
         // is always a dot.
-        rpmField.value = MeasurementSetup.Instance.Rpm.ToString(CultureInfo.InvariantCulture);
+        rpmField.value = Models.MeasurementSetup.Instance.Rpm.ToString(CultureInfo.InvariantCulture);
         var rpmFieldRow = CreateInputRow("RpmRow", USSIconSpeed, rpmField); 
         
         
@@ -215,6 +215,18 @@ public partial class ToleranceInputDialog : CustomVisualElement
         return card;
     }
     
+    /// <summary>
+    /// Rewrites the unit texts of the four cards: offset units on the offset cards, fissure units
+    /// on the fissure cards.
+    /// </summary>
+    public void SetUnits((string offset, string fissure) units)
+    {
+        this.Q<Label>("GreatOffsetCardUnits").text = units.offset;
+        this.Q<Label>("AcceptableOffsetCardUnits").text = units.offset;
+        this.Q<Label>("GreatFissureCardUnits").text = units.fissure;
+        this.Q<Label>("AcceptableFissureCardUnits").text = units.fissure;
+    }
+
     /// <summary>
     /// Fixed order: 0 acceptable offset, 1 acceptable gap, 2 excellent offset, 3 excellent gap. The
     /// controller relies on this for keypad navigation and for the order of Tolerance arguments.

@@ -77,6 +77,7 @@ public class ToleranceInputDialogController : UIController
                         Unit.Inch => (i18N.settings.units.Mils, MeasurementSetup.Instance.FormatFissureUnits(units)),
                         _ => throw new ArgumentOutOfRangeException(nameof(units))
                 };
+        _dialog.SetUnits(Units);
         _root.Add(_dialog);
         _root.Add(_numPad);
         IsDialogVisible = true;
@@ -147,14 +148,14 @@ public class ToleranceInputDialogController : UIController
     {
         var addToleranceContainer = _dialog.Q<VisualElement>("AddToleranceContainer");
         
-        // Takes the first TextField in the container, which is the name field. float.Parse throws
-        // on "", "-" or "." left in a field.
+        // Takes the first TextField in the container, which is the name field. The values are
+        // parsed in their normalised form, as confirming a field would leave them.
         var newTolerance = new Tolerance(addToleranceContainer.Q<TextField>().text,
                                          MeasurementSetup.Instance.Rpm,
-                                         float.Parse(_fields[0].text, CultureInfo.InvariantCulture),
-                                         float.Parse(_fields[1].text, CultureInfo.InvariantCulture),
-                                         float.Parse(_fields[2].text, CultureInfo.InvariantCulture),
-                                         float.Parse(_fields[3].text, CultureInfo.InvariantCulture),
+                                         float.Parse(NormaliseValue(_fields[0].text), CultureInfo.InvariantCulture),
+                                         float.Parse(NormaliseValue(_fields[1].text), CultureInfo.InvariantCulture),
+                                         float.Parse(NormaliseValue(_fields[2].text), CultureInfo.InvariantCulture),
+                                         float.Parse(NormaliseValue(_fields[3].text), CultureInfo.InvariantCulture),
                                          "",
                                          0,
                                          0);
@@ -165,13 +166,9 @@ public class ToleranceInputDialogController : UIController
     public void OnConfirmedButtonPressed(ClickEvent a)
     {
         _currentField.Item2.parent.RemoveFromClassList(ToleranceInputDialog.USSSelectedField);  
-        // Normalises a pending value: empty becomes "0.0" and a trailing dot gets "0" appended,
-        // e.g. "3." becomes "3.0".
-        if (_textFieldValue == "")
-            _textFieldValue = "0.0";
-
-        if (_textFieldValue.Last() == '.')
-            _textFieldValue += "0";
+        // The pending value is normalised and written back to its label before moving on.
+        _textFieldValue = NormaliseValue(_textFieldValue);
+        _currentField.Item2.text = _textFieldValue;
 
         // Advances through fields 0 to 3, then wraps back to 0.
         var newIndex = 0;
@@ -182,10 +179,22 @@ public class ToleranceInputDialogController : UIController
         _fields[newIndex].parent.AddToClassList(ToleranceInputDialog.USSSelectedField);
         
         _currentField = (newIndex, _fields[newIndex]);
-        // Only the local buffer is normalised; the switch then loads the next field's text, so the
-        // normalised value never reaches a label.
         _textFieldValue = _currentField.Item2.text;
         textValueChanged.Invoke();
+    }
+
+    /// <summary>
+    /// Empty becomes "0.0" and a trailing dot gets "0" appended, e.g. "3." becomes "3.0".
+    /// </summary>
+    private static string NormaliseValue(string value)
+    {
+        if (value == "")
+            value = "0.0";
+
+        if (value.Last() == '.')
+            value += "0";
+
+        return value;
     }
 
     public void OnInputButtonPressed(ClickEvent evt)

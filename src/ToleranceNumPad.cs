@@ -109,11 +109,11 @@ public partial class ToleranceNumPad : CustomVisualElement
         
         // The bottom row holds backspace, zero and confirm, so every row has four keys and the
         // columns line up.
-        AddChildrenToElement(row4, backspace, nums[0], confirm);
+        AddChildrenToElement(row4, new VisualElement[] { backspace, nums[0], confirm });
 
         // The text row is added first so it sits above the keys. Row order here is the on-screen
         // order from top to bottom.
-        AddChildrenToElement(this, textRow, row1, row2, row3, row4);
+        AddChildrenToElement(this, new VisualElement[] { textRow, row1, row2, row3, row4 });
         
     }
 

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
-using Models.Settings;
-using Single.Main;
 using UI.Elements;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;
-using Views.Menu;
 using Language = Libraries.I18n.Language;
 using Languages = Libraries.I18n.Languages;
 

@@ -49,6 +49,14 @@ namespace Models
                 ? VLM
                 : VLS;
         }
+        /// <summary>
+        /// Calls onRotation whenever the angle of either unit changes; the returned action unbinds.
+        /// </summary>
+        public Action BindDeviceRotations(Action onRotation)
+        {
+            return Atom.Reaction(Lifetime, () => (VLM.Angle, VLS.Angle), _ => onRotation()).Deactivate;
+        }
+
         public void SetMock(MockDevices mock)
         {
             _mockDevices = mock; 

@@ -220,14 +220,14 @@ namespace Models
         }
 
         /// <summary>
-        /// Only ManualByAngle gets the tight 3° accuracy; every other method is 35° when live,
+        /// Only Oclock (turned by hand to fixed angles) gets the tight 3° accuracy; every other method is 35° when live,
         /// otherwise 360°, which disables target proximity.
         /// </summary>
         public float GetAccuracy(MeasurementMethodType method, bool isLive)
         {
             var acc = method switch
             {
-                MeasurementMethodType.ManualByAngle => ACCURACY,
+                MeasurementMethodType.Oclock => ACCURACY,
                 _ => isLive ? LIVE_ACCURACY : ACCURACY_DISABLED
             };
             return acc;

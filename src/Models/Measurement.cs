@@ -200,7 +200,7 @@ namespace Models
             MeasuringProgress = 0f;
 
             // The LDM power is turned off after every attempt, including failed or empty ones.
-            await DeviceOperations.ConfigureLDMPower(Devices.Instance, on: false);
+            await DeviceOperations.ConfigureLDMPower(Devices.Instance, isEnabled: false, CancellationToken.None);
         }
 
         private async UniTask<BothUnitsMeasurementsSoA> MeasureStandard(MeasurementMethod currentMethod, RMSEParams rmseParams)

@@ -167,7 +167,7 @@ namespace Models
 
         private SetupDto ToDto()
         {
-            var data = Dimensions.GetAllValues();
+            var data = Dimensions.GetAllValues(includeInactive: true);
 
             var setupDto = new SetupDto
             {
@@ -201,7 +201,7 @@ namespace Models
         {
             Dimensions.Fill
             (
-                dimensionsShaft: dto.dimensionsShaft,
+                dimensionsBase: dto.dimensionsShaft,
                 dimensionsM: dto.dimensionsM,
                 dimensionsS: dto.dimensionsS
             );
@@ -297,7 +297,7 @@ namespace Models
 
         private string GetDimensionsSnapshot()
         {
-            var data = Dimensions.GetAllValues();
+            var data = Dimensions.GetAllValues(includeInactive: true);
 
             // The string is built with round-trip ("R") invariant formatting, so any difference in
             // a stored double shows up as a different snapshot, whatever the device culture.

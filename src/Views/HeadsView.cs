@@ -261,8 +261,8 @@ namespace Views
             Device vlS = _deviceModel.VLS;
 
             _animateHeads = Sequence.Create()
-                .Group(Tween.LocalRotation(_headM, new Vector3(0, 0, vlM.Angle), _startHeadsDuration))
-                .Group(Tween.LocalRotation(_headS, new Vector3(0, 0, vlS.Angle), _startHeadsDuration))
+                .Group(Tween.LocalRotation(_headM, new Vector3(0, 0, (float)vlM.Angle), _startHeadsDuration))
+                .Group(Tween.LocalRotation(_headS, new Vector3(0, 0, (float)vlS.Angle), _startHeadsDuration))
                 .OnComplete(() =>
                 {
                     // The live binding is only made after the start sequence completes, so
@@ -273,8 +273,8 @@ namespace Views
                     {
                         // Angles are read inside the callback so each update uses the device
                         // values current at that moment, not those captured at bind time.
-                        float toM = vlM.Angle;
-                        float toS = vlS.Angle;
+                        float toM = (float)vlM.Angle;
+                        float toS = (float)vlS.Angle;
 
                         // Each update starts a fresh tween toward the latest angle over the
                         // shorter move duration.
@@ -315,6 +315,35 @@ namespace Views
         #endregion
 
         #region Pointer heads
+        /// <summary>
+        /// Show the pointer heads turned to the validator's target rotation
+        /// </summary>
+        public void ShowPointerHeads()
+        {
+            if (IsPointerHeadsVisible && !IsPointerHeadsHidding) { return; }
+
+            IsPointerHeadsHidding = false;
+
+            // A running hide is stopped so its completion cannot switch the pointers off again.
+            if (_animatePointerHeads.isAlive) _animatePointerHeads.Stop();
+
+            _pointerHeadM.gameObject.SetActive(true);
+            _pointerHeadS.gameObject.SetActive(true);
+            // The opposite pointers are only turned when the target is two-dimensional.
+            _pointerOppositeHeadM.gameObject.SetActive(_targetDevicesRotation.IsTwoDimensional);
+            _pointerOppositeHeadS.gameObject.SetActive(_targetDevicesRotation.IsTwoDimensional);
+
+            SetTargetPointerHeads((int)_targetDevicesRotation.TargetRotation);
+
+            _unBindPointerHeads = _deviceModel.BindDeviceRotations(AnimateTargetColorPointerHeads);
+
+            _animatePointerHeads = Sequence.Create()
+                .Group(Tween.MaterialAlpha(_materialPointerHeadM, 1, 0.3f))
+                .Group(Tween.MaterialAlpha(_materialPointerHeadS, 1, 0.3f))
+                .Group(Tween.MaterialAlpha(_materialPointerOppositeHeadM, 1, 0.3f))
+                .Group(Tween.MaterialAlpha(_materialPointerOppositeHeadS, 1, 0.3f));
+        }
+
         /// <summary>
         /// Hide the pointer heads
         /// </summary>
@@ -404,9 +433,9 @@ namespace Views
         private void AnimatePointerHeadByType(TargetType currentType, float proximity, Material mainMat, Material oppositeMat)
         {
             // Only one pointer of each pair shows the proximity colour: the main one for
-            // ClosedRotation, the opposite one otherwise. The other is snapped back to base colour
+            // Main, the opposite one otherwise. The other is snapped back to base colour
             // so both never glow at once.
-            if (currentType == TargetType.ClosedRotation)
+            if (currentType == TargetType.Main)
             {
                 if (!IsBaseColor(oppositeMat))
                 {

@@ -36,12 +36,8 @@ namespace UnityEngine.Localization
         }
     }
 
-    /// <summary>
-    /// A table entry that, once bound to an element's property, keeps it in the selected language.
-    /// (Unity's LocalizedString is a UI Toolkit CustomBinding; OnActivated is the hook that
-    /// VisualElement.SetBinding calls with the element and the property name.)
-    /// </summary>
-    public class LocalizedString
+    /// <summary>A table entry that, once bound to an element's property, keeps it in the selected language.</summary>
+    public class LocalizedString : Binding
     {
         public string TableReference { get; }
         public string TableEntryReference { get; }
@@ -55,7 +51,7 @@ namespace UnityEngine.Localization
         public string GetLocalizedString(params object[] arguments)
             => LocalizationSettings.StringDatabase.GetLocalizedString(TableReference, TableEntryReference, null, FallbackBehavior.UseProjectSettings, arguments);
 
-        public void OnActivated(VisualElement element, string bindingId)
+        public override void OnActivated(VisualElement element, string bindingId)
         {
             var property = element.GetType().GetProperty(bindingId);
             if (property == null || !property.CanWrite) return;

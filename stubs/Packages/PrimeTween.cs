@@ -3,9 +3,12 @@
 // once and finishes on the next frame of UnityEngine.EngineLoop, when its OnComplete callbacks run;
 // until then isAlive is true and Stop() cancels the callbacks. A sequence finishes its tweens,
 // chained callbacks and then its own OnComplete on the next frame; an endless one (cycles -1) stays
-// alive until stopped. Ease only names the curve (the end value does not depend on it).
+// alive until stopped. Awaiting a tween waits until it ends. Ease only names the curve (the end
+// value does not depend on it).
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 
@@ -40,6 +43,7 @@ namespace PrimeTween
         private readonly List<Action> _onComplete = new List<Action>();
         private Action _chainCallback;
         private TweenCore _parent;
+        private TaskCompletionSource<bool> _ended;
 
         public bool Alive { get; private set; } = true;
 
@@ -70,6 +74,9 @@ namespace PrimeTween
 
         public void OnComplete(Action callback) => _onComplete.Add(callback);
 
+        /// <summary>Completes when the animation finishes or is stopped.</summary>
+        public Task Ended => Alive ? (_ended ??= new TaskCompletionSource<bool>()).Task : Task.CompletedTask;
+
         public void Finish()
         {
             if (!Alive) return;
@@ -77,6 +84,7 @@ namespace PrimeTween
             foreach (var child in _children) child.Finish();
             _chainCallback?.Invoke();
             foreach (var callback in _onComplete) callback();
+            _ended?.TrySetResult(true);
         }
 
         public void Stop()
@@ -84,6 +92,7 @@ namespace PrimeTween
             if (!Alive) return;
             Alive = false;
             foreach (var child in _children) child.Stop();
+            _ended?.TrySetResult(true);
         }
     }
 
@@ -109,6 +118,9 @@ namespace PrimeTween
         }
 
         public Sequence Group(Tween tween) => Sequence.Create().Group(this).Group(tween);
+
+        /// <summary>Awaiting a tween waits until it finishes or is stopped.</summary>
+        public TaskAwaiter GetAwaiter() => (Core?.Ended ?? Task.CompletedTask).GetAwaiter();
 
         /// <summary>Sets the value a tween ends at; an even number of yoyo cycles ends where it started.</summary>
         private static Tween Run<T>(T start, T end, Action<T> set, int cycles = 1, CycleMode cycleMode = CycleMode.Restart)
@@ -213,7 +225,7 @@ namespace PrimeTween
             return this;
         }
 
-        public Sequence OnComplete(Action onComplete)
+        public Sequence OnComplete(Action onComplete, bool warnIfTargetDestroyed = true)
         {
             _core?.OnComplete(onComplete);
             return this;

@@ -94,6 +94,7 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
             Scene.Find<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
+        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
     }
 
@@ -680,6 +681,7 @@ namespace UnityEngine
         }
 
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
         public void LookAt(Transform target) => LookAt(target.position);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r)

@@ -32,7 +32,7 @@ namespace APP.BasicAlignment
     void Awake()
     {
       LocalTime.WarmUp();
-      Screen.sleepTimeout = SleepTimeout.NeverSleep;
+      UnityEngine.Screen.sleepTimeout = SleepTimeout.NeverSleep;
       PrimeTween.PrimeTweenConfig.warnEndValueEqualsCurrent = false;
       PrimeTween.PrimeTweenConfig.warnTweenOnDisabledTarget = false;
 
@@ -61,7 +61,7 @@ namespace APP.BasicAlignment
 
       _uiRoot = _uiDocument.rootVisualElement;
       ConnectionModal.AddRoot(_uiRoot);
-      Screen.SetResolution(1280, 800, false);
+      UnityEngine.Screen.SetResolution(1280, 800, false);
       // Runs last, after every model and controller is initialised and the connection modal has
       // its root.
       _alignmentStateMachine.EnterInitialState();

@@ -17,7 +17,7 @@ namespace APP.Geometry {
       Libraries.LocalTime.WarmUp();
 
       // This keeps the screen on during long measurements.
-      Screen.sleepTimeout = SleepTimeout.NeverSleep;
+      UnityEngine.Screen.sleepTimeout = SleepTimeout.NeverSleep;
       Application.targetFrameRate = 60;
       // Unity ignores targetFrameRate while vSync is on, so vSync is turned off for the 60 fps cap
       // to apply.

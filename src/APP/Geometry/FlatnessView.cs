@@ -87,6 +87,8 @@ namespace APP.Geometry
 
         public void RefreshLayout()
         {
+            HorizontalSize = SetupModel.Instance.HorizontalLength;
+            VerticalSize = SetupModel.Instance.VerticalLength;
             RebuildLayout();
         }
 

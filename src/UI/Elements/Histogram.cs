@@ -647,6 +647,30 @@ namespace UI.Elements
             MarkHistogramDirty();
         }
 
+        private void OnGenerateVisualContent(MeshGenerationContext context)
+        {
+            Rect rect = _plot.contentRect;
+            if (rect.width <= 0f || rect.height <= 0f)
+                return;
+
+            Range xRange = GetSafeRange(_xMin, _xMax);
+            Range yRange = GetSafeRange(_yMin, _yMax);
+            GridLayout layout = GetGridLayout(rect, xRange, yRange);
+            Painter2D painter = context.painter2D;
+
+            DrawGrid(painter, layout.GridRect, layout.GridXRange, layout.GridYRange);
+            bool isAnimating = TryGetAnimationT(out float animationT);
+            DrawBars(painter, layout.PlotRect, yRange, isAnimating, animationT);
+            DrawAxis(painter, layout.PlotRect, yRange);
+
+            if (_labelsDirty || !_lastPlotRect.Equals(layout.PlotRect))
+            {
+                _labelsDirty = false;
+                _lastPlotRect = layout.PlotRect;
+                RequestLabelsUpdate(layout.PlotRect, xRange, yRange, layout.Insets);
+            }
+        }
+
         private void DrawGrid(Painter2D painter, Rect gridRect, Range xRange, Range yRange)
         {
             painter.strokeColor = GridColor;

@@ -117,6 +117,168 @@ namespace UI.Elements
         {
         }
 
+        /// <summary>
+        /// Builds the three pages (SCANNING in Manual mode, START, SETTING) with START shown, the
+        /// logo, the restart, shut-down, licence and manual buttons and the language picker.
+        /// </summary>
+        public HomeUI(Options options)
+        {
+            _options = options;
+            _connectionType = options.ConnectionType;
+            _onNew = options.OnNew;
+            _onDemo = options.OnDemo;
+            _onSelectMode = options.OnSelectMode;
+            // Set before CreateStartContent, which reads the field for the report button.
+            _lastDateAlignment = options.LastDateAlignment;
+#if UNITY_ANDROID || UNITY_IOS
+            _isMobile = true;
+#endif
+
+            styleSheets.Add(Resources.Load<StyleSheet>(options.StyleResource));
+            AddToClassList(USSHome);
+
+            var logo = new VisualElement().CreateElement<VisualElement>(USSLogo);
+            logo.style.backgroundImage = new StyleBackground(Resources.Load<Texture2D>("logo/logo"));
+            Add(logo);
+
+            _contentContainer = new VisualElement().CreateElement<VisualElement>(USSContentContainer);
+            _contentContainer.pickingMode = PickingMode.Ignore;
+
+            // The start page makes the status messages, so it comes before the selection list that
+            // shows the scanning message.
+            _startContent = CreateStartContent(_onSelectMode, options.OnContinue, _onNew, _onDemo, _lastDateAlignment);
+            _settingContent = CreateSettingContent();
+            _settingContent.style.display = DisplayStyle.None;
+
+            if (_connectionType == ConnectionType.Manual)
+            {
+                _selectionDevices = new SelectionDevices(options.OnConnect, options.OnMainMenu, _scanningMessage,
+                    options.DeviceSelectionMode);
+                // SCANNING is left of START, so it waits off-screen on the left.
+                HideScreen(_selectionDevices, true);
+                _selectionDevices.style.display = DisplayStyle.None;
+            }
+            else
+            {
+                var devices = new VisualElement().CreateElement<VisualElement>(USSDevices);
+                devices.styleSheets.Add(Resources.Load<StyleSheet>(DeviceMonitor.StyleResource));
+                _deviceS = new DeviceMonitor(DeviceStatus.UNCONNECTED, "S", Models.Devices.Instance.VLS, false);
+                _deviceM = new DeviceMonitor(DeviceStatus.UNCONNECTED, "M", Models.Devices.Instance.VLM, false);
+                devices.Add(_deviceS);
+                devices.Add(_deviceM);
+                Add(devices);
+            }
+
+            _screens = new System.Collections.Generic.Dictionary<Screen, VisualElement>
+            {
+                { Screen.SCANNING, _selectionDevices },
+                { Screen.START, _startContent },
+                { Screen.SETTING, _settingContent }
+            };
+
+            foreach (var screen in _screens.Values)
+            {
+                if (screen != null)
+                {
+                    _contentContainer.Add(screen);
+                }
+            }
+
+            Add(_contentContainer);
+
+            Home home = I18n.Current.home;
+            _restartConnection = new ActionButton(options.OnRestartConnection, home.NewSearchBtn,
+                ActionButton.Color.Blue, true, USSRestartConnection, "restart-icon-btn");
+            Add(_restartConnection);
+
+            _shutDown = new ActionButton(ShutDown, home.ShutDownBtn, ActionButton.Color.Red, true, USSShutDown);
+            Add(_shutDown);
+
+            if (options.OnShowLicense != null)
+            {
+                _licenseButton = CreateLicenseButton(options.OnShowLicense);
+                Add(_licenseButton);
+            }
+
+            _userManualButton = options.CreateUserManualButton?.Invoke();
+            if (_userManualButton != null)
+            {
+                Add(_userManualButton);
+            }
+
+            Add(new SelectLanguage());
+
+            // The coupling choice is rebuilt when its availability may change (the licence); Hide
+            // unsubscribes.
+            if (options.Settings.ShowCoupling && options.Settings.SubscribeCouplingOptionsChanged != null)
+            {
+                Action onCouplingOptionsChanged = CreateCouplingTypeSelection;
+                options.Settings.SubscribeCouplingOptionsChanged(onCouplingOptionsChanged);
+                _unBind.Add(() => options.Settings.UnsubscribeCouplingOptionsChanged?.Invoke(onCouplingOptionsChanged));
+            }
+        }
+
+        /// <summary>
+        /// The SETTING page: units, precision and coupling blocks as the options ask, any extra
+        /// setting, then Back and Start. Start applies the coupling type and runs the start action
+        /// that New or Demo recorded.
+        /// </summary>
+        private VisualElement CreateSettingContent()
+        {
+            var settings = I18n.Current.settings;
+            var settingsOptions = _options.Settings;
+            var blocks = new VisualElement();
+
+            if (settingsOptions.ShowUnits)
+            {
+                // Option order follows the Units enum: 0 is mm, 1 is inch.
+                var units = new RadioButtonGroup("", new() { settings.units.Mm, settings.units.Inch });
+                units.value = (int)settingsOptions.GetUnit();
+                units.RegisterValueChangedCallback(evt =>
+                    settingsOptions.SetUnit((Libraries.TelmeZaAlgorithms.Units)evt.newValue));
+                blocks.Add(CreateSettingBlock(settings.units.Label, units));
+            }
+
+            if (settingsOptions.ShowPrecision)
+            {
+                // ValuePrecision counts decimals from One = 1, so the option index is one less.
+                var precision = new RadioButtonGroup("", new() { "0.1", "0.01", "0.001" });
+                precision.value = (int)settingsOptions.GetPrecision() - 1;
+                precision.RegisterValueChangedCallback(evt =>
+                    settingsOptions.SetPrecision((Models.ValuePrecision)(evt.newValue + 1)));
+                blocks.Add(CreateSettingBlock(settings.Precision, precision));
+            }
+
+            if (settingsOptions.ShowCoupling)
+            {
+                _couplingTypeSetting = CreateSetting(settings.couplingType.Label);
+                _couplingTypeSetting.AddToClassList(USSSettingTypeAlignment);
+                CreateCouplingTypeSelection();
+                blocks.Add(_couplingTypeSetting);
+            }
+
+            if (settingsOptions.CreateAdditionalSetting != null)
+            {
+                blocks.Add(settingsOptions.CreateAdditionalSetting());
+            }
+
+            var buttons = new VisualElement();
+            buttons.AddToClassList(USSButtonContainerDuo);
+            var backButton = new FlatButton(new Label(I18n.Current.common.BackBtn), PrevScreen, true,
+                FlatButton.Color.Blue, USSButtonContainerDuoSmallBtn, "");
+            var startButton = new FlatButton(new Label(I18n.Current.common.ContinueBtn), () =>
+            {
+                settingsOptions.OnCouplingTypeApplied(settingsOptions.GetCouplingType());
+                _onStart?.Invoke();
+            }, true, FlatButton.Color.Green, USSButtonContainerDuoBigBtn, "");
+            buttons.Add(backButton);
+            buttons.Add(startButton);
+
+            blocks.Add(buttons);
+
+            return CreateContent(CreateSettingMessage(), blocks, true);
+        }
+
         public void SetStatus(Status status, string message = "")
         {
             _currentStatus = status;

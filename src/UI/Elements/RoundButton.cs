@@ -15,7 +15,8 @@ namespace UI.Elements
             [Description("Blue")] Blue,
             [Description("Orange")] Orange,
             [Description("Red")] Red,
-            [Description("Transparent")] Transparent
+            [Description("Transparent")] Transparent,
+            [Description("Gray")] Gray
         }
 
         public enum Size

@@ -46,7 +46,7 @@ namespace UI.Elements
             _btn.RotateIcon();
             // Fire-and-forget: the click handler does not wait for the devices and the rotation
             // starts at once.
-            DeviceOperations.RefreshSmartDistance(Devices.Instance, MeasurementSetup.Instance.Dimensions).Forget();
+            DeviceOperations.RefreshSmartDistance(Devices.Instance, MeasurementSetup.Instance.Dimensions, System.Threading.CancellationToken.None).Forget();
         }
 
         public void Show()

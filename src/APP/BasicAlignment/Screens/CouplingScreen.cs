@@ -56,7 +56,7 @@ namespace APP.BasicAlignment.Screens
                         return;
                 }
             }
-            _numPadController.Hide().Forget();
+            _numPadController?.Hide().Forget();
         }
     }
 }

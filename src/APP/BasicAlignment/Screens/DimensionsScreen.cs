@@ -14,7 +14,6 @@ using UnityEngine.U2D;
 using UnityEngine.UIElements;
 using Views.MeasuringStandView;
 using Task = System.Threading.Tasks.Task;
-using Cysharp.Threading.Tasks.Linq;
 using UnityEngine.SceneManagement;
 
 namespace APP.BasicAlignment.Screens
@@ -177,7 +176,7 @@ namespace APP.BasicAlignment.Screens
             {
                 ActiveFieldName = field;
                 ActiveField = fieldValue;
-                fieldValue.SetActiveField();
+                fieldValue.SetActiveField(true);
             }
 
             ActiveFieldChanged?.Invoke(field);

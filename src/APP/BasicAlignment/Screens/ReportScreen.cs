@@ -21,7 +21,7 @@ namespace APP.BasicAlignment.Screens
         {
             // Entry opens the local report editor only. It does not invoke the base entry, so the
             // sidebar and step are not updated here.
-            _reportEditingWebApp.ShowLocal();
+            _reportEditingWebApp.ShowReport();
         }
 
         public override void ExitState()

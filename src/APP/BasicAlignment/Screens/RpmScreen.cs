@@ -71,7 +71,7 @@ namespace APP.BasicAlignment.Screens
             }
             else
             {
-                _numPadController.Hide().Forget();
+                _numPadController?.Hide().Forget();
             }
         }
     }

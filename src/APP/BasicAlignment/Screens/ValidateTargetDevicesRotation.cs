@@ -24,6 +24,33 @@ namespace APP.BasicAlignment.Screens
         Action _unbindReaction;
 
         /// <summary>
+        /// Points the rotation check at targetRotation within permissibleBoundary degrees and
+        /// enters or exits as the devices' rotation turns invalid or valid. Calling it again while
+        /// activated replaces the target, the flags and the callbacks.
+        /// </summary>
+        public void Activate(float targetRotation, int permissibleBoundary,
+            bool isBindingHeadsToDevices = false, bool isTransparentMotor = false,
+            Action onEnter = null, Action onExit = null)
+        {
+            Unbind();
+
+            IsActivated = true;
+            _permissibleBoundary = permissibleBoundary;
+            _IsBindingHeadsToDevices = isBindingHeadsToDevices;
+            _IsTransparentMotor = isTransparentMotor;
+            _onEnter = onEnter;
+            _onExit = onExit;
+
+            DevicesRotationValidator validator = DevicesRotationValidator.Instance;
+            validator.SetAreaForMeasure(targetRotation, Measurement.Instance.CurrentMethod, hasPermissibleBoundary: true);
+            validator.Accuracy = _permissibleBoundary;
+
+            _unbindReaction = UniMob.Atom.Reaction(validator.Lifetime,
+                () => (validator.IsRotationValidSM, validator.IsRotationDifferenceValid),
+                HandleRotationValidation, fireImmediately: true).Deactivate;
+        }
+
+        /// <summary>
         /// Does nothing unless activated. Unbinds before exiting so no further validation callback
         /// can re-enter after the state is restored.
         /// </summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using API.SaveSystem;
 using Cysharp.Threading.Tasks;
 using Libraries.TelmeZaAlgorithms;
+using UniMob;
 using UnityEngine;
 
 namespace APP.Geometry.Models
@@ -36,6 +37,26 @@ namespace APP.Geometry.Models
 
                 return (int)new DateTimeOffset(date.ToUniversalTime()).ToUnixTimeSeconds();
             }
+        }
+
+        /// <summary>
+        /// Saves at once on each measured point, and debounced on layout, dimension, unit and
+        /// tolerance changes.
+        /// </summary>
+        public static void InitializeAutoSave()
+        {
+            StopAutoSave();
+
+            var measurement = MeasurementModel.Instance;
+            measurement.OnPointMeasured += HandlePointMeasured;
+            _unBind.Add(() => measurement.OnPointMeasured -= HandlePointMeasured);
+
+            var setup = SetupModel.Instance;
+            _unBind.Add(Atom.Reaction(setup.Lifetime,
+                () => (setup.Type, setup.HorizontalLength, setup.VerticalLength, setup.HorizontalDimensions,
+                    setup.VerticalDimensions, setup.MeasurementCircleDiameters,
+                    global::Models.Settings.Instance.UnitType, ToleranceModel.Instance.Current),
+                _ => RequestSave()).Deactivate);
         }
 
         public static void StopAutoSave()
@@ -264,7 +285,7 @@ namespace APP.Geometry.Models
         /// Saves immediately rather than debounced, and only while a session is active and not
         /// being applied.
         /// </summary>
-        private static void HandlePointMeasured((int v, int h, float? value) _)
+        private static void HandlePointMeasured((int x, int y, float? value) _)
         {
             SaveIfActive();
         }

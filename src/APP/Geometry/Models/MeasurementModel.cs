@@ -100,19 +100,19 @@ namespace APP.Geometry.Models
             // in Measure is already active while the device session starts.
             MeasuringProgress = Mathf.Max(MeasuringProgress, 0.01f);
 
-            if (!(await new DeviceService.FilteredMeasurementSession().RunSingle(
+            if (!(await new API.DeviceService.FilteredMeasurementSession().RunSingle(
                     device,
                     customFilter,
-                    measureSettings: null,
-                    accumulationTime: null,
-                    progressCallback: progress =>
+                    initialAccumulationTime: null,
+                    angleFilterLevel: null,
+                    onProgress: progress =>
                     {
                         // Progress never moves backwards; a lower value from the callback is
                         // ignored because of Mathf.Max.
                         MeasuringProgress = Mathf.Max(MeasuringProgress, (float)progress);
                     },
                     cancellationToken: this.GetCancellationTokenOnDestroy())).TryPick(
-                    out DeviceService.FilteredMeasurementResult filteredResult, out Failure failure))
+                    out API.DeviceService.FilteredMeasurementResult filteredResult, out Failure failure))
             {
                 return failure;
             }

@@ -103,9 +103,9 @@ namespace APP.Geometry.Screens
 
             var actions = VisualElementTools.CreateElement(USSActions);
             var cancelButton = new ActionButton(Hide, string.Empty, ActionButton.Color.Transparent,
-                ussStyleClass: USSCancel, icon: "plus-icon", contentsPath: "buttons/");
+                className: USSCancel, iconName: "plus-icon", iconPath: "buttons/");
             var applyButton = new ActionButton(ApplyToleranceAndHide, string.Empty, ActionButton.Color.Green,
-                ussStyleClass: USSApply, icon: "Confirm", contentsPath: "buttons/");
+                className: USSApply, iconName: "Confirm", iconPath: "buttons/");
             actions.Add(cancelButton);
             actions.Add(applyButton);
 

@@ -3,6 +3,7 @@ using APP.Geometry.Models;
 using APP.Geometry.Screens;
 using Cysharp.Threading.Tasks;
 using Libraries;
+using UniMob;
 
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -37,13 +38,13 @@ namespace APP.Geometry.UI
 			AddToClassList(USSStepsContainer);
 
 			_setupStep = VisualElementTools.CreateElement(
-				new AlignStep("buttons/Dimensions", () => SwitchTo(ScreenType.Setup), isPureState: false));
+				new AlignStep("buttons/Dimensions", () => SwitchTo(ScreenType.Setup), disabled: false));
 			_measureStep = VisualElementTools.CreateElement(
-				new AlignStep("buttons/measure-geometry", () => SwitchTo(ScreenType.Measurement), isPureState: true));
+				new AlignStep("buttons/measure-geometry", () => SwitchTo(ScreenType.Measurement), disabled: true));
 			_resultStep = VisualElementTools.CreateElement(
-				new AlignStep("buttons/result-geometry", () => SwitchTo(ScreenType.Result), isPureState: true));
+				new AlignStep("buttons/result-geometry", () => SwitchTo(ScreenType.Result), disabled: true));
 			_reportStep = VisualElementTools.CreateElement(
-				new AlignStep("buttons/Report", () => SwitchTo(ScreenType.Report), isPureState: true));
+				new AlignStep("buttons/Report", () => SwitchTo(ScreenType.Report), disabled: true));
 
 			Add(_setupStep);
 			Add(_measureStep);
@@ -89,6 +90,17 @@ namespace APP.Geometry.UI
 		{
 			_isInteractive = isInteractive;
 			UpdateSteps(GetStateSteps());
+		}
+
+		public void BindModel()
+		{
+			UnBindModel();
+			_unBindModel = Atom.Reaction(
+				SetupModel.Instance.Lifetime,
+				GetStateSteps,
+				UpdateSteps,
+				null,
+				true).Deactivate;
 		}
 
 		public void UnBindModel()

@@ -2,6 +2,7 @@ using System;
 using Cysharp.Threading.Tasks;
 using Models;
 using UI.Elements;
+using UniMob;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -95,6 +96,24 @@ namespace APP.Geometry.UI
 			Add(_alignSteps);
 			Add(_deviceMonitors);
 			BindDeviceMonitor();
+		}
+
+		/// <summary>
+		/// Does nothing until Initialize has built the monitors; Initialize binds them itself.
+		/// </summary>
+		private void BindDeviceMonitor()
+		{
+			if (_deviceMonitorS == null)
+				return;
+
+			UnBindDeviceMonitor();
+			var devices = Devices.Instance;
+			_unBindDeviceMonitor = Atom.Reaction(
+				devices.Lifetime,
+				() => (devices.VLS.IsConnected, devices.VLM.IsConnected),
+				OnDevicesConnectionChanged,
+				null,
+				true).Deactivate;
 		}
 
 		private void UnBindDeviceMonitor()

@@ -92,7 +92,7 @@ namespace Screens.Results.UI
         {
             switch (type)
             {
-                case CouplingType.Flange: return (ResultField.Type.Offset, ResultField.Type.Fissure);
+                case CouplingType.Standard: return (ResultField.Type.Offset, ResultField.Type.Fissure);
                 case CouplingType.SpacerShaft: return (ResultField.Type.SpacerShaft, ResultField.Type.ReverseSpacerShaft);
             }
             return (ResultField.Type.Offset, ResultField.Type.Fissure);

@@ -5,14 +5,12 @@ using Libraries;
 using Libraries.UIToolkit;
 using Libraries.TelmeZaAlgorithms;
 using Models;
-using Screens.Results.UI.kit;
 using UnityEngine;
 using UnityEngine.UIElements;
 using APP.BasicAlignment.Screens.Setup.BaseBoundSwitch;
 using Views.MeasuringStandView;
 using Views.MeasuringStandView.UI;
 using API;
-using Utils;
 
 namespace Screens.Results.UI
 {
@@ -345,7 +343,7 @@ namespace Screens.Results.UI
         {
             var footLocked = MeasurementSetup.Instance.BaseBound.GetLockedFeet();
 
-            if (!(footLocked.firstFoot.HasValue && footLocked.secondFoot.HasValue))
+            if (!(footLocked.first.HasValue && footLocked.second.HasValue))
             {
                 Update();
                 return;
@@ -430,20 +428,20 @@ namespace Screens.Results.UI
             var horizontalBottomEval = eval.HorizontalFissure;
             var flow = _isSpacerShaft
                 ? CouplingType.SpacerShaft
-                : CouplingType.Coupling;
+                : CouplingType.Standard;
 
             _valuesVertical = new ResultValues(
                 verticalFromValue, verticalFromEval,
                 verticalBottomValue, verticalBottomEval,
-                updateAnglesLabel: true, coupling: flow, axis: ResultValues.Axis.Vertical,
-                thermalGrowthEnabled: rm.HasThermalGrowth
+                type: flow, axis: ResultValues.Axis.Vertical,
+                hasThermalGrowth: rm.HasThermalGrowth
             );
 
             _valuesHorizontal = new ResultValues(
                 horizontalFromValue, horizontalFromEval,
                 horizontalBottomValue, horizontalBottomEval,
-                updateAnglesLabel: true, coupling: flow, axis: ResultValues.Axis.Horizontal,
-                thermalGrowthEnabled: rm.HasThermalGrowth
+                type: flow, axis: ResultValues.Axis.Horizontal,
+                hasThermalGrowth: rm.HasThermalGrowth
             );
 
             _vertical.Add(_valuesVertical);
@@ -663,7 +661,7 @@ namespace Screens.Results.UI
         private void Update(FootCorrections[] footCorrections = null, bool applyVirtualShifts = false)
         {
             var footLocked = MeasurementSetup.Instance.BaseBound.GetLockedFeet();
-            var isLockingValid = footLocked is { firstFoot: not null, secondFoot: not null };
+            var isLockingValid = footLocked is { first: not null, second: not null };
 
             if (footCorrections == null && isLockingValid)
                 footCorrections = applyVirtualShifts ? BuildCombinedFeetCorrections(true) : getFeetCorrections();
@@ -789,14 +787,16 @@ namespace Screens.Results.UI
             if (_standDisplacementVertical?.SpacerShaft != null)
             {
                 _standDisplacementVertical.ApplyDisplacementToSpacerShaft(
-                    (float)machineViewResult.Item1.VerticalFissureSpacerShaft
+                    (float)machineViewResult.Item1.VerticalFissureSpacerShaft,
+                    null
                 );
             }
 
             if (_standDisplacementHorizontal?.SpacerShaft != null)
             {
                 _standDisplacementHorizontal.ApplyDisplacementToSpacerShaft(
-                    (float)machineViewResult.Item1.HorizontalFissureSpacerShaft
+                    (float)machineViewResult.Item1.HorizontalFissureSpacerShaft,
+                    null
                 );
             }
         }

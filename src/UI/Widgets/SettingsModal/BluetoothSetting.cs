@@ -28,7 +28,7 @@ namespace UI.Widgets.SettingsModal
     }
     
     [UxmlElement]
-    public class BluetoothSetting : CustomVisualElement
+    public partial class BluetoothSetting : CustomVisualElement
     {
         private const string StyleResource = "BluetoothSetting";
 
@@ -40,7 +40,7 @@ namespace UI.Widgets.SettingsModal
         public BluetoothSetting(string styleRes = StyleResource) : base(styleRes)
         {
             AddToClassList(USSBluetoothSetting);
-            Internationalization.Bluetooth i18n = I18n.Current.settings.bluetooth;
+            Libraries.Internationalization.Bluetooth i18n = I18n.Current.settings.bluetooth;
             Models.Device VLM = Devices.Instance.VLM;
             Models.Device VLS = Devices.Instance.VLS;
             // First pass shows both devices as disconnected with their addresses, until the

@@ -7,7 +7,7 @@ using UnityEngine.UIElements;
 namespace UI.Widgets.SettingsModal
 {
     [UxmlElement]
-    public class DeviceList : CustomVisualElement
+    public partial class DeviceList : CustomVisualElement
     {
         private const string StyleResource = "BluetoothSetting";
         
@@ -54,7 +54,7 @@ namespace UI.Widgets.SettingsModal
 
             var name = CreateElement(new Label(deviceData.Name));
             var address = CreateElement(new Label(deviceData.Address), USSDeviceAddress);
-            Internationalization.Bluetooth i18n = I18n.Current.settings.bluetooth;
+            Libraries.Internationalization.Bluetooth i18n = I18n.Current.settings.bluetooth;
             // A connected device shows its FirmwareVersion as the status text, which may be null.
             // A disconnected one shows the localized "disconnected" text. The empty class name is
             // passed when the device is disconnected.

@@ -7,7 +7,7 @@ using UnityEngine.UIElements;
 namespace UI.Widgets.SettingsModal
 {
     [UxmlElement]
-    public class MeasureAveragingSetting : CustomVisualElement
+    public partial class MeasureAveragingSetting : CustomVisualElement
     {
         private const string StyleResource = "SettingsModal";
 

@@ -76,9 +76,8 @@ namespace UI.Widgets.SettingsModal
                 
                 Settings.Instance.VibrationFilterLevel = (uint)level;
             }, (int)Settings.Instance.VibrationFilterLevel, 1, 10, 1,
-                iconAsset: "",
-                iconClass: "wave-icon",
-                componentStyle: "Counter"));
+                iconPath: "wave-icon",
+                style: "Counter"));
             
             rightUpperBlock.Add(new ToggleSetting(
                 I18n.Current.settings.DevLogSwitchLbl,

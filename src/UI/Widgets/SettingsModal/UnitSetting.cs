@@ -9,7 +9,7 @@ using UnityEngine.UIElements;
 namespace UI.Widgets.SettingsModal
 {
     [UxmlElement]
-    public class UnitSetting : CustomVisualElement
+    public partial class UnitSetting : CustomVisualElement
     {
         private const string StyleResource = "SettingsModal";
         

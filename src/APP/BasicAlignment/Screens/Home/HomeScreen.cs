@@ -295,7 +295,7 @@ namespace APP.BasicAlignment.Screens.Home
 			await UnitBleService.Instance.Scan(result =>
 			{
 				// Assumes every scan result carries a peripheral id; a null one throws here.
-				this._homeUI?.AddDevice(result.Role == UnitBleRole.Vls ? VlDeviceType.VLS : VlDeviceType.VLM, result.PeripheralId!.Value);
+				this._homeUI?.AddDevice(result.Role == UnitRole.Vls ? VlDeviceType.Vls : VlDeviceType.Vlm, result.PeripheralId!.Value);
 			}, default);
 		}
 

@@ -195,12 +195,12 @@ namespace APP.BasicAlignment.Screens.Home
 
             _subListS = new ListItem(
                 "VLS", Libraries.I18n.Current.home.SelectDevice, HandleSelectDeviceS,
-                FormatDeviceName, hideOtherDevices: false, showOtherDevices: false);
+                FormatDeviceName);
             _subListS.AddToClassList(USSSubListS);
 
             _subListM = new ListItem(
                 "VLM", Libraries.I18n.Current.home.SelectDevice, HandleSelectDeviceM,
-                FormatDeviceName, hideOtherDevices: false, showOtherDevices: false);
+                FormatDeviceName);
 
             core.Add(_subListS);
             core.Add(_subListM);

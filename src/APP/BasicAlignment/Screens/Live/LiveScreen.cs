@@ -402,9 +402,8 @@ namespace APP.BasicAlignment.Screens.Live
             _validateTargetDevicesRotation.Activate(
                 IsVertical ? 0 : 90,
                 35,
-                editMainXAxis: true,
-                editMainYAxis: false,
-                editSlaveXAxis: true,
+                isBindingHeadsToDevices: false,
+                isTransparentMotor: true,
                 onEnter: () =>
                 {
                     _measuringStandView.DisplacementControl.HideDisplacement();
@@ -423,7 +422,7 @@ namespace APP.BasicAlignment.Screens.Live
                         var deviations = TelmeZaAlgorithms.CalculateMachineViewResult(
                             _selectedResult.ToMeasurementResult(),
                             MeasurementSetup.Instance.ToEquipmentParameters(
-                                Settings.Instance.UnitType), Tolerances.Instance.SelectedTolerance);
+                                Settings.Instance.UnitType), Models.Tolerances.Instance.SelectedTolerance);
                         // The displacement is shown again with zero delay and as transparent,
                         // unlike the first display in ShowInitialLiveResults, which uses a 2 s
                         // delay and is opaque.
@@ -528,7 +527,7 @@ namespace APP.BasicAlignment.Screens.Live
             _selectedResult = ResultMeasurement.FromMeasurementResult(initialLiveResult, false,
                 sourceResult.MeasurementVectors, sourceResult.HasThermalGrowth);
             _evaluationResultMeasurement = ResultsCalculationUtils.EvaluateResult(_selectedResult,
-                Tolerances.Instance.SelectedTolerance);
+                Models.Tolerances.Instance.SelectedTolerance);
 
             // Record which base result the next cached live result belongs to; _lastLiveResult
             // itself is updated in the measurement loop.
@@ -617,7 +616,7 @@ namespace APP.BasicAlignment.Screens.Live
                 var evaluation = GetEvaluation();
                 var deviations = TelmeZaAlgorithms.CalculateMachineViewResult(_selectedResult.ToMeasurementResult(),
                     MeasurementSetup.Instance.ToEquipmentParameters(Settings.Instance.UnitType),
-                    Tolerances.Instance.SelectedTolerance);
+                    Models.Tolerances.Instance.SelectedTolerance);
                 await _measuringStandView.DisplacementControl.ShowDisplacement(evaluation,
                     deviations, 2f, _positionMode, false,
                     _couplingType == CouplingType.SpacerShaft,
@@ -635,7 +634,7 @@ namespace APP.BasicAlignment.Screens.Live
         private async UniTask ShowLiveResult(CancellationToken cancellationToken)
         {
             // State variables for live updates
-            var tolerance = Tolerances.Instance.SelectedTolerance;
+            var tolerance = Models.Tolerances.Instance.SelectedTolerance;
             var duration = 0.5f; // ResultMovementDuration
             var turnArounded = ViewSettings.Instance.IsTurnedAround;
             // A single tween sequence is kept across iterations. Each update stops the previous

@@ -75,7 +75,7 @@ namespace APP.BasicAlignment.Screens.Live
             bool turnArounded = false, 
             bool hasThermalGrowth = false)
         {
-            bool enableLocking = LicenseService.Instance.Features.Has(LicenseService.Feature.BoltOrBaseBound) && Views.MeasuringStandView.MeasuringStandView.Instance.FeetsControl.IsAvailable;
+            bool enableLocking = LicenseService.Instance.Features.Has(LicenseService.Feature.BoltOrBaseBound) && global::Views.MeasuringStandView.MeasuringStandView.Instance.FeetsControl.IsAvailable;
             bool checkEnableCustomizationBaseBound = MeasurementSetup.Instance.BaseBound.CustomizationEnabled;
             this.styleSheets.Add(UnityEngine.Resources.Load<UnityEngine.UIElements.StyleSheet>(styleRes));
             this.styleSheets.Add(UnityEngine.Resources.Load<UnityEngine.UIElements.StyleSheet>("ResultsKitUI"));
@@ -169,8 +169,8 @@ namespace APP.BasicAlignment.Screens.Live
             int firstIndex = startIndex;
             int lastIndex = startIndex + 1;
 
-            CorrectionFields[startIndex] = new CorrectionField();
-            CorrectionFields[startIndex + 1] = new CorrectionField();
+            CorrectionFields[startIndex] = new CorrectionField(0f);
+            CorrectionFields[startIndex + 1] = new CorrectionField(0f);
             if (enableLocking)
             {
                 CorrectionFields[firstIndex].RegisterCallback<UnityEngine.UIElements.ClickEvent>(e => ChangeFootLockingState(firstIndex));
@@ -236,7 +236,7 @@ namespace APP.BasicAlignment.Screens.Live
         /// </summary>
         private ResultValues CreateResultValues(float topValue, EvaluationValueResultMeasurement offsetStatus, float bottomValue, EvaluationValueResultMeasurement fissureStatus, CouplingType couplingType = CouplingType.Standard, ResultValues.Axis axis = ResultValues.Axis.Vertical, bool hasThermalGrowth = false)
         {
-            this.ResultValues = new ResultValues(bottomValue, fissureStatus, topValue, offsetStatus, false, couplingType, axis, hasThermalGrowth, readOnly: true);
+            this.ResultValues = new ResultValues(bottomValue, fissureStatus, topValue, offsetStatus, false, couplingType, axis, hasThermalGrowth);
             ResultValues.FieldTop.style.marginTop = 22;
             ResultValues.FieldBottom.style.marginTop = 50;
             ResultValues.FieldBottom.style.marginBottom = 0;

@@ -10,6 +10,7 @@ using Models;
 using UI.Elements;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UniMob;
 
 namespace APP.BasicAlignment.Screens.Measurements
 {
@@ -177,6 +178,33 @@ namespace APP.BasicAlignment.Screens.Measurements
             }
             _unbinds.Clear();
         }
+        /// <summary>
+        /// Follows the active or selected result's data and the loading state while attached.
+        /// </summary>
+        private void Bind()
+        {
+            var measurement = Measurement.Instance;
+            var resultsMeasurement = ResultsMeasurement.Instance;
+
+            BindManualRotationInput();
+
+            var dataReaction = Atom.Reaction(resultsMeasurement.Lifetime,
+                () => (Data: GetCurrentMeasurementData(), SelectedId: resultsMeasurement.SelectedResult?.Id),
+                state =>
+                {
+                    UpdateMeasurementData(state.Data);
+                    // Another saved result selected while the old one's points are still shown.
+                    if (state.Data.HasData && !resultsMeasurement.IsActiveResultSelected())
+                        RestoreSavedMeasurementDataIfNeeded().Forget();
+                },
+                null,
+                true);
+            _unbinds.Add(dataReaction.Deactivate);
+
+            var loadingReaction = Atom.Reaction(measurement.Lifetime, () => measurement.IsLoading, UpdateMeasurementStatuses);
+            _unbinds.Add(loadingReaction.Deactivate);
+        }
+
         private void BindManualRotationInput()
         {
             var devices = Devices.Instance;
@@ -816,11 +844,10 @@ namespace APP.BasicAlignment.Screens.Measurements
 
                 _activateButton = new ActionButton(
                     EnterChangeMode,
-                    background: ActionButton.Color.Transparent,
-                    showBackground: true,
-                    basicClass: "",
+                    color: ActionButton.Color.Transparent,
+                    className: "",
                     iconName: "edit-icon",
-                    dictionaryName: "buttons/"
+                    iconPath: "buttons/"
                 );
 
                 _control = VisualElementTools.CreateElement(USSControl);
@@ -828,29 +855,26 @@ namespace APP.BasicAlignment.Screens.Measurements
                 _control.pickingMode = PickingMode.Ignore;
                 _backButton = new ActionButton(
                     CancelChanges,
-                    background: ActionButton.Color.Transparent,
-                    showBackground: true,
-                    basicClass: USSMiniButton,
+                    color: ActionButton.Color.Transparent,
+                    className: USSMiniButton,
                     iconName: "Back",
-                    dictionaryName: "buttons/"
+                    iconPath: "buttons/"
                 );
                 
                 _saveButton = new ActionButton(
                     SaveChanges,
-                    background: ActionButton.Color.Blue,
-                    showBackground: true,
-                    basicClass: "",
+                    color: ActionButton.Color.Blue,
+                    className: "",
                     iconName: "Confirm",
-                    dictionaryName: "buttons/"
+                    iconPath: "buttons/"
                 );
                 
                 _resetButton = new ActionButton(
                     ResetChanges,
-                    background: ActionButton.Color.Orange,
-                    showBackground: true,
-                    basicClass: USSMiniButton,
+                    color: ActionButton.Color.Orange,
+                    className: USSMiniButton,
                     iconName: "restart-icon-btn",
-                    dictionaryName: "buttons/"
+                    iconPath: "buttons/"
                 );
                 _control.Add(_backButton);
                 _control.Add(_saveButton);
@@ -1302,9 +1326,9 @@ namespace APP.BasicAlignment.Screens.Measurements
                 if (measurement == null)
                     return Placeholder;
 
-                // Shown values are offset by Measurement.LASER_VALUE_BOUNDARY.m2, while the charts
+                // Shown values are offset by Measurement.LASER_VALUE_BOUNDARY.max, while the charts
                 // plot LaserValue minus the fitted shift. The two figures therefore differ.
-                return (measurement.Value.LaserValue - Measurement.LASER_VALUE_BOUNDARY.m2).ToString("F2", CultureInfo.InvariantCulture);
+                return (measurement.Value.LaserValue - Measurement.LASER_VALUE_BOUNDARY.max).ToString("F2", CultureInfo.InvariantCulture);
             }
 
             private void OnCellClicked(ClickEvent evt)

@@ -114,7 +114,7 @@ namespace APP.BasicAlignment.Screens.Measurements
             BindModels();
             // LDM power is switched off on entry and switched back on in ExitState, so the two
             // calls must stay paired.
-            await DeviceOperations.ConfigureLDMPower(Devices.Instance, false);
+            await DeviceOperations.ConfigureLDMPower(Devices.Instance, false, CancellationToken.None);
         }
 
         public override void ExitState()
@@ -140,12 +140,12 @@ namespace APP.BasicAlignment.Screens.Measurements
             HideResultsTable(token, showMeasurementUI: false).Forget();
             HideMeasurementUI(token).Forget();
 
-            DeviceOperations.ConfigureLDMPower(Devices.Instance, true).Forget();
+            DeviceOperations.ConfigureLDMPower(Devices.Instance, true, CancellationToken.None).Forget();
         }
 
         protected override void RegisterPeriodicTasks()
         {
-            AddPeriodicTask(RefreshConnectedUnitsMeasurement, initialDelay: TimeSpan.Zero);
+            AddPeriodicTask(RefreshConnectedUnitsMeasurement, TimeSpan.Zero);
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace APP.BasicAlignment.Screens.Measurements
             async UniTask<uint?> Poll(Device device, uint accumulationTime)
             {
                 if(!device.IsConnected) return null;
-                var result = await DeviceOperations.Measure(device, POLLING_MEASURE_SETTINGS, accumulationTime, forceRefresh: true, forcePreliminary: false, filterLevel: Settings.Instance.VibrationFilterLevel, cancellationToken);
+                var result = await DeviceOperations.Measure(device, POLLING_MEASURE_SETTINGS, accumulationTime, recalculateAccumulationTime: true, strict: false, angleFilterLevel: Settings.Instance.VibrationFilterLevel, cancellationToken);
                 if(!result.TryPick(out var data, out var failure)) return null;
                 // The second item of the measurement data is the accumulation time that the next
                 // poll of the same unit uses. It starts at 1 on every entry.
@@ -220,15 +220,15 @@ namespace APP.BasicAlignment.Screens.Measurements
             var i18n = I18n.Current;
             var resultsModel = ResultsMeasurement.Instance;
 
-            _backButton ??= new ActionButton(HandleBackButtonClick, "", ActionButton.Color.Blue, true, iconClassName: "Back");
+            _backButton ??= new ActionButton(HandleBackButtonClick, "", ActionButton.Color.Blue, true, iconName: "Back");
             _backButton.Text = i18n.common.sideBarCommon.BackBtn;
 
-            _resultsButton ??= new ActionButton(OpenResultsScreen, color: ActionButton.Color.Blue, iconClassName: "Result");
+            _resultsButton ??= new ActionButton(OpenResultsScreen, color: ActionButton.Color.Blue, iconName: "Result");
             _resultsButton.Text = i18n.measurement.sideBarMeasurement.ResultBtn;
 
             // The badge wraps the table button. Its count is refreshed here and again in the
             // Effects of BindModels.
-            _tableButton ??= new Badget<ActionButton>(new ActionButton(ToggleResultsTable, color: ActionButton.Color.Blue, iconClassName: "Tables"), tableButton => tableButton.Children().First(), resultsModel.NumberOfAllResults);
+            _tableButton ??= new Badget<ActionButton>(new ActionButton(ToggleResultsTable, color: ActionButton.Color.Blue, iconName: "Tables"), tableButton => tableButton.Children().First(), resultsModel.NumberOfAllResults);
             _tableButton.Parent.Text = i18n.measurement.sideBarMeasurement.TableBtn;
             _tableButton.Number = resultsModel.NumberOfAllResults;
 
@@ -507,7 +507,7 @@ namespace APP.BasicAlignment.Screens.Measurements
             {
                 void Reactions()
                 {
-                    if(measurementModel.Stage == Models.MeasurementStage.Empty)
+                    if(measurementModel.Stage == Models.MeasurementStage.PreStart)
                     {
                         _measuringInformationView.Refresh(measurementModel.CurrentMethodMetadata);
                     }
@@ -568,8 +568,8 @@ namespace APP.BasicAlignment.Screens.Measurements
                         Models.MeasurementMethodType.SmartSpin => MeasurementMethodViewData.Cast<SmartSpinMethodViewData>(measureMethodData, data => { }),
                     };
 
-                    // Progress and direction are pushed only while the stage is Empty or Loading.
-                    if(measurementModel.Stage is Models.MeasurementStage.Empty or Models.MeasurementStage.Loading)
+                    // Progress and direction are pushed only while the stage is PreStart or Measuring.
+                    if(measurementModel.Stage is Models.MeasurementStage.PreStart or Models.MeasurementStage.Measuring)
                     {
                         measureMethodData.Direction = measurementModel.CurrentMethodInstance.GetCurrentDirection();
                         _measuringInformationView.UpdateMeasureProgress(measureMethodData, measurementModel.Stage, 1);

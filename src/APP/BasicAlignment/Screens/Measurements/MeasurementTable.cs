@@ -9,6 +9,7 @@ using Models;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UI.Elements;
+using UniMob;
 using VisualElement = UnityEngine.UIElements.VisualElement;
 using CouplingType = Models.CouplingType;
 using Settings = Models.Settings;
@@ -599,6 +600,19 @@ namespace APP.BasicAlignment.Screens.Measurements
         }
 
         // --- screen lifecycle (идемпотентно) ---
+        private void Bind() {
+            // Binding twice would double every handler, so an already bound table is left as is.
+            if (_isBound) return;
+            _isBound = true;
+
+            var results = ResultsMeasurement.Instance;
+            var lifetime = results.Lifetime;
+            _unsubscribers.Add(Atom.Reaction(lifetime, () => results.PrimaryResults, OnPrimaryResultsChanged, null, true).Deactivate);
+            _unsubscribers.Add(Atom.Reaction(lifetime, () => results.ControlResults, OnControlResultsChanged, null, true).Deactivate);
+            _unsubscribers.Add(Atom.Reaction(lifetime, () => results.SelectedPrimaryResultId, OnSelectedPrimaryResultChanged).Deactivate);
+            _unsubscribers.Add(Atom.Reaction(lifetime, () => results.SelectedControlResultId, OnSelectedControlResultChanged).Deactivate);
+        }
+
         private void Unbind() {
             // The flag is cleared before running the unsubscribers, so a failing one still leaves
             // the element unbound, and each failure is logged without stopping the rest.

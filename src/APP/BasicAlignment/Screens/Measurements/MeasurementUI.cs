@@ -96,10 +96,10 @@ namespace APP.BasicAlignment.Screens.Measurements
             var containerLeft = VisualElementTools.CreateElement(new VisualElement {usageHints =  UsageHints.DynamicTransform},
                 USSControlsLeft);
             
-            _stepBackBtn = new ActionButton(StepBack, txt.StepBackBtn, ActionButton.Color.Orange, true, icon: "back-round",  iconPath: "buttons/");
+            _stepBackBtn = new ActionButton(StepBack, txt.StepBackBtn, ActionButton.Color.Orange, true, iconName: "back-round",  iconPath: "buttons/");
             _finishBtn = new ActionButton(FinishMeasurement, txt.FinishBtn, ActionButton.Color.Transparent, true, USSFinishBtn, "finish", "buttons/")
                 {usageHints = UsageHints.DynamicTransform};
-            _stopBtn = new ActionButton(Stop, common.Stop, ActionButton.Color.Transparent, true, USSStopBtn, "stop-icon", "buttons/", isStarred: false)
+            _stopBtn = new ActionButton(Stop, common.Stop, ActionButton.Color.Transparent, true, USSStopBtn, "stop-icon", "buttons/")
                 {usageHints = UsageHints.DynamicTransform};
             _stopBtn.style.display = DisplayStyle.None;
             
@@ -107,12 +107,12 @@ namespace APP.BasicAlignment.Screens.Measurements
             containerLeft.Add(_finishBtn);
 
             var containerRight = VisualElementTools.CreateElement(new VisualElement(), USSControlsRight);
-            _newMeasureBtn = new ActionButton(Models.Measurement.Instance.Reset, txt.NewMeasureBtn, ActionButton.Color.Transparent, true, USSNewMeasureBtn, "new-measure", "buttons/", isStarred: false)
+            _newMeasureBtn = new ActionButton(Models.Measurement.Instance.Reset, txt.NewMeasureBtn, ActionButton.Color.Transparent, true, USSNewMeasureBtn, "new-measure", "buttons/")
                 {usageHints = UsageHints.DynamicTransform};
 
             _measureProgress = new ActionButton.ProgressBar();
             
-            _measureBtn = new ActionButton(Measure, txt.MeasureBtn, ActionButton.Color.Green, true, USSMeasureBtn, icon: "Measure", iconPath: "buttons/")
+            _measureBtn = new ActionButton(Measure, txt.MeasureBtn, ActionButton.Color.Green, true, USSMeasureBtn, iconName: "Measure", iconPath: "buttons/")
                 {usageHints = UsageHints.DynamicTransform};
 
             containerRight.Add(_measureBtn);
@@ -149,10 +149,9 @@ namespace APP.BasicAlignment.Screens.Measurements
             
             var localization = Libraries.I18n.Current;
             var isConfirm = await ModalConfirm.Show( panel.visualTree, localization.measurement.StepBackModalMsg,
-                new ModalConfirm.ButtonData(localization.common.ContinueBtn, FlatButton.Color.Red,
-                    isStarred: false),
-                new ModalConfirm.ButtonData(localization.common.CancelBtn, FlatButton.Color.Gray, isStarred: false),
-                iconPath: "common/delete-basket-icon");
+                new ModalConfirm.ButtonData(localization.common.ContinueBtn, FlatButton.Color.Red),
+                new ModalConfirm.ButtonData(localization.common.CancelBtn, FlatButton.Color.Gray),
+                icon: "common/delete-basket-icon");
 
             if (!isConfirm)
                 return;
@@ -171,10 +170,9 @@ namespace APP.BasicAlignment.Screens.Measurements
                 var localization = Libraries.I18n.Current;
                 var isConfirm = await ModalConfirm.Show(panel.visualTree,
                     localization.measurement.ClearMeasureModalMsg,
-                    new ModalConfirm.ButtonData(localization.common.ContinueBtn, FlatButton.Color.Red,
-                        isStarred: false),
-                    new ModalConfirm.ButtonData(localization.common.CancelBtn, FlatButton.Color.Gray, isStarred: false),
-                    iconPath: "common/delete-basket-icon");
+                    new ModalConfirm.ButtonData(localization.common.ContinueBtn, FlatButton.Color.Red),
+                    new ModalConfirm.ButtonData(localization.common.CancelBtn, FlatButton.Color.Gray),
+                    icon: "common/delete-basket-icon");
                 
                 if (!isConfirm)
                     return;

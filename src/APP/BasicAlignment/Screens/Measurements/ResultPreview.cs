@@ -72,7 +72,7 @@ namespace APP.BasicAlignment.Screens.Measurements
                 string leftVertical, rightVertical, leftHorizontal, rightHorizontal;
                 // Rigid coupling shows offset on the left and gap on the right; any other coupling
                 // type shows the spacer-shaft value on the left and keeps the gap on the right.
-                if (Models.Settings.Instance.CouplingType == Models.CouplingType.RigidCoupling)
+                if (Models.Settings.Instance.CouplingType == Models.CouplingType.Standard)
                 {
                     leftVertical = Models.Settings.Instance.PrintWithPrecision(value.VerticalOffset);
                     rightVertical = Models.Settings.Instance.PrintWithPrecision(value.VerticalFissure);
@@ -211,7 +211,7 @@ namespace APP.BasicAlignment.Screens.Measurements
         }
 
         /// <summary>
-        /// Coupling types other than SpacerShaft and RigidCoupling still update the stored type but
+        /// Coupling types other than SpacerShaft and Standard still update the stored type but
         /// leave the icon classes as they were.
         /// </summary>
         void ChangeCouplingType(Models.CouplingType couplingType)
@@ -232,7 +232,7 @@ namespace APP.BasicAlignment.Screens.Measurements
                 _horizontalRightIcon.RemoveFromClassList(USSFissureIcon);
                 _horizontalRightIcon.AddToClassList(USSReverseSpacerShaftIcon);
             }
-            else if (couplingType == Models.CouplingType.RigidCoupling)
+            else if (couplingType == Models.CouplingType.Standard)
             {
                 _verticalLeftIcon.RemoveFromClassList(USSSpacerShaftIcon);
                 _verticalLeftIcon.AddToClassList(USSOffsetIcon);

@@ -101,8 +101,8 @@ namespace APP.BasicAlignment.Screens.Measurements
             // The mapping is inverted: Horizontal gives a vertical scrollable layout, and anything
             // else gives a horizontal spread.
             var internalType = type != Type.Horizontal
-                ? LayoutMode.HorizontalSpread
-                : LayoutMode.VerticalScrollable;
+                ? LayoutMode.Horizontal
+                : LayoutMode.Vertical;
 
             base.SetLayout(internalType);
         }

@@ -13,6 +13,7 @@ using Libraries.Cinemachine;
 using Models;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using Views.MeasuringStandView;
 
 namespace APP.BasicAlignment.Screens.SoftFoot
@@ -84,15 +85,12 @@ namespace APP.BasicAlignment.Screens.SoftFoot
 
         public override async UniTask EnterState()
         {
-            // The ring-centralization callback makes the motor see-through only while no foot is
-            // selected.
-            _validateTargetDevicesRotation.Activate(minNLimit: 0,
-                                                    nLimit: 10,
-                                                    isCheckRotationM: true,
-                                                    isCheckRotationS: true,
-                                                    isCancelAnimationRotation: false,
-                                                    rotationRingCentralizationMStep: null,
-                                                    rotationRingCentralizationSStep: () => { MeasuringStandView.Instance.SetTransparentMotor(!Model.ActiveFoot.HasValue); });
+            // The exit callback makes the motor see-through only while no foot is selected.
+            _validateTargetDevicesRotation.Activate(0,
+                                                    35,
+                                                    isBindingHeadsToDevices: true,
+                                                    isTransparentMotor: true,
+                                                    onExit: () => { MeasuringStandView.Instance.SetTransparentMotor(!Model.ActiveFoot.HasValue); });
 
             _sidebarButtons = new[]
                               {
@@ -102,7 +100,7 @@ namespace APP.BasicAlignment.Screens.SoftFoot
                                                        // foot selected does it return to the setup screen.
                                                        if (Model.ActiveFoot != null) { SetActiveFoot(null); }
                                                        else { AlignmentCtx.SwitchState(_setupScreen).Forget(); }
-                                                   }, Libraries.I18n.Current.common.BackBtn, ActionButton.Color.Blue, position: "Back"),
+                                                   }, Libraries.I18n.Current.common.BackBtn, ActionButton.Color.Blue, iconName: "Back"),
                               };
 
             await base.EnterState();
@@ -272,6 +270,35 @@ namespace APP.BasicAlignment.Screens.SoftFoot
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Zooms the selected foot and shows the confirm panel while a foot is active, and writes
+        /// each foot's reading into its marker.
+        /// </summary>
+        private void BindSoftFootModel()
+        {
+            _unBindModel.Add(UniMob.Atom.Reaction(Model.Lifetime, () => Model.ActiveFoot, activeFoot =>
+            {
+                foreach (FeetCorrection feetCorrection in _feetCorrections)
+                {
+                    bool isActive = feetCorrection.Index == activeFoot;
+                    if (feetCorrection.IsActive != isActive) { feetCorrection.SetActive(isActive); }
+                }
+
+                if (activeFoot.HasValue) { _confirmSoftFoot.Show(); }
+                else { _confirmSoftFoot.Hide(); }
+
+                MeasuringStandView.Instance.SetTransparentMotor(!activeFoot.HasValue);
+            }).Deactivate);
+
+            _unBindModel.Add(UniMob.Atom.Reaction(Model.Lifetime, () => Model.Feet, feet =>
+            {
+                foreach (FeetCorrection feetCorrection in _feetCorrections)
+                {
+                    feetCorrection.SetValue(feet[feetCorrection.Index]);
+                }
+            }, fireImmediately: true).Deactivate);
         }
 
         private void UnBindSoftFootModel()

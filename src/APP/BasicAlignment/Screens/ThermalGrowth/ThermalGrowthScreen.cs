@@ -27,13 +27,13 @@ public class ThermalGrowthScreen : Screen
         if (_sidebarButton is null)
         {
             _sidebarButton = new ActionButton(
-                action: SwitchScreen,
-                name: I18n.Current.setup.sideBarSetup.ThermalBtn,
+                clicked: SwitchScreen,
+                text: I18n.Current.setup.sideBarSetup.ThermalBtn,
                 color: ActionButton.Color.Blue,
-                isOnSidebar: true,
-                nameTable: "",
+                enabled: true,
+                className: "",
                 iconName: "temperature",
-                subFolder: "buttons/"
+                iconPath: "buttons/"
             );
         }
 

@@ -262,7 +262,7 @@ namespace APP.BasicAlignment.Screens.ThermalGrowth
                 VerticalOffset = _thermalGrowth.VerticalOffset,
                 HorizontalFissure = _thermalGrowth.HorizontalAngle,
                 HorizontalOffset = _thermalGrowth.HorizontalOffset,
-            }, dimensions_VOut, Tolerances.Instance.SelectedTolerance).Item1;
+            }, dimensions_VOut, Models.Tolerances.Instance.SelectedTolerance).Item1;
         }
 
         private void ApplyValues(AxisSection section, double offset, double angle)

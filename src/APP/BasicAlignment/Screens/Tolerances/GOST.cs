@@ -59,7 +59,7 @@ namespace APP.BasicAlignment.Screens.Tolerances
             ToleranceGOST.Accuracy standardAccuracy = ToleranceGOST.Accuracy.Standard;
             ToleranceGOST.Accuracy highAccuracy = ToleranceGOST.Accuracy.High;
 
-            UnitType unitType = Settings.Instance.UnitType;
+            Libraries.TelmeZaAlgorithms.Units unitType = Settings.Instance.UnitType;
             bool isSpacerCoupling = Settings.Instance.CouplingType == CouplingType.SpacerShaft;
 
             // Each row's tolerance comes from the same speed, unit and coupling type, so only the

@@ -62,6 +62,29 @@ namespace APP.BasicAlignment.Screens.Tolerances
         }
 
         /// <summary>
+        /// Binds the list to the model once per attach: the units, the personalized tolerances
+        /// (with the RPM) and the selection. OnDetach undoes it.
+        /// </summary>
+        void OnAttach(AttachToPanelEvent evt)
+        {
+            if (_isBound)
+            {
+                return;
+            }
+
+            _isBound = true;
+            Models.Tolerances tolerances = Models.Tolerances.Instance;
+
+            _unbinders.Add(UniMob.Atom.Reaction(tolerances.Lifetime, () => Settings.Instance.UnitType,
+                units => UpdateUnits(MeasurementSetup.Instance.FormatUnits(), MeasurementSetup.Instance.FormatFissureUnits(units)),
+                fireImmediately: true).Deactivate);
+            _unbinders.Add(UniMob.Atom.Reaction(tolerances.Lifetime, () => (tolerances.Personalized.Values, MeasurementSetup.Instance.Rpm),
+                OnPersonalizedChanged, fireImmediately: true).Deactivate);
+            _unbinders.Add(UniMob.Atom.Reaction(tolerances.Lifetime, () => tolerances.SelectedTolerance?.Id,
+                _ => OnSelectedToleranceChanged(tolerances.SelectedTolerance), fireImmediately: true).Deactivate);
+        }
+
+        /// <summary>
         /// Runs every unbinder and resets selection and disabled state so the element can be
         /// attached again cleanly.
         /// </summary>

@@ -203,6 +203,28 @@ public partial class TolerancesUI : VisualElement
     }
 
     /// <summary>
+    /// Slides the panel in and follows the model's selected tolerance type with the active tab
+    /// until Hide runs the unbind.
+    /// </summary>
+    public void Show()
+    {
+        if (_isVisible)
+        {
+            return;
+        }
+
+        _isVisible = true;
+        ApplyVisibility();
+
+        var tolerances = Models.Tolerances.Instance;
+        var tabReaction = UniMob.Atom.Reaction(tolerances.Lifetime, () => tolerances.SelectedToleranceType,
+            UpdateActiveTab, fireImmediately: true);
+        var accuracyReaction = UniMob.Atom.Reaction(tolerances.Lifetime, () => tolerances.SelectedAccuracyGOST,
+            _gost.SetAccuracy, fireImmediately: true);
+        _unBind = new Action[] { tabReaction.Deactivate, accuracyReaction.Deactivate };
+    }
+
+    /// <summary>
     /// Returns at once when already hidden. Clearing _isHiddenByDialog means a later dialog close
     /// cannot bring the panel back.
     /// </summary>

@@ -1,9 +1,11 @@
 using System;
+using System.Globalization;
 using Libraries.TelmeZaAlgorithms;
 using Models;
 using UI.Elements;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UniMob;
 
 namespace APP.BasicAlignment.Views.MeasuringInformation
 {
@@ -194,6 +196,34 @@ namespace APP.BasicAlignment.Views.MeasuringInformation
       style.translate = new StyleTranslate(new Translate(new Length(0), -200));
       style.opacity = 0f;
       _apperanceSchedule = null;
+    }
+
+    /// <summary>
+    /// Follows both units: angle labels, circular indicators, bubble levels and laser positions.
+    /// </summary>
+    public void BindModel()
+    {
+      UnBindModel();
+
+      var devices = Devices.Instance;
+      var reaction = Atom.Reaction(devices.Lifetime, () =>
+      {
+        var angleS = (float)devices.VLS.Angle;
+        var angleM = (float)devices.VLM.Angle;
+        _deviceAngleS.text = angleS.ToString("F1", CultureInfo.InvariantCulture) + "°";
+        _deviceAngleM.text = angleM.ToString("F1", CultureInfo.InvariantCulture) + "°";
+        if (_indicatorCircularS != null)
+          _indicatorCircularS.Angle = angleS;
+        if (_indicatorCircularM != null)
+          _indicatorCircularM.Angle = angleM;
+        UpdateBubbleIndicators(DevicesRotationValidator.Instance, angleS, angleM);
+
+        _laserPositionS.Quality = devices.VLS.LaserQuality;
+        _laserPositionS.Value = (float)devices.VLS.LaserValue;
+        _laserPositionM.Quality = devices.VLM.LaserQuality;
+        _laserPositionM.Value = (float)devices.VLM.LaserValue;
+      });
+      _unBind = reaction.Deactivate;
     }
 
     public void UnBindModel()

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using APP.Geometry.Models;
+using APP.Geometry.Screens;
+using UniMob;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -53,6 +55,41 @@ namespace APP.Geometry.Screen.FlowingUI
 
         public ListMeasurement() : this(string.Empty)
         {
+        }
+
+        /// <summary>
+        /// Lists every grid point with its measurement, or its residual on the result screen, and
+        /// follows the models for as long as it lives.
+        /// </summary>
+        public ListMeasurement(string elementName)
+        {
+            name = elementName;
+            styleSheets.Add(Resources.Load<StyleSheet>(StyleResource));
+            AddToClassList(USSClasses.ROOT);
+            FlowingScreens = new HashSet<ScreenType> { ScreenType.Measurement, ScreenType.Result };
+
+            var header = VisualElementTools.CreateElement(new VisualElement(), USSClasses.HEADER);
+            header.Add(CreateCell(Libraries.I18n.Current.geometry.Point, true));
+            header.Add(CreateCell(Libraries.I18n.Current.common.Value));
+            _scrollBox = VisualElementTools.CreateElement(new ScrollView(), USSClasses.SCROLL_ITEMS);
+            Add(header);
+            Add(_scrollBox);
+
+            SetupModel setup = SetupModel.Instance;
+            MeasurementModel measurement = MeasurementModel.Instance;
+            ResultModel result = ResultModel.Instance;
+            measurement.OnPointMeasured += SetValueCell;
+
+            _unBinds = new Action[]
+            {
+                () => measurement.OnPointMeasured -= SetValueCell,
+                Atom.Reaction(setup.Lifetime, () => (setup.HorizontalLength, setup.VerticalLength), OnGridSizeChanged, null, true).Deactivate,
+                Atom.Reaction(measurement.Lifetime, () => measurement.CurrentMeasurementPoint, OnCurrentPointChanged).Deactivate,
+                Atom.Reaction(result.Lifetime, () => result.Result, OnResultChanged).Deactivate,
+                Atom.Reaction(result.Lifetime, () => result.BasePointIndices, OnBasePointsChanged).Deactivate,
+                Atom.Reaction(result.Lifetime, () => result.BasePointSelection, OnBasePointSelectionChanged).Deactivate,
+                Atom.Reaction(result.Lifetime, () => ToleranceModel.Instance.Current, _ => RefreshVisibleValues()).Deactivate
+            };
         }
 
         #region cell items

@@ -1,6 +1,7 @@
 #region
 
 using System;
+using APP.Geometry.Models;
 using Libraries;
 using UnityEngine.UIElements;
 

@@ -110,7 +110,7 @@ namespace APP.Geometry.Screens.Home
         {
             Devices.Instance.RenewCancellationSource();
             _homeUI.SetStatus(HomeUI.Status.SCANNING, "");
-            var result = await UnitBleService.Instance.Initialize();
+            var result = await UnitBleService.Instance.Initialize(default);
             // Both a failure and a false result count as failed; a missing failure message falls
             // back to the generic text.
             if (!result.TryPick(out var initialized, out var initializationFailure) || !initialized)
@@ -124,8 +124,8 @@ namespace APP.Geometry.Screens.Home
             // exited, hence the null check. The flag clears when the scan ends.
             UnitBleService.Instance.Scan(result =>
                 _homeUI?.AddDevice(
-                    result.Role == VL_DEVICE_TYPE.VLM ? VlDeviceType.Vlm : VlDeviceType.Vls,
-                    result.PeripheralId.Value))
+                    result.Role == UnitRole.Vlm ? VlDeviceType.Vlm : VlDeviceType.Vls,
+                    result.PeripheralId.Value), default)
                 .ContinueWith(_ => _isScanning = false)
                 .Forget();
         }
@@ -261,12 +261,12 @@ namespace APP.Geometry.Screens.Home
             // Recovery is stopped first so it does not reconnect units being turned off.
             DevicesService.StopConnectionRecovery();
 
-            var offStatusResult = await DeviceOperations.TurnOffUnits(Devices.Instance);
+            var offStatusResult = await DeviceOperations.TurnOffUnits(Devices.Instance, default);
             // Failures are only logged; shutdown continues so the app always quits.
             if (offStatusResult.TryPick(out var failure))
                 Debug.Log(Failure.ToFailureString(failure));
 
-            var shutdownResult = await UnitBleService.Instance.Shutdown();
+            var shutdownResult = await UnitBleService.Instance.Shutdown(default);
             if (!shutdownResult.TryPick(out _, out var bleShutdownFailure))
                 Debug.Log(Failure.ToFailureString(bleShutdownFailure));
 

@@ -6,6 +6,7 @@ using GO;
 using Libraries;
 using Models;
 using PrimeTween;
+using UniMob;
 using APP.Geometry.Models;
 using API.CommandProtocol;
 using API.DeviceService;
@@ -84,6 +85,46 @@ namespace APP.Geometry.Screens.Measurement
             DEV_HandleAllMeasurement(_measurementUI.MeasureBtn);
         }
 
+        /// <summary>
+        /// Starts live laser polling on the current unit, moves the head to the current point (the
+        /// first unmeasured one unless a point was tapped) and follows the model while shown.
+        /// </summary>
+        public override UniTaskVoid OnScreenEnter()
+        {
+            base.OnScreenEnter();
+
+            _isEntered = true;
+            _camera.Priority = 1;
+            _pollingDevice = Devices.Instance.CurrentDevice;
+            _measurementUI.SetDevice(_pollingDevice);
+            StartMeasurementPolling();
+
+            var model = MeasurementModel.Instance;
+            if (!_wasSetPoint)
+                model.SetFirstUnMeasuredPoint();
+
+            var device = _pollingDevice;
+            _unBind = new Action[]
+            {
+                Atom.Reaction(model.Lifetime, () => model.CurrentMeasurementPoint, point =>
+                {
+                    MoveHeadToPoint(point);
+                    UpdateHighlightedMeasurementPoint(point);
+                }, null, true).Deactivate,
+                Atom.Reaction(model.Lifetime, () => (model.CurrentMeasurementPoint, GetCurrentPointMeasuredValue()),
+                    _ => UpdateMeasureButtonState(_measurementUI), null, true).Deactivate,
+                Atom.Reaction(model.Lifetime, () => model.IsResultAvailable,
+                    isAvailable => _resultSidebar.Enabled = isAvailable, null, true).Deactivate,
+                device == null
+                    ? null
+                    : Atom.Reaction(device.Lifetime, () => (device.LaserValue, device.LaserQuality),
+                        laser => _measurementUI.SetLaserState((float)laser.LaserValue, laser.LaserQuality), null, true).Deactivate
+            };
+
+            ShowHead();
+            return default;
+        }
+
         public override UniTaskVoid OnScreenExit()
         {
             _isEntered = false;
@@ -144,7 +185,8 @@ namespace APP.Geometry.Screens.Measurement
                     _pollingAccumulationTime,
                     true,
                     false,
-                    token: cancellationToken))
+                    null,
+                    cancellationToken: cancellationToken))
                 .TryPick(out var measurement, out _))
                 _pollingAccumulationTime = measurement.Item2;
         }

@@ -521,7 +521,7 @@ namespace APP.Geometry.Screens.Result
             _cam.SetViewDirection(
                 viewDirection: Vector3.down,
                 upDirection: Vector3.back,
-                saveReturnPose: true);
+                rememberCurrentView: true);
 
             _cam.RecalculateDistanceKeepingCurrentDistance(BuildCameraFrameBounds());
         }

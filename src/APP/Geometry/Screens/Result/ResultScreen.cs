@@ -3,6 +3,7 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using APP.Geometry.Models;
 using UI.Elements;
+using UniMob;
 
 namespace APP.Geometry.Screens.Result
 {
@@ -14,6 +15,71 @@ namespace APP.Geometry.Screens.Result
         private ResultUI _resultUI;
 
         private bool _isBasePointSelectionErrorVisible;
+
+        /// <summary>
+        /// Builds the result UI and sidebar and, while this screen is shown, keeps the views in
+        /// step with the result, the base points and the base point selection.
+        /// </summary>
+        public override void Initialize()
+        {
+            var localization = Libraries.I18n.Current;
+            var resultModel = ResultModel.Instance;
+
+            _resultVisualizer.Initialize();
+            _resultUI = new ResultUI(
+                type =>
+                {
+                    _resultVisualizer.ChangeVisualizer(type);
+                    _resultUI.SetVisualizerType(type);
+                },
+                EnterBasePointSelection,
+                ExitBasePointSelection,
+                ApplyBasePointSelection,
+                () => resultModel.RecalculateWithAutoBaseAsync().Forget(),
+                isLower => resultModel.RecalculateWithSupportBaseAsync(isLower).Forget());
+            _screenUI = _resultUI;
+
+            _sidebarButtons = new[]
+            {
+                new ActionButton(() => ScreenManager.SetActive(ScreenType.Measurement),
+                    localization.common.sideBarCommon.BackBtn, ActionButton.Color.Blue, true, "", "Back", "buttons/", null, false),
+                new ActionButton(() => ToleranceModal.Instance.Show(),
+                    localization.setup.sideBarSetup.TolerancesBtn, ActionButton.Color.Blue, true, "", "Tolerance", "buttons/", null, false),
+                WebApp.Instance.CreateReportButton(() => ShowReport().Forget())
+            };
+
+            resultModel.OnBasePointSelectionRejected += OnBasePointSelectionRejected;
+            _unBind = new Action[]
+            {
+                () => resultModel.OnBasePointSelectionRejected -= OnBasePointSelectionRejected,
+                Atom.Reaction(resultModel.Lifetime, () => (resultModel.Result, ToleranceModel.Instance.Current), state =>
+                {
+                    if (state.Result != null && ScreenManager.IsActive(ScreenType.Result))
+                        _resultVisualizer.Apply(state.Result.Residuals, state.Result.Max);
+                }).Deactivate,
+                Atom.Reaction(resultModel.Lifetime, () => resultModel.BasePointIndices, indices =>
+                {
+                    if (ScreenManager.IsActive(ScreenType.Result))
+                        FlatnessView.Instance.SetBasePointHighlights(indices);
+                }).Deactivate,
+                Atom.Reaction(resultModel.Lifetime, () => (resultModel.BasePointSelection, resultModel.CanApplyBasePointSelection), state =>
+                {
+                    FlatnessView.Instance.SetBasePointSelectionPreview(state.BasePointSelection.stage,
+                        state.BasePointSelection.candidateIndices, state.BasePointSelection.indicesToReplace);
+                    _resultUI.SetBasePointSelectionApplyState(state.BasePointSelection.isEnabled, state.CanApplyBasePointSelection);
+                    RestoreBasePointSelectionNotificationAfterError(state.BasePointSelection.stage);
+                }).Deactivate
+            };
+        }
+
+        /// <summary>
+        /// The report page shows the result image, so it is captured first.
+        /// </summary>
+        private static async UniTask ShowReport()
+        {
+            await WebApp.Instance.CreateResultImage();
+            WebApp.Instance.ShowReport();
+        }
 
         /// <summary>
         /// The calculation is awaited, and the user may leave meanwhile, so the screen is checked
@@ -156,11 +222,11 @@ namespace APP.Geometry.Screens.Result
             {
                 // Null or empty text removes the "select-base-point" notification, and that same
                 // key is used for every message here.
-                ScreenManager.Instance.Notifications.Clear("select-base-point");
+                Screens.ScreenManager.Instance.Notifications.Clear("select-base-point");
                 return;
             }
 
-            ScreenManager.Instance.Notifications.AddItem(type, text, "select-base-point");
+            Screens.ScreenManager.Instance.Notifications.AddItem(type, text, "select-base-point");
         }
 
         private void OnDestroy()

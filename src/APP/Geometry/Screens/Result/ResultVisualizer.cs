@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using APP.Geometry.Models;
+using UniMob;
 using UnityEngine;
 
 namespace APP.Geometry.Screens.Result
@@ -17,6 +19,8 @@ namespace APP.Geometry.Screens.Result
 
         public ResultVisualizerType CurrentType => _currentVisualizerType;
 
+        public VisualizerData Data { get; } = new VisualizerData();
+
         public void Initialize()
         {
             _visualizers = new Dictionary<ResultVisualizerType, IResultVisualizer>
@@ -31,6 +35,13 @@ namespace APP.Geometry.Screens.Result
             _currentVisualizerType = ResultVisualizerType.HeightColumn;
             _heightColumnVisualizer.Initialize(this);
             _surfaceChartVisualizer.Initialize(this);
+
+            // Base point selection mode is watched too, since it decides whether the current
+            // point is highlighted.
+            Atom.Reaction(ResultModel.Instance.Lifetime,
+                () => (MeasurementModel.Instance.CurrentMeasurementPoint, ResultModel.Instance.Result != null,
+                    ResultModel.Instance.IsBasePointSelectionMode),
+                state => Data.IsValid.Invoke((state.Item1, state.Item2)));
         }
 
         public void Show()
@@ -121,6 +132,33 @@ namespace APP.Geometry.Screens.Result
             if (result == null) return;
 
             _currentVisualizer.Apply(result.Residuals, result.Max);
+        }
+
+        /// <summary>
+        /// What the visualizers watch while shown.
+        /// </summary>
+        public sealed class VisualizerData
+        {
+            /// <summary>
+            /// The current measurement point and whether a result exists.
+            /// </summary>
+            public Signal<((int, int) pos, bool)> IsValid { get; } = new Signal<((int, int) pos, bool)>();
+        }
+
+        public sealed class Signal<T>
+        {
+            private Action<T> _listeners;
+
+            /// <summary>
+            /// Returns the action that unsubscribes the listener.
+            /// </summary>
+            public Action Subscribe(Action<T> listener)
+            {
+                _listeners += listener;
+                return () => _listeners -= listener;
+            }
+
+            public void Invoke(T value) => _listeners?.Invoke(value);
         }
     }
 }

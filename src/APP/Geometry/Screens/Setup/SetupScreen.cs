@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using APP.Geometry.Models;
 using UI.Elements;
+using UniMob;
 
 namespace APP.Geometry.Screens.Setup
 {
@@ -12,8 +13,43 @@ namespace APP.Geometry.Screens.Setup
     public class SetupScreen : Libraries.ScreenManager<ScreenType>.Screen
     {
         private Action[] _unBind;
+        private SetupUI _setupUI;
+
+        /// <summary>
+        /// The grid follows the setup model: a new size or type redraws the 3D layout and keeps
+        /// only the measurements inside the new area.
+        /// </summary>
+        public override void Initialize()
+        {
+            _setupUI = new SetupUI();
+            _screenUI = _setupUI;
+            _sidebarButtons = new[]
+            {
+                new ActionButton(() => ScreenManager.SetActive(ScreenType.Home),
+                    Libraries.I18n.Current.common.sideBarCommon.BackBtn, ActionButton.Color.Blue, true, "", "Back", "buttons/", null, false)
+            };
+
+            var setup = SetupModel.Instance;
+            (int horizontal, int vertical) previous = (setup.HorizontalLength, setup.VerticalLength);
+            _unBind = new Action[]
+            {
+                Atom.Reaction(setup.Lifetime, () => (setup.Type, setup.HorizontalLength, setup.VerticalLength), layout =>
+                {
+                    MeasurementModel.Instance.ResizeMeasurementsPreservingIntersection(
+                        previous.horizontal, previous.vertical, layout.HorizontalLength, layout.VerticalLength);
+                    previous = (layout.HorizontalLength, layout.VerticalLength);
+                    FlatnessView.Instance.RefreshLayout();
+                    _setupUI.Sync();
+                }).Deactivate,
+                Atom.Reaction(setup.Lifetime,
+                    () => (setup.HorizontalDimensions, setup.VerticalDimensions, setup.MeasurementCircleDiameters),
+                    _ => FlatnessView.Instance.RefreshDimensionValues()).Deactivate
+            };
+        }
+
         public override Cysharp.Threading.Tasks.UniTaskVoid OnScreenEnter()
         {
+            _setupUI.Sync();
             FlatnessView.Instance.SetActiveOrbitCamera(true);
             FlatnessView.Instance.SetActiveDimensionFields(true);
 
@@ -30,8 +66,6 @@ namespace APP.Geometry.Screens.Setup
 
         private void OnDestroy()
         {
-            // _unBind is never assigned here, so this loop only runs if something else fills the
-            // array.
             foreach (var action in _unBind)
             {
                 action?.Invoke();

@@ -38,9 +38,9 @@ namespace APP.Geometry.Screens.Setup
                 SetupModel.Instance.VerticalLength,
                 SetupModel.MIN_LENGTH,
                 SetupModel.MAX_LENGTH,
-                classList: USSClasses.AXIS_LENGTH_VERTICAL,
+                className: USSClasses.AXIS_LENGTH_VERTICAL,
                 name: "Counter",
-                useFloatFormat: true);
+                isVertical: true);
 
             _horizontalCounter = new Counter(value =>
             {
@@ -54,9 +54,9 @@ namespace APP.Geometry.Screens.Setup
                 SetupModel.Instance.HorizontalLength,
                 SetupModel.MIN_LENGTH,
                 SetupModel.MAX_LENGTH,
-                classList: USSClasses.AXIS_LENGTH_HORIZONTAL,
+                className: USSClasses.AXIS_LENGTH_HORIZONTAL,
                 name: "Counter",
-                useFloatFormat: false);
+                isVertical: false);
 
             // Both counters share one assignment of the dynamic transform hint.
             _verticalCounter.usageHints = _horizontalCounter.usageHints = UsageHints.DynamicTransform;

@@ -46,9 +46,9 @@ namespace APP.BasicAlignment.Screens.SoftFoot.Views
             VisualElement secondStepRoot = CreateStep(USSSecondStep, 2);
             VisualElement thirdStepRoot = CreateStep(USSThirdStep, 3);
             
-            var confirmButton = new ActionButton(onConfirm, "", ActionButton.Color.Green, classNames: USSConfirmButton, position: "Confirm");
+            var confirmButton = new ActionButton(onConfirm, "", ActionButton.Color.Green, className: USSConfirmButton, iconName: "Confirm");
             
-            confirmSoftFeet.AddChildToElement(firstStepRoot, secondStepRoot, thirdStepRoot);
+            VisualElementTools.AddChildToElement(confirmSoftFeet, firstStepRoot, secondStepRoot, thirdStepRoot);
             Add(confirmSoftFeet);
             Add(confirmButton);
         }

@@ -85,7 +85,7 @@ namespace APP.BasicAlignment.Views.MeasuringInformation.Methods
 		/// </summary>
 		public void UpdateProgress(MeasurementMethodViewData data, MeasurementStage stage, int duration)
 		{
-			if (stage is MeasurementStage.Start)
+			if (stage is MeasurementStage.PreStart)
 			{
 				_radialSector.Reset();
 				_radialSector.RemoveHighlights();

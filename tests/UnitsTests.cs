@@ -1,0 +1,88 @@
+using System.Linq;
+using API;
+using API.SaveSystem;
+using Host;
+using Models;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Units, demo mode, saving and the licence rules, through the project's own models.</summary>
+    public class UnitsTests
+    {
+        /// <summary>The models a unit job needs, as the scene holds them, initialised as Bootstrap does.</summary>
+        private static Devices DevicesScene()
+        {
+            foreach (var go in Scene.Objects.ToArray()) Object.Destroy(go);
+            var scene = new SceneBuilder("units");
+            var models = scene.Add("Models", "Models.Settings", "Models.Licenses", "Models.Devices", "Models.MockDevices");
+            var mock = models.GetComponent<MockDevices>();
+            SceneBuilder.Set(mock, "_vlm", new MockDevice { amplitude = 0.3f, phase = 30, battery = 64 });
+            SceneBuilder.Set(mock, "_vls", new MockDevice { amplitude = 0.2f, phase = 200, battery = 71 });
+            scene.Activate();
+            LicenseService.Instance.Initialize();
+            foreach (var model in models.GetComponents<UniMobModelMB>()) model.Initialize();
+            return Devices.Instance;
+        }
+
+        [Fact]
+        public void DemoStartupReadsFirmwareIdAndBatteryThroughTheSimulatedUnits()
+        {
+            var devices = DevicesScene();
+            devices.StartDemoMode();
+            var startup = TestLoop.Run(() => devices.RunStartupCommands());
+            Assert.True(startup.TryPick(out _, out var failure), failure?.Message);
+            Assert.Equal(DeviceFirmwareVersion.Demo, devices.VLM.FirmwareVersion);
+            Assert.Contains("DEMO-VLM01", devices.VLM.FormattedIDAndFirmware);
+            Assert.Contains("DEMO-VLS01", devices.VLS.FormattedIDAndFirmware);
+            Assert.Equal(0.64, devices.VLM.Battery, 2);
+            Assert.Equal(0.71, devices.VLS.Battery, 2);
+        }
+
+        [Fact]
+        public void FirmwarePairGivesTheTierAndAMismatchIsRefused()
+        {
+            var licence = LicenseService.Instance;
+            licence.Initialize();
+            Assert.True(licence.ActivatePrimaryLicense(DeviceFirmwareVersion.Basic5, DeviceFirmwareVersion.Basic5).TryPick(out var tier, out _));
+            Assert.Equal(LicenseType.Master, tier);
+            Assert.True(licence.Features.Has(LicenseService.Feature.SoftFoot));
+            Assert.False(licence.Features.Has(LicenseService.Feature.SmartDistance));
+            Assert.True(licence.ActivatePrimaryLicense(DeviceFirmwareVersion.Basic4, DeviceFirmwareVersion.Basic4).TryPick(out tier, out _));
+            Assert.Equal(LicenseType.Basic, tier);
+            Assert.False(licence.Features.Has(LicenseService.Feature.SoftFoot));
+            Assert.True(licence.ActivatePrimaryLicense(DeviceFirmwareVersion.Advanced, DeviceFirmwareVersion.Basic5).TryError(out _));
+            Assert.Equal(LicenseType.Basic, licence.CurrentLicenseType);
+        }
+
+        [Fact]
+        public void MalformedKeysAndKeysForOtherUnitsAreRefused()
+        {
+            var devices = DevicesScene();
+            devices.VLM.Address = "AA:BB:CC:00:00:01";
+            devices.VLS.Address = "AA:BB:CC:00:00:02";
+            var licence = LicenseService.Instance;
+            licence.ActivatePrimaryLicense(DeviceFirmwareVersion.Basic5, DeviceFirmwareVersion.Basic5);
+            Assert.True(LicenseService.ParseLicenseKey("not-a-key").TryError(out _));
+            Assert.False(licence.ActivateKey("not-a-key"));
+            // A well-formed extended key naming two other units is refused before any decoding.
+            Assert.False(licence.ActivateKey("1234567890" + "ABCDEF1234" + "AAAAAAAAAAAAAAAAAAAAAA=="));
+            // A well-formed key for this pair that the ids don't unlock is refused too.
+            Assert.False(licence.ActivateKey("AAAAAAAAAAAAAAAAAAAAAA=="));
+            Assert.False(licence.HasLicenseKey);
+        }
+
+        [Fact]
+        public void RepositorySavesAndLoadsBackAndDemoWritesNothing()
+        {
+            SaveSystem.Initialize();
+            var repository = new PersistentMemoryRepository<SettingsDto>(new SettingsDto());
+            repository.Save(new SettingsDto { filterVibrationLevel = 7 });
+            Assert.Equal(7u, repository.Load(new SettingsDto()).filterVibrationLevel);
+            var demo = new PersistentMemoryRepository<SettingsDto>(new SettingsDto(), ModelMode.Demo);
+            demo.Save(new SettingsDto { filterVibrationLevel = 2 });
+            Assert.Equal(7u, repository.Load(new SettingsDto()).filterVibrationLevel);
+        }
+    }
+}
