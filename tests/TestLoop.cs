@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Cysharp.Threading.Tasks;
@@ -21,17 +23,24 @@ namespace Tests
             Environment.SetEnvironmentVariable("ALIGNMENT_DATA_PATH", folder);
         }
 
-        /// <summary>Starts the work on the main thread and runs frames (1/60 s each) until it ends.</summary>
-        public static T Run<T>(Func<UniTask<T>> work, int maxFrames = 60 * 120)
+        /// <summary>
+        /// Starts the work on the main thread and runs frames (1/60 s of game time each) until it
+        /// ends; work on the thread pool gets up to half a minute of real time.
+        /// </summary>
+        public static T Run<T>(Func<UniTask<T>> work)
         {
             EngineLoop.Attach();
             var task = work().AsTask();
-            for (var i = 0; i < maxFrames && !task.IsCompleted; i++) EngineLoop.RunFrame(1f / 60f);
-            if (!task.IsCompleted) throw new TimeoutException("work did not finish in the frames given");
+            var clock = Stopwatch.StartNew();
+            while (!task.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                EngineLoop.RunFrame(1f / 60f);
+                Thread.Sleep(0);
+            }
+            if (!task.IsCompleted) throw new TimeoutException("work did not finish");
             return task.GetAwaiter().GetResult();
         }
 
-        public static void Run(Func<UniTask> work, int maxFrames = 60 * 120) =>
-            Run(async () => { await work(); return true; }, maxFrames);
+        public static void Run(Func<UniTask> work) => Run(async () => { await work(); return true; });
     }
 }
