@@ -13,6 +13,9 @@ namespace Host
         private static void BuildBasic()
         {
             var scene = new SceneBuilder("BasicAlignment");
+            // The RPM and coupling button icons: an atlas of two (blank) sprites.
+            var blank = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+            Resources.Registered["buttons/RpmCoupling"] = new UnityEngine.U2D.SpriteAtlas(blank, blank);
             var bootstrap = scene.Add("Bootstrap", "APP.BasicAlignment.Bootstrap");
             var ui = scene.Add("UIDocument", "UnityEngine.UIElements.UIDocument");
             ui.GetComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/BasicAlignment");
@@ -26,7 +29,7 @@ namespace Host
                 ("APP.BasicAlignment.Screens.CouplingScreen", "SETUP"),
                 ("APP.BasicAlignment.Screens.RpmScreen", "SETUP"),
                 ("APP.BasicAlignment.Screens.Tolerances.TolerancesScreen", "SETUP"),
-                ("ThermalGrowthScreen", "SETUP"),
+                ("APP.BasicAlignment.Screens.ThermalGrowth.ThermalGrowthScreen", "SETUP"),
                 ("APP.BasicAlignment.Screens.SoftFoot.SoftFootScreen", "SETUP"),
                 ("APP.BasicAlignment.Modules.ShaftRunout.ShaftRunoutScreen", "SETUP"),
                 ("APP.BasicAlignment.Screens.Measurements.MeasurementScreen", "MEASURE"),
@@ -41,6 +44,7 @@ namespace Host
                 var component = SceneBuilder.Get(screen, type);
                 if (component == null) continue;
                 SceneBuilder.Set(component, "_step", step);
+                if (type.EndsWith("HomeScreen")) SceneBuilder.Set(component, "_disableOnEnter", new GameObject[0]);
                 if (type.EndsWith("ExpressSetupScreen")) screen.SetActive(false);
             }
             var manager = SceneBuilder.Get(screens, "APP.BasicAlignment.Screens.ScreenManager");
@@ -67,8 +71,26 @@ namespace Host
             if (toleranceDialog != null) SceneBuilder.Set(toleranceDialog, "textValueChanged", new UnityEngine.Events.UnityEvent());
 
             scene.Add("WebApp", "WebApp");
-            scene.Add("Views", "Models.ViewSettings", "Views.HeadsView", "APP.BasicAlignment.Screens.ValidateTargetDevicesRotation",
+            var views = scene.Add("Views", "Models.ViewSettings", "Views.HeadsView", "APP.BasicAlignment.Screens.ValidateTargetDevicesRotation",
                 "Views.MeasuringStandView.MeasuringStandView");
+            var heads = SceneBuilder.Get(views, "Views.HeadsView");
+            if (heads != null)
+            {
+                // Each head turns on a pivot whose first child is the visible head; each pointer's first child is its mesh.
+                foreach (var side in new[] { "M", "S" })
+                {
+                    var pivot = scene.Add("Head" + side, views.transform);
+                    var body = scene.Add("Head" + side + "Body", pivot.transform, "UnityEngine.MeshRenderer");
+                    SceneBuilder.Set(heads, "_head" + side, pivot.transform);
+                    SceneBuilder.Set(heads, "_head" + side + "Renderer", body.GetComponent<MeshRenderer>());
+                    foreach (var pointer in new[] { "_pointerHead" + side, "_pointerOppositeHead" + side })
+                    {
+                        var holder = scene.Add(pointer.TrimStart('_'), views.transform);
+                        scene.Add("Mesh", holder.transform, "UnityEngine.MeshRenderer");
+                        SceneBuilder.Set(heads, pointer, holder.transform);
+                    }
+                }
+            }
             var camera = scene.Add("Main Camera", "UnityEngine.Camera", "Cinemachine.CinemachineBrain");
             camera.tag = "MainCamera";
             scene.Add("EventSystem", "UnityEngine.EventSystems.EventSystem");

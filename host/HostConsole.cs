@@ -148,11 +148,15 @@ namespace Host
         {
             var target = Find(nameOrText, e => e.enabledInHierarchy);
             if (target == null) return false;
+            // A caption beside its button (an action button's label) stands for that button.
+            if (!InButton(target) && target.parent?.Q<Button>() is Button beside) target = beside;
             using (var down = PointerDownEvent.GetPooled()) { down.target = target; target.SendEvent(down); }
             using (var up = PointerUpEvent.GetPooled()) { up.target = target; target.SendEvent(up); }
             using (var click = ClickEvent.GetPooled()) { click.target = target; target.SendEvent(click); }
             return true;
         }
+
+        private static bool InButton(VisualElement e) => e != null && (e is Button || InButton(e.parent));
 
         public static bool Set(string name, string value)
         {

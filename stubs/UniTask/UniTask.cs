@@ -61,23 +61,6 @@ namespace Cysharp.Threading.Tasks
             await continuation();
         }
 
-        /// <summary>
-        /// Holds the outcome of a cancellation-suppressed wait as the callers read it: true when the
-        /// wait was cancelled.
-        /// </summary>
-        public readonly struct VoidResult
-        {
-            private readonly bool _isCanceled;
-
-            private VoidResult(bool isCanceled)
-            {
-                _isCanceled = isCanceled;
-            }
-
-            public static implicit operator VoidResult(bool isCanceled) => new VoidResult(isCanceled);
-
-            public static implicit operator bool(VoidResult result) => result._isCanceled;
-        }
 
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
@@ -205,7 +188,6 @@ namespace Cysharp.Threading.Tasks
 
         public static AsyncUniTaskMethodBuilder Create()
         {
-            TaskInterop.EnsureUnobservedLogging();
             return new AsyncUniTaskMethodBuilder { _inner = AsyncTaskMethodBuilder.Create() };
         }
 
@@ -237,7 +219,6 @@ namespace Cysharp.Threading.Tasks
 
         public static AsyncUniTaskMethodBuilder<T> Create()
         {
-            TaskInterop.EnsureUnobservedLogging();
             return new AsyncUniTaskMethodBuilder<T> { _inner = AsyncTaskMethodBuilder<T>.Create() };
         }
 
@@ -298,21 +279,6 @@ namespace Cysharp.Threading.Tasks
 
     internal static class TaskInterop
     {
-        static TaskInterop()
-        {
-            // Failures of tasks nobody awaited or forgot are logged when the task is collected.
-            TaskScheduler.UnobservedTaskException += (_, e) =>
-            {
-                e.SetObserved();
-                foreach (var inner in e.Exception.InnerExceptions) Report(inner);
-            };
-        }
-
-        /// <summary>Touching the class installs the logging in its static constructor.</summary>
-        internal static void EnsureUnobservedLogging()
-        {
-        }
-
         internal static UniTaskStatus StatusOf(Task task)
         {
             if (task == null) return UniTaskStatus.Succeeded;
