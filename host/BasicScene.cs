@@ -95,9 +95,21 @@ namespace Host
             camera.tag = "MainCamera";
             scene.Add("EventSystem", "UnityEngine.EventSystems.EventSystem");
 
+            AddStandView(scene, views);
+            AddMeasuringViews(scene, views);
+            AddLiveViews(scene, views);
             foreach (var missing in scene.Missing) Debug.LogWarning($"scene: {missing} is not in the build");
             scene.Activate();
         }
+
+        /// <summary>The 3D stand's parts: cameras, dimension fields, feet (BasicScene.Stand.cs).</summary>
+        static partial void AddStandView(SceneBuilder scene, GameObject views);
+
+        /// <summary>What the measuring and result screens hold (BasicScene.Measure.cs).</summary>
+        static partial void AddMeasuringViews(SceneBuilder scene, GameObject views);
+
+        /// <summary>What live alignment, soft foot and shaft runout hold (BasicScene.Live.cs).</summary>
+        static partial void AddLiveViews(SceneBuilder scene, GameObject views);
 
         /// <summary>A simulated unit's settings (Models.MockDevice) as the scene would hold them.</summary>
         private static object MockUnit(float amplitude, float phase, float battery)

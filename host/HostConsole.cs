@@ -88,7 +88,7 @@ namespace Host
         private static bool IsShown(VisualElement e) =>
             e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.visibility != Visibility.Hidden && e.visible;
 
-        public string Show()
+        public static string Show()
         {
             var text = new StringBuilder();
             foreach (var root in Roots()) Print(root, 0, text);

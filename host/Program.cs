@@ -10,6 +10,7 @@ namespace Host
         {
             var app = args.Length > 0 ? args[0].ToLowerInvariant() : "basic";
             EngineLoop.Attach();
+            BluetoothUnits.Wire();
             if (!Scenes.Build(app))
             {
                 Console.Error.WriteLine($"unknown app '{app}': use basic, geometry or calibration");

@@ -45,6 +45,7 @@ namespace Tests
         {
             var licence = LicenseService.Instance;
             licence.Initialize();
+            licence.SetDemo(false);
             Assert.True(licence.ActivatePrimaryLicense(DeviceFirmwareVersion.Basic5, DeviceFirmwareVersion.Basic5).TryPick(out var tier, out _));
             Assert.Equal(LicenseType.Master, tier);
             Assert.True(licence.Features.Has(LicenseService.Feature.SoftFoot));
