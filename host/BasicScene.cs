@@ -54,10 +54,11 @@ namespace Host
                 SceneBuilder.Set(manager, "SetupScreen", SceneBuilder.Get(screens.transform.GetChild(1).gameObject, screenTypes[1].type));
             }
 
-            var models = scene.Add("Models", "Models.Settings", "Models.Licenses", "Models.Devices", "Models.MockDevices",
+            var models = scene.Add("Models", "Models.Settings", "Models.Licenses", "Models.Devices",
                 "Models.MeasurementSetup", "Models.Measurement", "Models.ResultsMeasurement", "Models.Tolerances",
                 "Models.PreAlignment", "Models.DevicesRotationValidator");
-            var mock = SceneBuilder.Get(models, "Models.MockDevices");
+            // On its own object: MockDevices turns its object off and on as demo mode ends and starts.
+            var mock = SceneBuilder.Get(scene.Add("MockDevices", "Models.MockDevices"), "Models.MockDevices");
             if (mock != null)
             {
                 SceneBuilder.Set(mock, "_vlm", MockUnit(0.35f, 40f, 87f));

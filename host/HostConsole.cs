@@ -13,7 +13,7 @@ namespace Host
 {
     /// <summary>
     /// The host's display and touch: runs the frame loop and turns console commands into the
-    /// events the apps listen for (show, click, set, key, tap, wait, menu, quit).
+    /// events the apps listen for (show, click, set, key, tap, wait, menu, page, quit).
     /// </summary>
     public sealed class HostConsole
     {
@@ -22,11 +22,18 @@ namespace Host
 
         public HostConsole(TextWriter output) => _out = output;
 
-        /// <summary>Runs frames without waiting for real time (a test's or a script's `wait`).</summary>
+        /// <summary>
+        /// Runs frames faster than real time (a test's or a script's `wait`), pausing a millisecond a
+        /// frame so work on other threads (file writes, calculations) keeps up.
+        /// </summary>
         public static void RunFor(float milliseconds)
         {
             var frames = Math.Max(1, (int)Math.Ceiling(milliseconds / 1000f / FrameTime));
-            for (var i = 0; i < frames && !Application.isQuitting; i++) EngineLoop.RunFrame(FrameTime);
+            for (var i = 0; i < frames && !Application.isQuitting; i++)
+            {
+                EngineLoop.RunFrame(FrameTime);
+                Thread.Sleep(3);
+            }
         }
 
         /// <summary>Reads commands from the input until quit or its end, running frames in real time between them.</summary>
@@ -70,6 +77,9 @@ namespace Host
                 case "tap": Report(Tap(arg), $"no object '{arg}'"); break;
                 case "wait": RunFor(float.TryParse(arg, out var ms) ? ms : 1000); break;
                 case "menu": Report(Scene.RunContextMenu(arg), $"no menu item '{arg}'"); break;
+                case "page": // a message from the open web page, e.g. page uniwebview://key?v=KEY
+                    var webView = UnityEngine.Object.FindFirstObjectByType<UniWebView>();
+                    Report(webView != null, "no open web page"); webView?.ReceiveMessage(arg); break;
                 case "quit": Application.Quit(); break;
                 default: _out.WriteLine($"? unknown command '{parts[0]}'"); break;
             }
@@ -125,11 +135,24 @@ namespace Host
             _ => null,
         };
 
-        /// <summary>The first shown element whose name or text is the given one (names first).</summary>
+        /// <summary>
+        /// The first shown element whose name or text is the given one (names first); ".CLASS" is the
+        /// first with that class (e.g. ".ES", a language item that shows only a flag); "TEXT #2" or
+        /// ".CLASS #2" is the second such element (e.g. the second of two "Select the unit" buttons).
+        /// </summary>
         public static VisualElement Find(string nameOrText, Func<VisualElement, bool> filter = null)
         {
             var all = Roots().SelectMany(r => Walk(r)).Where(e => filter == null || filter(e)).ToList();
+            var hash = nameOrText.LastIndexOf(" #", StringComparison.Ordinal);
+            if (hash > 0 && int.TryParse(nameOrText.Substring(hash + 2), out var nth) && nth > 0)
+            {
+                var text = nameOrText.Substring(0, hash);
+                return all.Where(e => e.name == text || (text.StartsWith(".") && e.ClassListContains(text.Substring(1)))
+                        || string.Equals(TextOf(e)?.Trim(), text, StringComparison.OrdinalIgnoreCase))
+                    .Skip(nth - 1).FirstOrDefault();
+            }
             return all.FirstOrDefault(e => e.name == nameOrText)
+                ?? all.FirstOrDefault(e => nameOrText.StartsWith(".") && e.ClassListContains(nameOrText.Substring(1)))
                 ?? all.FirstOrDefault(e => string.Equals(TextOf(e)?.Trim(), nameOrText, StringComparison.OrdinalIgnoreCase))
                 ?? all.FirstOrDefault(e => TextOf(e)?.Contains(nameOrText, StringComparison.OrdinalIgnoreCase) == true);
         }
@@ -149,7 +172,7 @@ namespace Host
             var target = Find(nameOrText, e => e.enabledInHierarchy);
             if (target == null) return false;
             // A caption beside its button (an action button's label) stands for that button.
-            if (!InButton(target) && target.parent?.Q<Button>() is Button beside) target = beside;
+            if (!InButton(target) && (target.Q<Button>() ?? target.parent?.Q<Button>()) is Button beside) target = beside;
             using (var down = PointerDownEvent.GetPooled()) { down.target = target; target.SendEvent(down); }
             using (var up = PointerUpEvent.GetPooled()) { up.target = target; target.SendEvent(up); }
             using (var click = ClickEvent.GetPooled()) { click.target = target; target.SendEvent(click); }
@@ -179,6 +202,8 @@ namespace Host
             if (target == null) return false;
             var collider = target.GetComponent<Collider>();
             if (collider != null) Physics.SetTapTarget(collider);
+            // The pointer is pressed over the object too, for the screens that raycast on a press.
+            Pointer.current.Press(Camera.main != null ? (Vector2)Camera.main.WorldToScreenPoint(target.transform.position) : Vector2.zero);
             EventSystem.SendPointerClick(target);
             return true;
         }

@@ -9,6 +9,9 @@ namespace Host
         public static int Main(string[] args)
         {
             var app = args.Length > 0 ? args[0].ToLowerInvariant() : "basic";
+            // Web requests (the user manual's download) go to this machine unless a setting says otherwise.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALIGNMENT_URL_REWRITE")))
+                Environment.SetEnvironmentVariable("ALIGNMENT_URL_REWRITE", "https://=http://127.0.0.1:8765/");
             EngineLoop.Attach();
             BluetoothUnits.Wire();
             if (!Scenes.Build(app))

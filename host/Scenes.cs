@@ -9,6 +9,8 @@ namespace Host
         private static readonly Dictionary<string, Action> _builders = new Dictionary<string, Action>
         {
             ["basic"] = BuildBasic,
+            ["geometry"] = BuildGeometry,
+            ["calibration"] = BuildCalibration,
         };
 
         public static bool Build(string app)

@@ -52,7 +52,7 @@ public partial class AlignStepsContainer : VisualElement
         Add(_liveStep);
         Add(_reportStep);
 
-        // REPORT is not handled in SetActiveStep, so passing it throws.
+        // SOFTFOOT is not handled in SetActiveStep, so passing it throws.
         SetActiveStep(activeState);
 
         var borderRadius = 20f;

@@ -117,8 +117,6 @@ public class WebApp : WebView
 
     (string[] mainFeatures, string[] additionalFeatures) = LicenseService.Instance.Features.GetActiveFeaturesNames();
 
-    // The licence page opens in the embedded web view, the only one whose messages (key,
-    // clear-license) reach HandleWebMessages; its data goes in the address fragment.
     ShowLocal(WebApplicationName + ".html", false, GetLicenseDataJSON(new LicenseData
     {
       Current = savedLicenseKey,
@@ -127,7 +125,7 @@ public class WebApp : WebView
       AllUnits = Licenses.Instance.All.ToArray(),
       Language = I18n.Language.Get().ToString(),
       Locale = I18n.Current.license
-    })).Forget();
+    }));
   }
 
   protected override void HandleWebMessages(UniWebView webView, UniWebViewMessage message)

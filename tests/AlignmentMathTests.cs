@@ -113,5 +113,43 @@ namespace Tests
             var result = Calculate(soa, new HashSet<int>(exclusions.indexes));
             Assert.Equal(0.12, result.VerticalOffset, 3);
         }
+
+        /// <summary>The steps a method is given, as its measuring loop adds them (heads at these angles).</summary>
+        private static T Measured<T>(params double[] angles) where T : MeasurementMethod, new()
+        {
+            var method = new T();
+            var add = typeof(MeasurementMethod).GetMethod("AddCompletedMeasurementStep", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+            foreach (var angle in angles) add.Invoke(method, new object[] { new MeasurementStep((angle, angle), (1, 1)) });
+            return method;
+        }
+
+        [Fact]
+        public void EachMethodCalculatesFromItsMinimumAndEndsAtItsMaximum()
+        {
+            // Clock: the three positions give the final result.
+            Assert.False(Measured<OclockMethod>(270, 0).ShouldCalculateResult());
+            Assert.True(Measured<OclockMethod>(270, 0, 90).ShouldCalculateResult());
+            Assert.True(Measured<OclockMethod>(270, 0, 90).ShouldCalculateFinalResult);
+
+            // SmartAngle: a preliminary result from 3 points, the final one at 5; a step back takes it back.
+            var angle = Measured<SmartAngleMethod>(0, 45, 90);
+            Assert.True(angle.ShouldCalculateResult());
+            Assert.False(angle.ShouldCalculateFinalResult);
+            Assert.False(Measured<SmartAngleMethod>(0, 45).ShouldCalculateResult());
+            var full = Measured<SmartAngleMethod>(0, 45, 90, 135, 180, 225);
+            Assert.Equal(5, full.CompletedMeasurementSteps.Count);
+            Assert.True(full.ShouldCalculateFinalResult);
+            full.StepBack();
+            Assert.False(full.ShouldCalculateFinalResult);
+
+            // SmartSector: from 4 sectors, final at 8.
+            Assert.False(Measured<SmartSectorMethod>(0, 45, 90).ShouldCalculateResult());
+            Assert.True(Measured<SmartSectorMethod>(0, 45, 90, 135).ShouldCalculateResult());
+            Assert.True(Measured<SmartSectorMethod>(0, 45, 90, 135, 180, 225, 270, 315).ShouldCalculateFinalResult);
+
+            // SmartPoints: 5 points are not enough unless they span 40°.
+            Assert.False(Measured<SmartPointsMethod>(0, 5, 10, 15, 20).ShouldCalculateResult());
+            Assert.True(Measured<SmartPointsMethod>(0, 10, 20, 30, 45).ShouldCalculateResult());
+        }
     }
 }

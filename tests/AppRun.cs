@@ -12,6 +12,8 @@ namespace Tests
         public static void Start(string app, bool keepData = false)
         {
             EngineLoop.Attach();
+            Application.isQuitting = false;
+            BluetoothUnits.Wire();
             foreach (var go in Scene.Objects.ToArray()) Object.Destroy(go);
             var data = Path.Combine(Application.persistentDataPath, "Data");
             if (!keepData && Directory.Exists(data)) foreach (var file in Directory.GetFiles(data)) File.Delete(file);

@@ -1,10 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using API;
+using API.DeviceService;
+using BleWin;
+using Host;
+using Libraries;
+using Libraries.TelmeZaAlgorithms;
+using Models;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>BasicAlignment's Home jobs, started through the host's scene.</summary>
-    public class BasicHomeTests
+    public class BasicHomeTests : IDisposable
     {
+        public const string StandInUnits = "AA:BB:CC:00:00:01=VLM-0001,AA:BB:CC:00:00:02=VLS-0002";
+
+        /// <summary>Starts with the two stand-in units on the radio and connects them from Home's unit list, as a user does.</summary>
+        internal static void StartAndConnectUnits(bool keepData = false)
+        {
+            // A fresh start: the radio of an earlier run is gone.
+            UnitBleService.Instance.ShutdownImmediate();
+            Environment.SetEnvironmentVariable(BleApiV2.PeripheralsVariable, StandInUnits);
+            BluetoothUnits.Wire();
+            AppRun.Start("basic", keepData);
+            AppRun.Wait(1000);
+            AppRun.Click("1. BBCC000001");
+            AppRun.Click("Select the unit #1");
+            AppRun.Click("1. BBCC000002");
+            AppRun.Click("Select the unit #2");
+            AppRun.Click("Continue");
+            var clock = Stopwatch.StartNew();
+            while (!AppRun.Show().Contains("Units connected") && clock.Elapsed < TimeSpan.FromSeconds(20)) AppRun.Wait(100);
+            // The unit list slides away.
+            AppRun.Wait(500);
+        }
+
+        /// <summary>The radio goes back to having no adapter, as the other tests expect.</summary>
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(BleApiV2.PeripheralsVariable, null);
+            UnitBleService.Instance.ShutdownImmediate();
+        }
+
         [Fact]
         public void OpensOnHomeAndShowsTheMissingAdapter()
         {
@@ -16,6 +58,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ScanFindsTheTwoUnitsAndConnectsThemWithTheirFirmwaresTier()
+        {
+            StartAndConnectUnits();
+            Assert.Contains("Units connected", AppRun.Show());
+            var devices = Devices.Instance;
+            Assert.Equal("AA:BB:CC:00:00:01", devices.VLM.Client.PeripheralId.Value);
+            Assert.Equal("AA:BB:CC:00:00:02", devices.VLS.Client.PeripheralId.Value);
+            Assert.Contains("DEMO-VLM01", devices.VLM.FormattedIDAndFirmware);
+            // The simulated units report firmware 1.0, the demo firmware, so the tier is Demo.
+            Assert.Equal(LicenseType.Demo, LicenseService.Instance.CurrentLicenseType);
+            Assert.False(LicenseService.Instance.IsDemo);
+        }
+
+        [Fact]
         public void DemoGoesThroughTheSettingsPageToSetup()
         {
             AppRun.Start("basic");
@@ -24,8 +80,98 @@ namespace Tests
             var screen = AppRun.Show();
             Assert.Contains("SideBar #SideBar", screen);
             Assert.Contains("\"Dimensions\"", screen);
-            Assert.True(Models.Devices.Instance.IsManual);
-            Assert.True(API.LicenseService.Instance.IsDemo);
+            Assert.True(Devices.Instance.IsManual);
+            Assert.True(LicenseService.Instance.IsDemo);
+        }
+
+        [Fact]
+        public void NewAlignmentClearsTheSavedSetupAndOpensSetup()
+        {
+            StartAndConnectUnits();
+            MeasurementSetup.Instance.Dimensions.SetFieldValue(DimensionsFields.BetweenUnits, 400);
+            AppRun.Click("New alignment");
+            AppRun.Click("Continue", 1000);
+            Assert.Contains("\"Dimensions\"", AppRun.Show());
+            Assert.Equal(0, MeasurementSetup.Instance.Dimensions.GetField(DimensionsFields.BetweenUnits));
+            Assert.NotNull(Settings.Instance.LastAlignmentDate);
+        }
+
+        [Fact]
+        public void ContinueKeepsTheSavedAlignmentAcrossARestart()
+        {
+            StartAndConnectUnits();
+            AppRun.Click("New alignment");
+            AppRun.Click("Continue", 1000);
+            // A tolerance chosen in this alignment (New alignment would reset it to Standard).
+            Tolerances.Instance.SelectAccuracyGOST(ToleranceGOST.Accuracy.High);
+            AppRun.Wait(300);
+            StartAndConnectUnits(keepData: true);
+            AppRun.Click("Continue alignment", 1000);
+            Assert.Contains("\"Dimensions\"", AppRun.Show());
+            Assert.Equal(ToleranceGOST.Accuracy.High, Tolerances.Instance.SelectedAccuracyGOST);
+        }
+
+        [Fact]
+        public void HomeSettingsAreWrittenToTheSettings()
+        {
+            StartAndConnectUnits();
+            AppRun.Click("New alignment");
+            AppRun.Click("inch");
+            AppRun.Click("0.001");
+            AppRun.Click("Continue", 1000);
+            Assert.Equal(Units.Inch, Settings.Instance.UnitType);
+            Assert.Equal(ValuePrecision.Three, Settings.Instance.ValuesPrecision);
+            // Spacer shaft is not in the Demo firmware tier, so only Standard is offered and applied.
+            Assert.Equal(CouplingType.Standard, Settings.Instance.CouplingType);
+        }
+
+        [Fact]
+        public void ChosenLanguageIsSavedAndHomeIsBuiltInIt()
+        {
+            AppRun.Start("basic");
+            AppRun.Click("English");
+            AppRun.Click(".ES");
+            try
+            {
+                Assert.Equal(I18n.Languages.ES, I18n.Language.Get());
+                // The choice is written in the background; the next start reads it.
+                var saved = System.IO.Path.Combine(Application.persistentDataPath, "Data", "language.txt");
+                System.Threading.SpinWait.SpinUntil(() => System.IO.File.Exists(saved) && System.IO.File.ReadAllText(saved).Contains("ES"), 3000);
+                // Texts on screen keep their language until built again: the next start builds Home in Spanish.
+                AppRun.Start("basic", keepData: true);
+                var screen = AppRun.Show();
+                Assert.Contains("\"Nueva alineación\"", screen);
+                Assert.Contains("\"Español\"", screen);
+            }
+            finally
+            {
+                TestLoop.Run(() => I18n.ChangeLanguage(I18n.Languages.EN));
+            }
+        }
+
+        [Fact]
+        public void ShutDownTurnsTheUnitsOffAndQuits()
+        {
+            StartAndConnectUnits();
+            var written = new List<(string Id, byte Command)>();
+            BleApiV2.SetPeripheralResponder((id, name, frame) =>
+            {
+                written.Add((id, frame[1]));
+                return BluetoothUnits.Answer(id, name, frame);
+            });
+            try
+            {
+                AppRun.Click("Shut down");
+                Assert.True(Application.isQuitting);
+                // Command 26 is turn-off, written to both units.
+                Assert.Contains(("AA:BB:CC:00:00:01", (byte)26), written);
+                Assert.Contains(("AA:BB:CC:00:00:02", (byte)26), written);
+            }
+            finally
+            {
+                BluetoothUnits.Wire();
+                Application.isQuitting = false;
+            }
         }
     }
 }

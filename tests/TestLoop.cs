@@ -21,6 +21,8 @@ namespace Tests
             var folder = Path.Combine(Path.GetTempPath(), "alignment-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("ALIGNMENT_DATA_PATH", folder);
+            // No test reaches the manual's outside address: web requests go to a closed local port.
+            Environment.SetEnvironmentVariable("ALIGNMENT_URL_REWRITE", "https://=http://127.0.0.1:9/");
         }
 
         /// <summary>

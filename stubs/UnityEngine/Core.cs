@@ -287,8 +287,16 @@ namespace UnityEngine
                 if (pair.Value is Component c && !(c is Transform)) Remap(c, map);
             }
             clone.name = original.name + "(Clone)";
+            // The copies join the scene once their references point at each other.
+            foreach (var copy in map.Values)
+            {
+                if (copy is GameObject g)
+                {
+                    g.IsAsset = false;
+                    Register(g);
+                }
+            }
             clone.transform.SetParent(parent, false);
-            clone.IsAsset = false;
             if (clone.activeInHierarchy) HierarchyActivated(clone);
             return clone;
         }
@@ -741,7 +749,7 @@ namespace UnityEngine
         public static string version { get; set; } = "1.0.0";
         public static string identifier { get; set; } = "com.example.alignment";
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isQuitting { get; private set; }
+        public static bool isQuitting { get; set; }
         public static event Action quitting;
         /// <summary>Every address handed to OpenURL, newest last (the host prints it).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();

@@ -38,6 +38,8 @@ namespace UnityEngine
 
         /// <summary>True when the last frame ran continuations or handled input (UniMob re-runs reactions then).</summary>
         public static bool FrameHadActivity { get; private set; }
+        /// <summary>True when the last frame handled input from the host.</summary>
+        public static bool FrameHadInput { get; private set; }
         public static event Action AfterFrame;
         /// <summary>Runs the behaviours' lifecycle (Start, Update, LateUpdate, pending destroys) in a frame.</summary>
         internal static event Action<float> BehaviourUpdate;
@@ -67,7 +69,7 @@ namespace UnityEngine
         {
             if (_mainThread == null || SynchronizationContext.Current != MainContext) Attach();
             Time.Advance(deltaTime);
-            var activity = _inputPending;
+            var activity = FrameHadInput = _inputPending;
             _inputPending = false;
 
             activity |= DrainPosted();

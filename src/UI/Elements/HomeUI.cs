@@ -118,8 +118,9 @@ namespace UI.Elements
         }
 
         /// <summary>
-        /// Builds the three pages (SCANNING in Manual mode, START, SETTING) with START shown, the
-        /// logo, the restart, shut-down, licence and manual buttons and the language picker.
+        /// Builds the three pages (SCANNING in Manual mode, START, SETTING), showing SCANNING in
+        /// Manual mode and START otherwise, the logo, the restart, shut-down, licence and manual
+        /// buttons and the language picker.
         /// </summary>
         public HomeUI(Options options)
         {
@@ -154,9 +155,11 @@ namespace UI.Elements
             {
                 _selectionDevices = new SelectionDevices(options.OnConnect, options.OnMainMenu, _scanningMessage,
                     options.DeviceSelectionMode);
-                // SCANNING is left of START, so it waits off-screen on the left.
-                HideScreen(_selectionDevices, true);
-                _selectionDevices.style.display = DisplayStyle.None;
+                // Manual mode opens on the unit list while the first scan runs (the status starts as
+                // SCANNING); START, right of it, waits off-screen on the right.
+                _currentScreen = Screen.SCANNING;
+                HideScreen(_startContent, false);
+                _startContent.style.display = DisplayStyle.None;
             }
             else
             {
@@ -190,6 +193,12 @@ namespace UI.Elements
             _restartConnection = new ActionButton(options.OnRestartConnection, home.NewSearchBtn,
                 ActionButton.Color.Blue, true, USSRestartConnection, "restart-icon-btn");
             Add(_restartConnection);
+            if (_currentScreen == Screen.SCANNING)
+            {
+                // As SetStatus(SCANNING) leaves it: no new search while one runs.
+                _restartConnection.AddToClassList(USSRestartConnectionHidden);
+                _restartConnection.Enabled = false;
+            }
 
             _shutDown = new ActionButton(ShutDown, home.ShutDownBtn, ActionButton.Color.Red, true, USSShutDown);
             Add(_shutDown);

@@ -76,6 +76,9 @@ namespace Views.MeasuringStandView
                 SetRpmText(setup.Rpm.ToString());
                 SetCouplingText(setup.FormatCoupling());
                 UpdateFields();
+                // From here on the labels follow the values entered or read from the units.
+                setup.Dimensions.OnDimensionsChanged -= UpdateFields;
+                setup.Dimensions.OnDimensionsChanged += UpdateFields;
             }
 
             public void HideUI()

@@ -10,6 +10,8 @@ namespace UniMob.Core
         private static readonly object _gate = new object();
         private static readonly List<Reaction> _live = new List<Reaction>();
         private static readonly List<Reaction> _pass = new List<Reaction>();
+        private const int RerunFrames = 15;
+        private static int _lastRunFrame;
 
         static ReactionLoop()
         {
@@ -34,7 +36,12 @@ namespace UniMob.Core
                 _pass.AddRange(_live);
             }
             // Reactions made during this pass wait for the next frame; deactivated ones are skipped.
-            var activity = EngineLoop.FrameHadActivity;
+            // After input they re-run at once; after frames that only ran continuations, at most
+            // every quarter second, so a reaction whose own async work keeps frames busy (a save
+            // that yields a frame) doesn't re-trigger itself forever.
+            var frame = Time.frameCount;
+            var activity = EngineLoop.FrameHadInput || (EngineLoop.FrameHadActivity && frame - _lastRunFrame >= RerunFrames);
+            if (activity) _lastRunFrame = frame;
             foreach (var reaction in _pass)
             {
                 reaction.Check(activity);

@@ -16,8 +16,8 @@ namespace APP.Geometry.Screens.Setup
         private SetupUI _setupUI;
 
         /// <summary>
-        /// The grid follows the setup model: a new size or type redraws the 3D layout and keeps
-        /// only the measurements inside the new area.
+        /// The grid follows the setup model: a new size or type redraws the 3D layout (SetupUI
+        /// keeps only the measurements inside a size the user picks).
         /// </summary>
         public override void Initialize()
         {
@@ -26,18 +26,17 @@ namespace APP.Geometry.Screens.Setup
             _sidebarButtons = new[]
             {
                 new ActionButton(() => ScreenManager.SetActive(ScreenType.Home),
-                    Libraries.I18n.Current.common.sideBarCommon.BackBtn, ActionButton.Color.Blue, true, "", "Back", "buttons/", null, false)
+                    Libraries.I18n.Current.common.sideBarCommon.BackBtn, ActionButton.Color.Blue, true, "", "Back", "buttons/", null, false),
+                // A flange has no dimension fields to tap, so its diameters are reached from here.
+                new ActionButton(() => ScreenManager.SetActive(ScreenType.Dimensions),
+                    Libraries.I18n.Current.setup.sideBarSetup.DimensionsBtn, ActionButton.Color.Blue, true, "", "Dimensions", "buttons/", null, false)
             };
 
             var setup = SetupModel.Instance;
-            (int horizontal, int vertical) previous = (setup.HorizontalLength, setup.VerticalLength);
             _unBind = new Action[]
             {
-                Atom.Reaction(setup.Lifetime, () => (setup.Type, setup.HorizontalLength, setup.VerticalLength), layout =>
+                Atom.Reaction(setup.Lifetime, () => (setup.Type, setup.HorizontalLength, setup.VerticalLength), _ =>
                 {
-                    MeasurementModel.Instance.ResizeMeasurementsPreservingIntersection(
-                        previous.horizontal, previous.vertical, layout.HorizontalLength, layout.VerticalLength);
-                    previous = (layout.HorizontalLength, layout.VerticalLength);
                     FlatnessView.Instance.RefreshLayout();
                     _setupUI.Sync();
                 }).Deactivate,

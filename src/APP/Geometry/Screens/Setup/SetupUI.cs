@@ -33,7 +33,7 @@ namespace APP.Geometry.Screens.Setup
                     return;
                 }
 
-                SetupModel.Instance.SetVerticalLength(value);
+                SetLength(SetupModel.Instance.SetVerticalLength, value);
             },
                 SetupModel.Instance.VerticalLength,
                 SetupModel.MIN_LENGTH,
@@ -49,7 +49,7 @@ namespace APP.Geometry.Screens.Setup
                     return;
                 }
 
-                SetupModel.Instance.SetHorizontalLength(value);
+                SetLength(SetupModel.Instance.SetHorizontalLength, value);
             },
                 SetupModel.Instance.HorizontalLength,
                 SetupModel.MIN_LENGTH,
@@ -63,6 +63,19 @@ namespace APP.Geometry.Screens.Setup
 
             Add(_verticalCounter);
             Add(_horizontalCounter);
+        }
+
+        /// <summary>
+        /// A size the user picks keeps only the measurements inside the new area; a layout loaded
+        /// with its own measurements (session, dev data) is left as it came.
+        /// </summary>
+        private static void SetLength(System.Action<int> setLength, int value)
+        {
+            var setup = SetupModel.Instance;
+            var previous = (setup.HorizontalLength, setup.VerticalLength);
+            setLength(value);
+            MeasurementModel.Instance.ResizeMeasurementsPreservingIntersection(
+                previous.HorizontalLength, previous.VerticalLength, setup.HorizontalLength, setup.VerticalLength);
         }
 
         public void Sync()
