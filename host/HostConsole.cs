@@ -23,7 +23,7 @@ namespace Host
         public HostConsole(TextWriter output) => _out = output;
 
         /// <summary>
-        /// Runs frames faster than real time (a test's or a script's `wait`), pausing a millisecond a
+        /// Runs frames faster than real time (a test's or a script's `wait`), pausing three milliseconds a
         /// frame so work on other threads (file writes, calculations) keeps up.
         /// </summary>
         public static void RunFor(float milliseconds)
