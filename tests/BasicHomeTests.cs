@@ -21,11 +21,11 @@ namespace Tests
         public const string StandInUnits = "AA:BB:CC:00:00:01=VLM-0001,AA:BB:CC:00:00:02=VLS-0002";
 
         /// <summary>Starts with the two stand-in units on the radio and connects them from Home's unit list, as a user does.</summary>
-        internal static void StartAndConnectUnits(bool keepData = false)
+        internal static void StartAndConnectUnits(bool keepData = false, string peripherals = StandInUnits)
         {
             // A fresh start: the radio of an earlier run is gone.
             UnitBleService.Instance.ShutdownImmediate();
-            Environment.SetEnvironmentVariable(BleApiV2.PeripheralsVariable, StandInUnits);
+            Environment.SetEnvironmentVariable(BleApiV2.PeripheralsVariable, peripherals);
             BluetoothUnits.Wire();
             AppRun.Start("basic", keepData);
             AppRun.Wait(1000);

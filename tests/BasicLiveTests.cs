@@ -225,21 +225,10 @@ namespace Tests
         [Fact]
         public void ShaftRunoutWithUnitsConnectsTheDialIndicatorInItsDialogAndReadsIt()
         {
-            API.DeviceService.UnitBleService.Instance.ShutdownImmediate();
-            System.Environment.SetEnvironmentVariable(BleWin.BleApiV2.PeripheralsVariable, BasicHomeTests.StandInUnits + ",AA:BB:CC:00:00:10=RF-CRAZY-01");
             try
             {
-                BluetoothUnits.Wire();
-                AppRun.Start("basic");
-                AppRun.Wait(1000);
-                AppRun.Click("1. BBCC000001");
-                AppRun.Click("Select the unit #1");
-                AppRun.Click("1. BBCC000002");
-                AppRun.Click("Select the unit #2");
-                AppRun.Click("Continue");
-                WaitFor(() => AppRun.Show().Contains("Units connected"));
-                // The unit list slides away; the setup being saved meanwhile is written (New alignment reloads it).
-                AppRun.Wait(500);
+                BasicHomeTests.StartAndConnectUnits(peripherals: BasicHomeTests.StandInUnits + ",AA:BB:CC:00:00:10=RF-CRAZY-01");
+                // The setup being saved meanwhile is written (New alignment reloads it).
                 var setupFile = new System.IO.FileInfo(System.IO.Path.Combine(Application.persistentDataPath, "Data", "measurement_setup.txt"));
                 WaitFor(() => { setupFile.Refresh(); return setupFile.Exists && setupFile.Length > 0; });
                 AppRun.Click("New alignment");
