@@ -15,6 +15,8 @@ namespace Tests
             Application.isQuitting = false;
             BluetoothUnits.Wire();
             foreach (var go in Scene.Objects.ToArray()) Object.Destroy(go);
+            // A restart: the previous run's file writes (on other threads) finish first.
+            if (keepData) System.Threading.Thread.Sleep(300);
             var data = Path.Combine(Application.persistentDataPath, "Data");
             if (!keepData && Directory.Exists(data)) foreach (var file in Directory.GetFiles(data)) File.Delete(file);
             Assert(Scenes.Build(app), $"no scene '{app}'");

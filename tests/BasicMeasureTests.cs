@@ -276,7 +276,7 @@ namespace Tests
         private static void Press(ActionButton button, float thenWaitMs = 1000) => ClickOn(All<Button>(button).First(), thenWaitMs);
 
         [Fact]
-        public void EngineeringViewExcludesAPoint()
+        public void EngineeringViewExcludesReincludesAndResetsAPoint()
         {
             StartMeasuring();
             AppRun.Click("Smart Angle", 1500);
@@ -286,6 +286,9 @@ namespace Tests
                 MeasureHere();
             }
             var results = ResultsMeasurement.Instance;
+            // The outlier filter's own exclusions, made when the result was calculated.
+            var automatic = results.ActiveResult.ExcludedMeasurementPointIndexes;
+            var toggled = automatic.Contains(4) ? automatic.Where(i => i != 4).ToArray() : automatic.Append(4).OrderBy(i => i).ToArray();
 
             var views = Find<UI.Widgets.TopBar.TopBar>();
             ClickOn(All<VisualElement>(views).Where(e => e.ClassListContains("switch-items__option")).ElementAt(2), 1500);
@@ -293,14 +296,28 @@ namespace Tests
             Assert.NotNull(ev);
             var editing = All<APP.BasicAlignment.Screens.Measurements.EngineeringView.ControlEditing>(ev).Single();
             var buttons = All<ActionButton>(editing).ToArray(); // edit, back, save, reset RMSE
-            var point = All<VisualElement>(ev).First(e => e.ClassListContains("cell") && e.parent.GetType().Name == "MeasurementRowElement");
 
+            void Saved(int[] expected)
+            {
+                Until(() => results.ActiveResult.ExcludedMeasurementPointIndexes.SequenceEqual(expected));
+                AppRun.Wait(500); // the view takes the saved result (and unlocks editing) after the model has it
+                Assert.Equal(expected, results.ActiveResult.ExcludedMeasurementPointIndexes);
+                Assert.Equal(5 - expected.Length, results.ActiveResult.Measurements.CountM); // fitted without them
+            }
+            void ToggleFifthRow(int[] expected)
+            {
+                Press(buttons[0]); // the list's rows are made again in edit mode
+                ClickOn(All<VisualElement>(ev).Where(e => e.GetType().Name == "MeasurementRowElement").ElementAt(4)[1]); // its M cell
+                Press(buttons[2], 2000);
+                Saved(expected);
+            }
+
+            ToggleFifthRow(toggled);
+            ToggleFifthRow(automatic);
+            ToggleFifthRow(toggled);
             Press(buttons[0]);
-            ClickOn(point);
-            Press(buttons[2], 2000);
-            Until(() => results.ActiveResult.ExcludedMeasurementPointIndexes?.Length == 1);
-            Assert.Single(results.ActiveResult.ExcludedMeasurementPointIndexes);
-            Assert.Equal(4, results.ActiveResult.Measurements.CountM); // the result is fitted without it
+            Press(buttons[3], 2000);
+            Saved(automatic); // reset gives back the outlier filter's exclusions
         }
     }
 }

@@ -107,6 +107,8 @@ namespace Tests
             EngineLoop.MarkInput();
             AppRun.Wait(300);
             AppRun.Start("basic", keepData: true);
+            // Home enables Report once it has read the saved alignment.
+            Assert.True(WaitUntil(() => Host.HostConsole.Find("Report", e => e.enabledInHierarchy) != null));
             AssertHoldsResult(OpenReport(), result);
         }
 

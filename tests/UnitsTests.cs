@@ -1,7 +1,6 @@
 using System.Linq;
 using API;
 using API.SaveSystem;
-using Host;
 using Models;
 using UnityEngine;
 using Xunit;
@@ -11,18 +10,10 @@ namespace Tests
     /// <summary>Units, demo mode, saving and the licence rules, through the project's own models.</summary>
     public class UnitsTests
     {
-        /// <summary>The models a unit job needs, as the scene holds them, initialised as Bootstrap does.</summary>
+        /// <summary>The app as the host starts it; its MockDevices hold the two simulated units (battery 87 % and 92 %).</summary>
         private static Devices DevicesScene()
         {
-            foreach (var go in Scene.Objects.ToArray()) Object.Destroy(go);
-            var scene = new SceneBuilder("units");
-            var models = scene.Add("Models", "Models.Settings", "Models.Licenses", "Models.Devices", "Models.MockDevices");
-            var mock = models.GetComponent<MockDevices>();
-            SceneBuilder.Set(mock, "_vlm", new MockDevice { amplitude = 0.3f, phase = 30, battery = 64 });
-            SceneBuilder.Set(mock, "_vls", new MockDevice { amplitude = 0.2f, phase = 200, battery = 71 });
-            scene.Activate();
-            LicenseService.Instance.Initialize();
-            foreach (var model in models.GetComponents<UniMobModelMB>()) model.Initialize();
+            AppRun.Start("basic");
             return Devices.Instance;
         }
 
@@ -36,8 +27,8 @@ namespace Tests
             Assert.Equal(DeviceFirmwareVersion.Demo, devices.VLM.FirmwareVersion);
             Assert.Contains("DEMO-VLM01", devices.VLM.FormattedIDAndFirmware);
             Assert.Contains("DEMO-VLS01", devices.VLS.FormattedIDAndFirmware);
-            Assert.Equal(0.64, devices.VLM.Battery, 2);
-            Assert.Equal(0.71, devices.VLS.Battery, 2);
+            Assert.Equal(0.87, devices.VLM.Battery, 2);
+            Assert.Equal(0.92, devices.VLS.Battery, 2);
         }
 
         [Fact]
