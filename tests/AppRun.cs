@@ -15,8 +15,9 @@ namespace Tests
             Application.isQuitting = false;
             BluetoothUnits.Wire();
             foreach (var go in Scene.Objects.ToArray()) Object.Destroy(go);
-            // A restart: the previous run's file writes (on other threads) finish first.
-            if (keepData) System.Threading.Thread.Sleep(300);
+            // The previous run's save loops write their last pass, and those writes (on other threads) finish first.
+            HostConsole.RunFor(100);
+            System.Threading.Thread.Sleep(300);
             var data = Path.Combine(Application.persistentDataPath, "Data");
             if (!keepData && Directory.Exists(data)) foreach (var file in Directory.GetFiles(data)) File.Delete(file);
             Assert(Scenes.Build(app), $"no scene '{app}'");
