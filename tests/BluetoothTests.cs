@@ -31,6 +31,7 @@ namespace Tests
         public void ACommandTheUnitLeavesUnansweredTimesOut()
         {
             // A unit on the radio that takes writes and never answers.
+            BluetoothUnits.Wire();
             Environment.SetEnvironmentVariable(BleApiV2.PeripheralsVariable, "AA:BB:CC:00:00:01=VLM-0001");
             BleApiV2.SetPeripheralResponder((id, name, frame) => Task.FromResult<byte[]>(null));
             Assert.True(TestLoop.Run(() => UnitBleService.Instance.Initialize(default)).TryPick(out _, out var initFailure), initFailure?.Message);

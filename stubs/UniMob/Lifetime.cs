@@ -69,7 +69,7 @@ namespace UniMob
         }
     }
 
-    /// <summary>A behaviour whose Lifetime ends when it is destroyed.</summary>
+    /// <summary>A behaviour whose Lifetime ends when it is destroyed, also where an OnDestroy override skips the base.</summary>
     public class LifetimeMonoBehaviour : MonoBehaviour, ILifetimeScope
     {
         private readonly LifetimeController _lifetimeController = new LifetimeController();
@@ -78,6 +78,12 @@ namespace UniMob
 
         protected virtual void OnDestroy()
         {
+            _lifetimeController.Dispose();
+        }
+
+        internal override void CancelDestroyToken()
+        {
+            base.CancelDestroyToken();
             _lifetimeController.Dispose();
         }
     }

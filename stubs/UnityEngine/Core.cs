@@ -495,7 +495,7 @@ namespace UnityEngine
 
         public CancellationToken destroyCancellationToken => (_destroyCts ??= new CancellationTokenSource()).Token;
 
-        internal void CancelDestroyToken() => _destroyCts?.Cancel();
+        internal virtual void CancelDestroyToken() => _destroyCts?.Cancel();
 
         internal void ResetLifecycle()
         {
