@@ -116,10 +116,7 @@ namespace UnityEngine.UIElements
             set
             {
                 _panelSettings = value;
-                if (_root == null) return;
-                _panel.RemoveDocumentRoot(_root);
-                _panel = Panel.For(value);
-                _panel.AddDocumentRoot(_root, _sortingOrder);
+                Reattach();
             }
         }
 
@@ -142,10 +139,17 @@ namespace UnityEngine.UIElements
             set
             {
                 _sortingOrder = value;
-                if (_root == null) return;
-                _panel.RemoveDocumentRoot(_root);
-                _panel.AddDocumentRoot(_root, value);
+                Reattach();
             }
+        }
+
+        /// <summary>Moves a shown root to the panel of the current settings, at the current sorting order.</summary>
+        private void Reattach()
+        {
+            if (_root == null) return;
+            _panel.RemoveDocumentRoot(_root);
+            _panel = Panel.For(_panelSettings);
+            _panel.AddDocumentRoot(_root, _sortingOrder);
         }
 
         /// <summary>The document's root while it is enabled (null otherwise); built at first need.</summary>

@@ -62,16 +62,21 @@ namespace UnityEngine.UIElements
         /// <summary>Adds the document's top elements to target; each is built with its children before it is added.</summary>
         public void CloneTree(VisualElement target)
         {
-            if (_root == null) return;
-            foreach (var node in _root.Elements())
+            if (_root != null) AddChildren(target, _root);
+        }
+
+        /// <summary>Adds the node's child elements (and style sheets) to target.</summary>
+        private static void AddChildren(VisualElement target, XElement node)
+        {
+            foreach (var child in node.Elements())
             {
-                if (node.Name.LocalName == "Style")
+                if (child.Name.LocalName == "Style")
                 {
-                    AddStyle(target, node);
+                    AddStyle(target, child);
                     continue;
                 }
-                var element = Build(node);
-                if (element != null) target.Add(element);
+                var built = Build(child);
+                if (built != null) target.Add(built);
             }
         }
 
@@ -107,16 +112,7 @@ namespace UnityEngine.UIElements
                 if (attribute.IsNamespaceDeclaration) continue;
                 SetAttribute(element, attribute.Name.LocalName, attribute.Value);
             }
-            foreach (var child in node.Elements())
-            {
-                if (child.Name.LocalName == "Style")
-                {
-                    AddStyle(element, child);
-                    continue;
-                }
-                var built = Build(child);
-                if (built != null) element.Add(built);
-            }
+            AddChildren(element, node);
             return element;
         }
 

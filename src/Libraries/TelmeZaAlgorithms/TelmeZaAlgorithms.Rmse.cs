@@ -86,13 +86,10 @@ namespace Libraries.TelmeZaAlgorithms
             if (!CreateUnitFits(measurements, vlm, vls, correctValuesWithDistance).TryPick(out (UnitFit M, UnitFit S) fits, out Failure failure))
                 return failure;
 
-            if (!fits.M.Fit(null).TryPick(out double sigmaM, out failure))
+            if (!FitBoth(fits, null).TryPick(out var sigmas, out failure))
                 return failure;
 
-            if (!fits.S.Fit(null).TryPick(out double sigmaS, out failure))
-                return failure;
-
-            return (RoundSigma(sigmaM, digits), RoundSigma(sigmaS, digits));
+            return (RoundSigma(sigmas.M, digits), RoundSigma(sigmas.S, digits));
         }
 
         /// <summary>
@@ -118,11 +115,10 @@ namespace Libraries.TelmeZaAlgorithms
 
             for (int iteration = 0; iteration <= maxIterations; iteration++)
             {
-                if (!fits.M.Fit(excluded).TryPick(out sigmaM, out failure))
+                if (!FitBoth(fits, excluded).TryPick(out var sigmas, out failure))
                     return failure;
 
-                if (!fits.S.Fit(excluded).TryPick(out sigmaS, out failure))
-                    return failure;
+                (sigmaM, sigmaS) = sigmas;
 
                 if (iteration == maxIterations)
                     break;
@@ -174,10 +170,7 @@ namespace Libraries.TelmeZaAlgorithms
 
             var excluded = new HashSet<int>(alreadyExcluded ?? new HashSet<int>());
 
-            if (!fits.M.Fit(excluded).TryPick(out double sigmaM, out failure))
-                return failure;
-
-            if (!fits.S.Fit(excluded).TryPick(out double sigmaS, out failure))
+            if (!FitBoth(fits, excluded).TryPick(out var sigmas, out failure))
                 return failure;
 
             bool canExclude = Math.Min(fits.M.IncludedCount(excluded), fits.S.IncludedCount(excluded)) > minPoints;
@@ -194,17 +187,14 @@ namespace Libraries.TelmeZaAlgorithms
             }
 
             if (!best.HasValue)
-                return (excluded, RoundSigma(sigmaM, digits), RoundSigma(sigmaS, digits), false);
+                return (excluded, RoundSigma(sigmas.M, digits), RoundSigma(sigmas.S, digits), false);
 
             excluded.Add(best.Value.Index);
 
-            if (!fits.M.Fit(excluded).TryPick(out sigmaM, out failure))
+            if (!FitBoth(fits, excluded).TryPick(out sigmas, out failure))
                 return failure;
 
-            if (!fits.S.Fit(excluded).TryPick(out sigmaS, out failure))
-                return failure;
-
-            return (excluded, RoundSigma(sigmaM, digits), RoundSigma(sigmaS, digits), true);
+            return (excluded, RoundSigma(sigmas.M, digits), RoundSigma(sigmas.S, digits), true);
         }
 
         /// <summary>
@@ -278,6 +268,20 @@ namespace Libraries.TelmeZaAlgorithms
             return improves && standsOut && missesFit && keepsSignal
                 ? (bestCandidate.Index, bestCandidate.Sigma / sigma)
                 : null;
+        }
+
+        /// <summary>
+        /// Fits both units without the excluded points and gives their unrounded sigmas.
+        /// </summary>
+        private static VLResult<(double M, double S), Failure> FitBoth((UnitFit M, UnitFit S) fits, HashSet<int> excluded)
+        {
+            if (!fits.M.Fit(excluded).TryPick(out double sigmaM, out Failure failure))
+                return failure;
+
+            if (!fits.S.Fit(excluded).TryPick(out double sigmaS, out failure))
+                return failure;
+
+            return (sigmaM, sigmaS);
         }
 
         private static double RoundSigma(double sigma, int digits) =>
