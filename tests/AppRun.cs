@@ -40,6 +40,22 @@ namespace Tests
 
         public static void Wait(float ms) => HostConsole.RunFor(ms);
 
+        /// <summary>
+        /// Runs frames until the condition holds or the real-time bound passes (units, transitions and HTTP take
+        /// real time too); each step counts as input, as the console's `wait` does, so reactions see the frames.
+        /// </summary>
+        public static bool WaitUntil(System.Func<bool> condition, int boundMs = 20000)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && clock.ElapsedMilliseconds < boundMs)
+            {
+                EngineLoop.MarkInput();
+                HostConsole.RunFor(50);
+                System.Threading.Thread.Sleep(5);
+            }
+            return condition();
+        }
+
         private static void Assert(bool condition, string message)
         {
             if (!condition) throw new Xunit.Sdk.XunitException(message);

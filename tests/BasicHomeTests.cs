@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using API;
@@ -34,8 +33,7 @@ namespace Tests
             AppRun.Click("1. BBCC000002");
             AppRun.Click("Select the unit #2");
             AppRun.Click("Continue");
-            var clock = Stopwatch.StartNew();
-            while (!AppRun.Show().Contains("Units connected") && clock.Elapsed < TimeSpan.FromSeconds(20)) AppRun.Wait(100);
+            AppRun.WaitUntil(() => AppRun.Show().Contains("Units connected"));
             // The unit list slides away.
             AppRun.Wait(500);
         }

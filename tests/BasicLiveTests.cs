@@ -41,13 +41,8 @@ namespace Tests
         /// <summary>Runs frames until the condition holds (the units' replies may take real time), ten seconds at most.</summary>
         private static void WaitFor(System.Func<bool> condition)
         {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            do
-            {
-                AppRun.Wait(100);
-                System.Threading.Thread.Sleep(5);
-            }
-            while (!condition() && clock.ElapsedMilliseconds < 10000);
+            AppRun.Wait(100);
+            AppRun.WaitUntil(condition, 10000);
         }
 
         /// <summary>A tap on a 3D object as the console gives it, with the pointer pressed over it for the screen's raycast.</summary>

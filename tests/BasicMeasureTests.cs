@@ -21,24 +21,9 @@ namespace Tests
             dimensions.SetFieldValue(DimensionsFields.BetweenFeetM, 300);
             AppRun.Click("Continue");
             var screens = UnityEngine.Object.FindFirstObjectByType<APP.BasicAlignment.Screens.ScreenManager>();
-            Until(() => screens.CurrentState is APP.BasicAlignment.Screens.Setup.SetupScreen && !screens.IsTransition);
+            AppRun.WaitUntil(() => screens.CurrentState is APP.BasicAlignment.Screens.Setup.SetupScreen && !screens.IsTransition);
             AppRun.Click("Measure");
-            Until(() => AppRun.Show().Contains("\"New measurement\"") && !screens.IsTransition);
-        }
-
-        /// <summary>
-        /// Runs frames until the condition holds (units and transitions take real time too), at most 20 s;
-        /// each step counts as input, as the console's `wait` does, so reactions see the frames.
-        /// </summary>
-        private static void Until(System.Func<bool> condition)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && clock.ElapsedMilliseconds < 20000)
-            {
-                UnityEngine.EngineLoop.MarkInput();
-                AppRun.Wait(50);
-                System.Threading.Thread.Sleep(5);
-            }
+            AppRun.WaitUntil(() => AppRun.Show().Contains("\"New measurement\"") && !screens.IsTransition);
         }
 
         /// <summary>Turns the demo heads by 45° a press and waits until they get there (the demo turns them in real time).</summary>
@@ -49,7 +34,7 @@ namespace Tests
             {
                 Press(key);
             }
-            Until(() => System.Math.Abs(System.Math.IEEERemainder(Devices.Instance.VLM.Angle - target, 360)) < 0.05);
+            AppRun.WaitUntil(() => System.Math.Abs(System.Math.IEEERemainder(Devices.Instance.VLM.Angle - target, 360)) < 0.05);
             AppRun.Wait(300);
         }
 
@@ -63,9 +48,9 @@ namespace Tests
 
         private static void MeasureHere()
         {
-            Until(() => Find<APP.BasicAlignment.Screens.Measurements.MeasurementUI>() is { } ui && All<ActionButton>(ui).First(b => b.Text == "Measure").Enabled);
+            AppRun.WaitUntil(() => Find<APP.BasicAlignment.Screens.Measurements.MeasurementUI>() is { } ui && All<ActionButton>(ui).First(b => b.Text == "Measure").Enabled);
             AppRun.Click("Measure", 500);
-            Until(() => !Measurement.Instance.IsLoading);
+            AppRun.WaitUntil(() => !Measurement.Instance.IsLoading);
             AppRun.Wait(500);
         }
 
@@ -162,7 +147,7 @@ namespace Tests
                 AppRun.Wait(600);
             }
             AppRun.Click("Stop", 500);
-            Until(() => !Measurement.Instance.IsLoading);
+            AppRun.WaitUntil(() => !Measurement.Instance.IsLoading);
             return Measurement.Instance.Stage;
         }
 
@@ -246,7 +231,7 @@ namespace Tests
             AppRun.Click("Table", 2000);
             var recalculate = All<Button>(Find<APP.BasicAlignment.Screens.Measurements.MeasurementTable>()).First(b => b.ClassListContains("table__title-outdated-button"));
             ClickOn(recalculate, 2000);
-            Until(() => results.PrimaryResults.Values.Single().VerticalFissure != before);
+            AppRun.WaitUntil(() => results.PrimaryResults.Values.Single().VerticalFissure != before);
             Assert.Equal(before / 2, results.PrimaryResults.Values.Single().VerticalFissure, 0.011);
         }
 
@@ -299,7 +284,7 @@ namespace Tests
 
             void Saved(int[] expected)
             {
-                Until(() => results.ActiveResult.ExcludedMeasurementPointIndexes.SequenceEqual(expected));
+                AppRun.WaitUntil(() => results.ActiveResult.ExcludedMeasurementPointIndexes.SequenceEqual(expected));
                 AppRun.Wait(500); // the view takes the saved result (and unlocks editing) after the model has it
                 Assert.Equal(expected, results.ActiveResult.ExcludedMeasurementPointIndexes);
                 Assert.Equal(5 - expected.Length, results.ActiveResult.Measurements.CountM); // fitted without them

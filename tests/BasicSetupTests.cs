@@ -28,12 +28,7 @@ namespace Tests
 
         private static void WaitFor(System.Func<bool> condition)
         {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed.TotalSeconds < 30)
-            {
-                AppRun.Wait(100);
-                System.Threading.Thread.Sleep(10);
-            }
+            AppRun.WaitUntil(condition, 30000);
             AppRun.Wait(500);
         }
 

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Host;
 using Models;
@@ -76,17 +74,7 @@ namespace Tests
             Assert.Equal(300, (double)report["dims"]!["m1m2"]!);
         }
 
-        /// <summary>Runs frames until the condition holds or the real-time bound passes (HTTP runs off the main thread).</summary>
-        private static bool WaitUntil(Func<bool> condition, int boundMs = 10000)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.ElapsedMilliseconds < boundMs)
-            {
-                AppRun.Wait(20);
-                Thread.Sleep(5);
-            }
-            return condition();
-        }
+        private static bool WaitUntil(Func<bool> condition) => AppRun.WaitUntil(condition, 10000);
 
         /// <summary>Runs frames until the screen manager's transition ends (it takes further switches only then).</summary>
         private static void WaitForScreen()
