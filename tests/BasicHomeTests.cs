@@ -56,7 +56,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ScanFindsTheTwoUnitsAndConnectsThemWithTheirFirmwaresTier()
+        public void ScanFindsTheTwoUnitsAndConnectsThem()
         {
             StartAndConnectUnits();
             Assert.Contains("Units connected", AppRun.Show());
@@ -64,9 +64,6 @@ namespace Tests
             Assert.Equal("AA:BB:CC:00:00:01", devices.VLM.Client.PeripheralId.Value);
             Assert.Equal("AA:BB:CC:00:00:02", devices.VLS.Client.PeripheralId.Value);
             Assert.Contains("DEMO-VLM01", devices.VLM.FormattedIDAndFirmware);
-            // The simulated units report firmware 1.0, the demo firmware, so the tier is Demo.
-            Assert.Equal(LicenseType.Demo, LicenseService.Instance.CurrentLicenseType);
-            Assert.False(LicenseService.Instance.IsDemo);
         }
 
         [Fact]

@@ -130,27 +130,13 @@ namespace Tests
             Assert.Equal(without.HorizontalOffset, withThermal.HorizontalOffset, 6);
         }
 
-        /// <summary>A primary result from the demo units' vectors, made by the project's models (measuring is the measure job).</summary>
-        private static void AddPrimaryResult()
-        {
-            var units = Models.Settings.Instance.UnitType;
-            var equipment = Equipment();
-            var vlm = new Libraries.TelmeZaAlgorithms.MeasurementVector(0.35, 40 * System.Math.PI / 180, 0);
-            var vls = new Libraries.TelmeZaAlgorithms.MeasurementVector(0.22, 215 * System.Math.PI / 180, 0);
-            var result = Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms.CalculateMeasurementProjections(
-                Libraries.TelmeZaAlgorithms.TelmeZaAlgorithms.ConvertVectorsToProjections(vlm, vls), equipment, units);
-            var stored = Models.ResultMeasurement.FromMeasurementResult(result, true, (vlm, vls));
-            Models.ResultsMeasurement.Instance.AddResult(stored, Models.ResultsMeasurement.PhaseType.Primary);
-            Models.ResultsMeasurement.Instance.SelectResult(stored.Id);
-        }
-
-        /// <summary>A result first (the measure job's), then Measure, Results and Live alignment.</summary>
+        /// <summary>Demo, the dimensions, a Clock measurement, then Results and Live alignment with the heads at 12 o'clock.</summary>
         private static void StartLive()
         {
-            StartDemoWithDimensions();
-            AddPrimaryResult();
-            AppRun.Click("Measure", 1500);
-            Settle<APP.BasicAlignment.Screens.Measurements.MeasurementScreen>();
+            BasicMeasureTests.StartMeasuring();
+            BasicMeasureTests.MeasureClock();
+            // Back from 3 to 12 o'clock: live alignment starts in the vertical plane.
+            BasicMeasureTests.Turn("LeftArrow", 2);
             AppRun.Click("Results", 1500);
             Settle<APP.BasicAlignment.Screens.Results.ResultsScreen>();
             AppRun.Click("Live alignment", 6000);

@@ -10,7 +10,7 @@ namespace Tests
     public class BasicMeasureTests
     {
         /// <summary>Demo, the dimensions (set on the model: the dimensions screen is another job), Continue, Measure.</summary>
-        private static void StartMeasuring()
+        internal static void StartMeasuring()
         {
             AppRun.Start("basic");
             AppRun.Click("Demo");
@@ -27,7 +27,7 @@ namespace Tests
         }
 
         /// <summary>Turns the demo heads by 45° a press and waits until they get there (the demo turns them in real time).</summary>
-        private static void Turn(string key, int presses)
+        internal static void Turn(string key, int presses)
         {
             var target = Devices.Instance.VLM.Angle + (key == "LeftArrow" ? -45 : 45) * presses;
             for (var i = 0; i < presses; i++)
@@ -54,7 +54,7 @@ namespace Tests
             AppRun.Wait(500);
         }
 
-        private static void MeasureClock()
+        internal static void MeasureClock()
         {
             // To 9 o'clock (270°) from where the heads are.
             var presses = (int)System.Math.Round(((Devices.Instance.VLM.Angle - 270) % 360 + 360) % 360 / 45);

@@ -1,3 +1,5 @@
+using Host;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Tests
@@ -5,20 +7,18 @@ namespace Tests
     /// <summary>The Calibration controls' example, started through the host's scene.</summary>
     public class CalibrationTests
     {
+        private static bool ConnectEnabled() =>
+            HostConsole.Find("HeadSelection").Q<Button>().enabledInHierarchy;
+
         [Fact]
-        public void ShowsEachControlWithItsTexts()
+        public void SelectingAHeadEnablesConnectAndDeselectingDisablesIt()
         {
             AppRun.Start("calibration");
-            var screen = AppRun.Show();
-            foreach (var control in new[] { "CalibrationStatus", "Modal", "ErrorModal", "HeadSelection",
-                         "SerialPortSelection", "ProcessControlButton", "Settings" })
-            {
-                Assert.Contains($"{control} #{control}", screen);
-            }
-            Assert.Contains("\"Inclinometer\"", screen);
-            Assert.Contains("\"Error: Timeout\"", screen);
-            Assert.Contains("\"Select a head\"", screen);
-            Assert.Contains("\"1. Auto\"", screen);
+            Assert.False(ConnectEnabled());
+            AppRun.Click("1. VLM: BBCC000001");
+            Assert.True(ConnectEnabled());
+            AppRun.Click("1. VLM: BBCC000001");
+            Assert.False(ConnectEnabled());
         }
     }
 }

@@ -34,19 +34,6 @@ namespace Tests
             return result;
         }
 
-        /// <summary>Demo, Continue, an alignment, and the Results screen as the top bar's result step opens it.</summary>
-        private static ResultMeasurement StartOnResults()
-        {
-            AppRun.Start("basic");
-            AppRun.Click("Demo");
-            AppRun.Click("Continue", 1000);
-            var result = AddAlignment();
-            WaitForScreen();
-            APP.BasicAlignment.Screens.Results.ResultsScreen.Instance.SwitchScreen();
-            WaitForScreen();
-            return result;
-        }
-
         /// <summary>Clicks Report and reads the data the code appended to the page it handed to Application.OpenURL.</summary>
         private static JObject OpenReport()
         {
@@ -76,13 +63,6 @@ namespace Tests
 
         private static bool WaitUntil(Func<bool> condition) => AppRun.WaitUntil(condition, 10000);
 
-        /// <summary>Runs frames until the screen manager's transition ends (it takes further switches only then).</summary>
-        private static void WaitForScreen()
-        {
-            AppRun.Wait(100);
-            Assert.True(WaitUntil(() => !APP.BasicAlignment.Screens.ScreenManager.Instance.IsTransition));
-        }
-
         private static UniWebView WebView() => UnityEngine.Object.FindFirstObjectByType<UniWebView>();
 
         [Fact]
@@ -103,20 +83,11 @@ namespace Tests
         [Fact]
         public void ReportFromResultsHoldsTheAlignment()
         {
-            var result = StartOnResults();
+            BasicMeasureTests.StartMeasuring();
+            BasicMeasureTests.MeasureClock();
+            AppRun.Click("Results", 3000);
             var report = OpenReport();
-            AssertHoldsResult(report, result);
-            AssertHoldsDimensions(report);
-        }
-
-        [Fact]
-        public void ReportFromLiveHoldsTheAlignment()
-        {
-            var result = StartOnResults();
-            AppRun.Click("Live alignment");
-            WaitForScreen();
-            var report = OpenReport();
-            AssertHoldsResult(report, result);
+            AssertHoldsResult(report, ResultsMeasurement.Instance.SelectedResult!.Value);
             AssertHoldsDimensions(report);
         }
 

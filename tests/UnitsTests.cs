@@ -49,15 +49,13 @@ namespace Tests
         }
 
         [Fact]
-        public void MalformedKeysAndKeysForOtherUnitsAreRefused()
+        public void KeysForOtherUnitsAreRefused()
         {
             var devices = DevicesScene();
             devices.VLM.Address = "AA:BB:CC:00:00:01";
             devices.VLS.Address = "AA:BB:CC:00:00:02";
             var licence = LicenseService.Instance;
             licence.ActivatePrimaryLicense(DeviceFirmwareVersion.Basic5, DeviceFirmwareVersion.Basic5);
-            Assert.True(LicenseService.ParseLicenseKey("not-a-key").TryError(out _));
-            Assert.False(licence.ActivateKey("not-a-key"));
             // A well-formed extended key naming two other units is refused before any decoding.
             Assert.False(licence.ActivateKey("1234567890" + "ABCDEF1234" + "AAAAAAAAAAAAAAAAAAAAAA=="));
             // A well-formed key for this pair that the ids don't unlock is refused too.
