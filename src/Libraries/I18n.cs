@@ -26,7 +26,21 @@ namespace Libraries
 
         private static Languages _language = Languages.EN;
 
-        public static Localization Current { get; private set; } = new();
+        private static Localization _current;
+
+        /// <summary>
+        /// Loads the saved language on its first read, so elements built before
+        /// <see cref="Initialize"/> runs get their texts too.
+        /// </summary>
+        public static Localization Current
+        {
+            get
+            {
+                if (_current == null) Initialize();
+                return _current;
+            }
+            private set => _current = value;
+        }
 
         /// <summary>
         /// The language of <see cref="Current"/>.
