@@ -124,7 +124,9 @@ namespace Host
             var columns = scene.Add("HeightColumns", results.transform, "APP.Geometry.Screens.Result.HeightColumnVisualizer");
             scene.Add("ValueGrid", columns.transform, "APP.Geometry.Screens.Result.ResultYAxisGrid");
             SceneBuilder.Set(SceneBuilder.Get(columns, "APP.Geometry.Screens.Result.HeightColumnVisualizer"), "_cam", Orbit("ResultCamera"));
-            var surface = scene.Add("SurfaceChart", results.transform, "APP.Geometry.Screens.Result.SurfaceChartVisualizer");
+            var surface = scene.Add("SurfaceChart", results.transform, "UnityEngine.MeshFilter", "UnityEngine.MeshRenderer",
+                "APP.Geometry.Screens.Result.SurfaceChartVisualizer");
+            surface.GetComponent<MeshRenderer>().sharedMaterial = lit;
             SceneBuilder.Set(SceneBuilder.Get(surface, "APP.Geometry.Screens.Result.SurfaceChartVisualizer"), "_cam", Orbit("SurfaceCamera"));
             columns.SetActive(false);
             surface.SetActive(false);

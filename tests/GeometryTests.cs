@@ -137,6 +137,32 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSurfaceChartIsAMeshOfTheResiduals()
+        {
+            StartDemo();
+            Scene.RunContextMenu("Create a fake geometry data for testing");
+            ToResult();
+            ClickClass("switch-items__option", 1);
+            var surface = FindObject<SurfaceChartVisualizer>();
+            var mesh = surface.GetComponent<MeshFilter>().sharedMesh;
+            var before = mesh.vertices;
+            var y0 = surface.transform.InverseTransformPoint(FlatnessView.Instance.PointsGrid[0][0].Position).y;
+            var scale = 0.15f / ResultModel.Instance.Result.Max;
+            Assert.Equal((25, 16 * 6), (before.Length, mesh.triangles.Length));
+            Assert.All(Residuals().Select((r, i) => (r, i)), p => Assert.Equal(p.r * scale, before[p.i].y - y0, 4));
+
+            // C3 measured again with the heads turned gives other residuals and another surface.
+            AppRun.Click("Back", 1500);
+            Tap("C3");
+            AppRun.Wait(1000);
+            Assert.True(HostConsole.Key("LeftArrow"));
+            AppRun.Click("New measurement", 100);
+            AppRun.WaitUntil(() => MeasurementModel.Instance.MeasuringProgress == 0);
+            AppRun.Click("Results", 3000);
+            Assert.NotEqual(before.Select(v => v.y), mesh.vertices.Select(v => v.y));
+        }
+
+        [Fact]
         public void CustomBasePointsRefuseACollinearPick()
         {
             StartDemo();
@@ -163,6 +189,7 @@ namespace Tests
             var excellentBefore = CountClass("tolerance-status--excellent");
 
             AppRun.Click("Tolerances", 500);
+            Assert.Contains("\"Enter the tolerance\"", AppRun.Show());
             AppRun.Click("Cancel");
             Type("2");
             AppRun.Wait(500);

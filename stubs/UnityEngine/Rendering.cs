@@ -244,6 +244,29 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
 
+        public void Clear()
+        {
+            vertices = new Vector3[0];
+            normals = new Vector3[0];
+            uv = new Vector2[0];
+            triangles = new int[0];
+        }
+
+        /// <summary>Each vertex's normal: the normalized sum of its triangles' face normals (clockwise is the front).</summary>
+        public void RecalculateNormals()
+        {
+            var sums = new Vector3[vertices.Length];
+            for (var i = 0; i + 2 < triangles.Length; i += 3)
+            {
+                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
+                var n = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
+                sums[a] += n;
+                sums[b] += n;
+                sums[c] += n;
+            }
+            normals = sums.Select(n => n.normalized).ToArray();
+        }
+
         public void RecalculateBounds()
         {
             if (vertices.Length == 0)
