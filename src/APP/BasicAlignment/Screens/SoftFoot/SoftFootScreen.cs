@@ -87,7 +87,7 @@ namespace APP.BasicAlignment.Screens.SoftFoot
         {
             // The exit callback makes the motor see-through only while no foot is selected.
             _validateTargetDevicesRotation.Activate(0,
-                                                    35,
+                                                    10,
                                                     isBindingHeadsToDevices: true,
                                                     isTransparentMotor: true,
                                                     onExit: () => { MeasuringStandView.Instance.SetTransparentMotor(!Model.ActiveFoot.HasValue); });
