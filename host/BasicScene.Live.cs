@@ -73,7 +73,7 @@ namespace Host
                     SceneBuilder.Set(marker, "_icon", icon.GetComponent<SpriteRenderer>());
                     SceneBuilder.Set(marker, "_border", border.GetComponent<SpriteRenderer>());
                     SceneBuilder.Set(marker, "_value", value.GetComponent<TextMeshPro>());
-                    SceneBuilder.Set(marker, "_cam", cam.GetComponent<CinemachineVirtualCamera>());
+                    SceneBuilder.Set(marker, "_cam", Idle(cam));
                     feet.SetValue(marker, i);
                 }
                 SceneBuilder.Set(screen, "_views", softFootViews);

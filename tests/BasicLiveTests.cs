@@ -97,6 +97,19 @@ namespace Tests
             Assert.Equal(lift.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
                 marker.GetComponentInChildren<TMPro.TextMeshPro>().text);
             Assert.Null(softFoot.Feet[0]);
+
+            // Confirmed and left: the panel goes once the camera is back on Setup; a second visit confirms foot 3.
+            AppRun.Click(".confirm-soft-foot__confirm");
+            AppRun.Click("Back", 3000);
+            Assert.Null(HostConsole.Find(".container-confirm-soft-foot"));
+            AppRun.Click("Soft foot", 1500);
+            Settle<APP.BasicAlignment.Screens.SoftFoot.SoftFootScreen>();
+            AppRun.Wait(1000);
+            Tap("3FootCorrection");
+            AppRun.Wait(2500);
+            Assert.Equal(3, softFoot.ActiveFoot);
+            AppRun.Click(".confirm-soft-foot__confirm");
+            Assert.Null(softFoot.ActiveFoot);
         }
 
         /// <summary>What the result calculation is given (MeasurementSetup.ToEquipmentParameters is internal).</summary>

@@ -1,7 +1,8 @@
 // Stand-in for Cinemachine 2 (namespace Cinemachine): virtual cameras keep their priority, lens and
 // orbit axis as set, and the brain makes the highest-priority enabled virtual camera live (on a
-// tie, the one enabled last), raising m_CameraActivatedEvent when that changes. Changes are cuts,
-// so the brain never blends. Nothing is rendered.
+// tie, the one enabled last), raising m_CameraActivatedEvent when that changes. A change from one
+// live camera to another blends over Cinemachine's default blend time (2 s of game time; a change
+// during a blend starts a new one); the first camera is a cut. Nothing is rendered.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -73,8 +74,11 @@ namespace Cinemachine
 
     public class CinemachineBlend
     {
-        public bool IsComplete => true;
-        public float BlendWeight => 1f;
+        internal float Duration;
+        internal float TimeInBlend;
+
+        public bool IsComplete => TimeInBlend >= Duration;
+        public float BlendWeight => Mathf.Clamp01(TimeInBlend / Duration);
     }
 
     public class CinemachineBrain : MonoBehaviour
@@ -97,13 +101,18 @@ namespace Cinemachine
 
         public ICinemachineCamera ActiveVirtualCamera { get; private set; }
 
-        /// <summary>Always null: camera changes are cuts.</summary>
-        public CinemachineBlend ActiveBlend => null;
+        /// <summary>Cinemachine's default blend time, in seconds.</summary>
+        private const float DefaultBlendTime = 2f;
+        private CinemachineBlend _blend;
+
+        /// <summary>The blend to the live camera while it runs, else null.</summary>
+        public CinemachineBlend ActiveBlend => _blend != null && !_blend.IsComplete ? _blend : null;
 
         public bool IsBlending => ActiveBlend != null;
 
         private void LateUpdate()
         {
+            if (_blend != null) _blend.TimeInBlend += Time.deltaTime;
             CinemachineVirtualCameraBase live = null;
             foreach (var camera in CinemachineVirtualCameraBase.Enabled)
             {
@@ -112,6 +121,7 @@ namespace Cinemachine
             if (ReferenceEquals(live, ActiveVirtualCamera)) return;
             var previous = ActiveVirtualCamera;
             ActiveVirtualCamera = live;
+            _blend = previous != null && live != null ? new CinemachineBlend { Duration = DefaultBlendTime } : null;
             m_CameraActivatedEvent.Invoke(live, previous);
         }
     }
