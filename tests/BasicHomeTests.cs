@@ -10,6 +10,7 @@ using Libraries;
 using Libraries.TelmeZaAlgorithms;
 using Models;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Tests
@@ -67,6 +68,20 @@ namespace Tests
             // The simulated units report firmware 1.0, the demo firmware, so the tier is Demo.
             Assert.Equal(LicenseType.Demo, LicenseService.Instance.CurrentLicenseType);
             Assert.False(LicenseService.Instance.IsDemo);
+        }
+
+        [Fact]
+        public void ConnectedUnitsAreMarkedRecentOnTheNextStart()
+        {
+            StartAndConnectUnits(peripherals: StandInUnits + ",AA:BB:CC:00:00:03=VLM-0003");
+            UnitBleService.Instance.ShutdownImmediate();
+            AppRun.Start("basic", keepData: true);
+            AppRun.Wait(1000);
+            string Recent(int nth) => HostConsole.Find($".list-item__item-recently #{nth}")?.parent.Q<Label>().text;
+            Assert.Equal("1. BBCC000001", Recent(1));
+            Assert.Equal("1. BBCC000002", Recent(2));
+            Assert.Null(Recent(3));
+            Assert.NotNull(HostConsole.Find("2. BBCC000003"));
         }
 
         [Fact]

@@ -133,6 +133,7 @@ namespace APP.BasicAlignment.Screens.Home
 			this._homeUI?.SetStatus(connectResult ? HomeUI.Status.SUCCESS : HomeUI.Status.ERROR);
 			if (IsReady)
 			{
+				Settings.Instance.SavedAddresses = (vlmAddress, vlsAddress);
 				var devices = Devices.Instance;
 				LicenseService.Instance.ActivatePrimaryLicense(devices.VLM.FirmwareVersion, devices.VLS.FirmwareVersion).TryPick(out _, out _);
 				LicenseService.Instance.ActivateKey(null);
