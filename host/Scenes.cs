@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using UnityEngine.SceneManagement;
 
 namespace Host
 {
@@ -13,10 +14,12 @@ namespace Host
             ["calibration"] = BuildCalibration,
         };
 
+        /// <summary>Loads the app's scene through the SceneManager stand-in, which calls back here to build it (again when the app reloads it).</summary>
         public static bool Build(string app)
         {
-            if (!_builders.TryGetValue(app, out var build)) return false;
-            build();
+            if (!_builders.ContainsKey(app)) return false;
+            SceneManager.Builder = name => _builders[name]();
+            SceneManager.LoadScene(app);
             return true;
         }
     }

@@ -150,11 +150,31 @@ namespace Tests
                 // The choice is written in the background; the next start reads it.
                 var saved = System.IO.Path.Combine(Application.persistentDataPath, "Data", "language.txt");
                 System.Threading.SpinWait.SpinUntil(() => System.IO.File.Exists(saved) && System.IO.File.ReadAllText(saved).Contains("ES"), 3000);
-                // Texts on screen keep their language until built again: the next start builds Home in Spanish.
+                // The next start builds Home in Spanish too.
                 AppRun.Start("basic", keepData: true);
                 var screen = AppRun.Show();
                 Assert.Contains("\"Nueva alineación\"", screen);
                 Assert.Contains("\"Español\"", screen);
+            }
+            finally
+            {
+                TestLoop.Run(() => I18n.ChangeLanguage(I18n.Languages.EN));
+            }
+        }
+
+        [Fact]
+        public void ChosenLanguageIsShownAtOnce()
+        {
+            AppRun.Start("basic");
+            AppRun.Click("English");
+            AppRun.Click(".ES");
+            try
+            {
+                Assert.True(AppRun.WaitUntil(() => AppRun.Show().Contains("\"Nueva alineación\"")), AppRun.Show());
+                Assert.Contains("\"Español\"", AppRun.Show());
+                AppRun.Click("Español");
+                AppRun.Click(".EN");
+                Assert.True(AppRun.WaitUntil(() => AppRun.Show().Contains("\"New alignment\"")), AppRun.Show());
             }
             finally
             {

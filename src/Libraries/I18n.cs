@@ -3,6 +3,7 @@ using API.SaveSystem;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Libraries
 {
@@ -48,13 +49,14 @@ namespace Libraries
         }
 
         /// <summary>
-        /// Switches <see cref="Current"/> at once, then saves the choice. Texts already on screen
-        /// keep their language until they are built again.
+        /// Switches <see cref="Current"/> at once, saves the choice, then loads the active scene
+        /// again so every screen is built in the new language.
         /// </summary>
         public static async UniTask ChangeLanguage(Languages language)
         {
             Load(language);
             await SaveSystem.SaveAsync(new LanguageDto { language = language.ToString() }, SAVE_NAME);
+            SceneManager.LoadScene(SceneManager.GetActiveScene().name);
         }
 
         /// <summary>

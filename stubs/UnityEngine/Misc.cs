@@ -1,11 +1,12 @@
 // Stand-in for small parts of Unity outside the core: UnityEngine.Rendering (IndexFormat,
 // ShadowCastingMode, RenderQueue, BlendMode), UnityEngine.U2D (SpriteAtlas), UnityEngine.Serialization
-// (FormerlySerializedAs), UnityEngine.SceneManagement (SceneManager), UnityEngine.Device
-// (Application), Unity.Collections.LowLevel.Unsafe (UnsafeUtility) and UnityEngine.TextAnchor, which
-// UI Toolkit styles take. Several are only imported (or aliased) by the code, never used: those
-// namespaces hold one empty type so that they exist.
+// (FormerlySerializedAs), UnityEngine.SceneManagement (Scene, SceneManager: loading a scene again),
+// UnityEngine.Device (Application), Unity.Collections.LowLevel.Unsafe (UnsafeUtility) and
+// UnityEngine.TextAnchor, which UI Toolkit styles take. Several are only imported (or aliased) by the
+// code, never used: those namespaces hold one empty type so that they exist.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -58,7 +59,33 @@ namespace UnityEngine.Serialization
 
 namespace UnityEngine.SceneManagement
 {
-    public static class SceneManager { }
+    public struct Scene
+    {
+        public Scene(string name) => this.name = name;
+
+        public string name { get; }
+    }
+
+    /// <summary>
+    /// One scene at a time: loading a scene destroys the loaded scene's objects, then the host's builder
+    /// makes the named scene (Unity reads its scene file), whose objects wake.
+    /// </summary>
+    public static class SceneManager
+    {
+        /// <summary>Builds a scene's objects by the scene's name; the host sets it (none in a test without a scene).</summary>
+        public static Action<string> Builder;
+
+        private static Scene _active;
+
+        public static Scene GetActiveScene() => _active;
+
+        public static void LoadScene(string sceneName)
+        {
+            foreach (var go in UnityEngine.Scene.Objects.ToArray()) Object.Destroy(go);
+            _active = new Scene(sceneName);
+            Builder?.Invoke(sceneName);
+        }
+    }
 }
 
 namespace UnityEngine.Device
