@@ -10,6 +10,7 @@ using Libraries;
 using Libraries.TelmeZaAlgorithms;
 using Models;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Tests
@@ -64,6 +65,20 @@ namespace Tests
             Assert.Equal("AA:BB:CC:00:00:01", devices.VLM.Client.PeripheralId.Value);
             Assert.Equal("AA:BB:CC:00:00:02", devices.VLS.Client.PeripheralId.Value);
             Assert.Contains("DEMO-VLM01", devices.VLM.FormattedIDAndFirmware);
+        }
+
+        [Fact]
+        public void ConnectedUnitsAreMarkedRecentOnTheNextStart()
+        {
+            StartAndConnectUnits(peripherals: StandInUnits + ",AA:BB:CC:00:00:03=VLM-0003");
+            UnitBleService.Instance.ShutdownImmediate();
+            AppRun.Start("basic", keepData: true);
+            AppRun.Wait(1000);
+            string Recent(int nth) => HostConsole.Find($".list-item__item-recently #{nth}")?.parent.Q<Label>().text;
+            Assert.Equal("1. BBCC000001", Recent(1));
+            Assert.Equal("1. BBCC000002", Recent(2));
+            Assert.Null(Recent(3));
+            Assert.NotNull(HostConsole.Find("2. BBCC000003"));
         }
 
         [Fact]
@@ -132,11 +147,31 @@ namespace Tests
                 // The choice is written in the background; the next start reads it.
                 var saved = System.IO.Path.Combine(Application.persistentDataPath, "Data", "language.txt");
                 System.Threading.SpinWait.SpinUntil(() => System.IO.File.Exists(saved) && System.IO.File.ReadAllText(saved).Contains("ES"), 3000);
-                // Texts on screen keep their language until built again: the next start builds Home in Spanish.
+                // The next start builds Home in Spanish too.
                 AppRun.Start("basic", keepData: true);
                 var screen = AppRun.Show();
                 Assert.Contains("\"Nueva alineación\"", screen);
                 Assert.Contains("\"Español\"", screen);
+            }
+            finally
+            {
+                TestLoop.Run(() => I18n.ChangeLanguage(I18n.Languages.EN));
+            }
+        }
+
+        [Fact]
+        public void ChosenLanguageIsShownAtOnce()
+        {
+            AppRun.Start("basic");
+            AppRun.Click("English");
+            AppRun.Click(".ES");
+            try
+            {
+                Assert.True(AppRun.WaitUntil(() => AppRun.Show().Contains("\"Nueva alineación\"")), AppRun.Show());
+                Assert.Contains("\"Español\"", AppRun.Show());
+                AppRun.Click("Español");
+                AppRun.Click(".EN");
+                Assert.True(AppRun.WaitUntil(() => AppRun.Show().Contains("\"New alignment\"")), AppRun.Show());
             }
             finally
             {
