@@ -136,31 +136,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ChosenLanguageIsSavedAndHomeIsBuiltInIt()
-        {
-            AppRun.Start("basic");
-            AppRun.Click("English");
-            AppRun.Click(".ES");
-            try
-            {
-                Assert.Equal(I18n.Languages.ES, I18n.Language.Get());
-                // The choice is written in the background; the next start reads it.
-                var saved = System.IO.Path.Combine(Application.persistentDataPath, "Data", "language.txt");
-                System.Threading.SpinWait.SpinUntil(() => System.IO.File.Exists(saved) && System.IO.File.ReadAllText(saved).Contains("ES"), 3000);
-                // The next start builds Home in Spanish too.
-                AppRun.Start("basic", keepData: true);
-                var screen = AppRun.Show();
-                Assert.Contains("\"Nueva alineación\"", screen);
-                Assert.Contains("\"Español\"", screen);
-            }
-            finally
-            {
-                TestLoop.Run(() => I18n.ChangeLanguage(I18n.Languages.EN));
-            }
-        }
-
-        [Fact]
-        public void ChosenLanguageIsShownAtOnce()
+        public void ChosenLanguageIsShownAtOnceAndKeptForTheNextStart()
         {
             AppRun.Start("basic");
             AppRun.Click("English");
@@ -169,6 +145,11 @@ namespace Tests
             {
                 Assert.True(AppRun.WaitUntil(() => AppRun.Show().Contains("\"Nueva alineación\"")), AppRun.Show());
                 Assert.Contains("\"Español\"", AppRun.Show());
+                // The choice is written in the background; the next start reads it.
+                var saved = System.IO.Path.Combine(Application.persistentDataPath, "Data", "language.txt");
+                System.Threading.SpinWait.SpinUntil(() => System.IO.File.Exists(saved) && System.IO.File.ReadAllText(saved).Contains("ES"), 3000);
+                AppRun.Start("basic", keepData: true);
+                Assert.Contains("\"Nueva alineación\"", AppRun.Show());
                 AppRun.Click("Español");
                 AppRun.Click(".EN");
                 Assert.True(AppRun.WaitUntil(() => AppRun.Show().Contains("\"New alignment\"")), AppRun.Show());

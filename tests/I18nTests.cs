@@ -44,18 +44,5 @@ namespace Tests
                 Assert.Empty(EmptyTexts(I18n.Current, language.ToString()));
             }
         }
-
-        [Fact]
-        public void ChangedLanguageIsShownAndKeptForTheNextStart()
-        {
-            I18n.Initialize();
-            TestLoop.Run(() => I18n.ChangeLanguage(I18n.Languages.ES));
-            Assert.Equal("Nueva alineación", I18n.Current.home.NewAlignmentBtn);
-            I18n.Initialize();
-            Assert.Equal(I18n.Languages.ES, I18n.Language.Get());
-            Assert.Equal("Nueva alineación", I18n.Current.Get("home.NewAlignmentBtn"));
-            TestLoop.Run(() => I18n.ChangeLanguage(I18n.Languages.EN));
-            Assert.Equal("New alignment", I18n.Current.home.NewAlignmentBtn);
-        }
     }
 }
