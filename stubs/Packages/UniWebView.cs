@@ -105,6 +105,8 @@ public class UniWebView : MonoBehaviour
     /// <summary>Delivers a message as if the page had opened the given uniwebview:// address (host hook).</summary>
     public void ReceiveMessage(string rawMessage)
     {
-        OnMessageReceived?.Invoke(this, new UniWebViewMessage(rawMessage));
+        // As in Unity, a handler's exception is logged and the frame goes on.
+        try { OnMessageReceived?.Invoke(this, new UniWebViewMessage(rawMessage)); }
+        catch (Exception e) { Debug.LogException(e); }
     }
 }

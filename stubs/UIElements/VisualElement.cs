@@ -89,7 +89,9 @@ namespace UnityEngine.UIElements
             {
                 if (evt.isImmediatePropagationStopped) return;
                 if (r.EventType != type || r.Phase != phase || !_callbacks.Contains(r)) continue;
-                r.Invoke(evt);
+                // As in Unity, a callback's exception is logged and the dispatch goes on.
+                try { r.Invoke(evt); }
+                catch (Exception e) { Debug.LogException(e); }
             }
         }
     }
