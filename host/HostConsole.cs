@@ -171,15 +171,14 @@ namespace Host
         {
             var target = Find(nameOrText, e => e.enabledInHierarchy);
             if (target == null) return false;
-            // A caption beside its button (an action button's label) stands for that button.
-            if (!InButton(target) && (target.Q<Button>() ?? target.parent?.Q<Button>()) is Button beside) target = beside;
+            // An action button's caption (or the action button itself) stands for its button; a disabled one takes no click.
+            if ((target as ActionButton ?? target.parent as ActionButton)?.Q<Button>() is Button own) target = own;
+            if (!target.enabledInHierarchy) return false;
             using (var down = PointerDownEvent.GetPooled()) { down.target = target; target.SendEvent(down); }
             using (var up = PointerUpEvent.GetPooled()) { up.target = target; target.SendEvent(up); }
             using (var click = ClickEvent.GetPooled()) { click.target = target; target.SendEvent(click); }
             return true;
         }
-
-        private static bool InButton(VisualElement e) => e != null && (e is Button || InButton(e.parent));
 
         public static bool Set(string name, string value)
         {
@@ -192,6 +191,7 @@ namespace Host
         {
             if (!Enum.TryParse<Key>(key, true, out var parsed)) return false;
             Keyboard.current.Press(parsed);
+            BluetoothUnits.Turn(parsed);
             return true;
         }
 

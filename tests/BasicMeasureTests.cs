@@ -54,7 +54,7 @@ namespace Tests
             AppRun.Wait(500);
         }
 
-        private static void MeasureClock()
+        internal static void MeasureClock()
         {
             // To 9 o'clock (270°) from where the heads are.
             var presses = (int)System.Math.Round(((Devices.Instance.VLM.Angle - 270) % 360 + 360) % 360 / 45);
@@ -90,8 +90,8 @@ namespace Tests
         public void ClockMeasuresAtNineTwelveAndThreeFromTheDemoUnits()
         {
             StartMeasuring();
-            // Heads at 12 o'clock, not at 9: the measure button stays off and nothing is measured.
-            AppRun.Click("Measure", 500);
+            // Heads at 12 o'clock, not at 9: the measure button stays off and takes no click.
+            Assert.False(Host.HostConsole.Click("Measure"));
             Assert.Equal(0, Measurement.Instance.CurrentStep);
 
             MeasureClock();
@@ -256,6 +256,22 @@ namespace Tests
             // A 1 mm shim under one foot: that foot's predicted correction moves by 1 mm, the others stay.
             var changed = double.Parse(fields.Except(predicted).Single(), CultureInfo.InvariantCulture);
             Assert.Equal(1.0, System.Math.Abs(changed - double.Parse(predicted.Except(fields).Single(), CultureInfo.InvariantCulture)), 3);
+        }
+
+        [Fact]
+        public void AClickOnAVirtualAlignmentFieldTakesTheTypedShim()
+        {
+            StartMeasuring();
+            MeasureClock();
+            AppRun.Click("Results", 3000);
+            AppRun.Click("Virtual alignment", 1000);
+            string Corrections() => string.Join(" ", All<Screens.Results.UI.CorrectionField>(Find<Screens.Results.UI.ResultsUI>()).Select(f => f.text));
+            var before = Corrections();
+            AppRun.Click(".virtual-alignment__field", 100);
+            foreach (var key in new[] { "Num0", "Point", "Num3", "Num2" }) AppRun.Click(key, 50);
+            AppRun.Click("Confirm", 1000);
+            Assert.Contains("Label \"0.32\"", AppRun.Show());
+            Assert.NotEqual(before, Corrections());
         }
 
         private static void Press(ActionButton button, float thenWaitMs = 1000) => ClickOn(All<Button>(button).First(), thenWaitMs);
