@@ -75,6 +75,20 @@ namespace Host
             return AnswerUnit(mock, frame).AsTask();
         }
 
+        /// <summary>
+        /// The units' own turning, outside demo mode: each arrow key press turns both heads by 45°, as
+        /// MockDevices.Update does while its object is active (demo mode).
+        /// </summary>
+        public static void Turn(UnityEngine.InputSystem.Key key)
+        {
+            var mock = UnityEngine.Object.FindFirstObjectByType<MockDevices>(UnityEngine.FindObjectsInactive.Include);
+            if (mock == null || mock.gameObject.activeInHierarchy) return;
+            var step = key == UnityEngine.InputSystem.Key.LeftArrow ? -45 : key == UnityEngine.InputSystem.Key.RightArrow ? 45 : 0;
+            var (vlm, vls) = mock.InitializeBaseMockData();
+            vlm.rotation += step;
+            vls.rotation += step;
+        }
+
         /// <summary>A unit frame is the role prefix, then the command frame (id, length, data, checksum).</summary>
         private static async UniTask<byte[]> AnswerUnit(MockDevices mock, byte[] frame)
         {

@@ -11,6 +11,7 @@ using Libraries.TelmeZaAlgorithms;
 using Models;
 using UnityEngine;
 using Xunit;
+using ScreenManager = APP.BasicAlignment.Screens.ScreenManager;
 
 namespace Tests
 {
@@ -107,6 +108,29 @@ namespace Tests
             AppRun.Click("Continue alignment", 1000);
             Assert.Contains("\"Dimensions\"", AppRun.Show());
             Assert.Equal(ToleranceGOST.Accuracy.High, Tolerances.Instance.SelectedAccuracyGOST);
+        }
+
+        [Fact]
+        public void AConnectedMeasurementIsSavedAndContinuedAfterARestart()
+        {
+            StartAndConnectUnits();
+            AppRun.Click("New alignment");
+            AppRun.Click("Continue", 1000);
+            var dimensions = MeasurementSetup.Instance.Dimensions;
+            foreach (var field in dimensions.GetAvailableFields().ToArray()) dimensions.SetFieldValue(field, 200);
+            AppRun.Wait(300);
+            AppRun.Click(".step #2"); // the top bar's measure step
+            AppRun.WaitUntil(() => AppRun.Show().Contains("\"New measurement\"") && !ScreenManager.Instance.IsTransition);
+            BasicMeasureTests.MeasureClock();
+            var result = ResultsMeasurement.Instance.SelectedResult!.Value;
+            var saved = System.IO.Path.Combine(Application.persistentDataPath, "Data", "results.txt");
+            Assert.True(AppRun.WaitUntil(() => System.IO.File.ReadAllText(saved).Contains(result.Id)));
+
+            StartAndConnectUnits(keepData: true);
+            AppRun.Click("Continue alignment");
+            AppRun.WaitUntil(() => ScreenManager.Instance.CurrentState == ScreenManager.Instance.SetupScreen && !ScreenManager.Instance.IsTransition);
+            AppRun.Click(".step #3", 3000); // the top bar's results step
+            Assert.Contains($"ResultField \"{result.VerticalOffset.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}\"", AppRun.Show());
         }
 
         [Fact]

@@ -162,6 +162,8 @@ namespace Models
             var dto = _repository.Load(new());
 
             SetDataFromDto(dto);
+            // Filling from the file raises no dimension change, so the filled state is taken here.
+            IsFilled = Dimensions.IsFilled();
             _savedDimensionsSnapshot = GetDimensionsSnapshot();
         }
 
@@ -174,7 +176,8 @@ namespace Models
                 dimensionsShaft = data.Item1,
                 dimensionsM = data.Item2,
                 dimensionsS = data.Item3,
-                lengthS = Dimensions.LengthS,
+                // The stationary machine's feet are dimensions only while base-bound customization is on.
+                lengthS = BaseBound.CustomizationEnabled ? Dimensions.LengthS : 0,
                 coupling = Coupling,
                 rpm = Rpm,
                 baseBoundCustomizationEnabled = BaseBound.CustomizationEnabled,
