@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AConnectedMeasurementIsSavedAndContinuedAfterARestart()
+        public void AConnectedMeasurementIsSavedThenReportedAndContinuedAfterARestart()
         {
             StartAndConnectUnits();
             AppRun.Click("New alignment");
@@ -139,6 +139,8 @@ namespace Tests
             Assert.True(AppRun.WaitUntil(() => System.IO.File.ReadAllText(saved).Contains(result.Id)));
 
             StartAndConnectUnits(keepData: true);
+            // Home's Report holds the saved alignment.
+            ReportTests.AssertHoldsResult(ReportTests.OpenReport(), result);
             AppRun.Click("Continue alignment");
             AppRun.WaitUntil(() => ScreenManager.Instance.CurrentState == ScreenManager.Instance.SetupScreen && !ScreenManager.Instance.IsTransition);
             AppRun.Click(".step #3", 3000); // the top bar's results step

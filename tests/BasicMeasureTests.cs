@@ -248,30 +248,13 @@ namespace Tests
             Assert.Equal(corrections, fields);
 
             AppRun.Click("Virtual alignment", 1000);
-            var virtualAlignment = Find<Screens.Results.UI.VirtualAlignment>();
-            ClickOn(All<Label>(virtualAlignment).First(l => l.ClassListContains("virtual-alignment__field")));
+            AppRun.Click(".virtual-alignment__field", 500);
             AppRun.Click("Num1", 100);
             AppRun.Click("Confirm", 1000);
             var predicted = All<Screens.Results.UI.CorrectionField>(Find<Screens.Results.UI.ResultsUI>()).Select(f => f.text).OrderBy(c => c).ToArray();
             // A 1 mm shim under one foot: that foot's predicted correction moves by 1 mm, the others stay.
             var changed = double.Parse(fields.Except(predicted).Single(), CultureInfo.InvariantCulture);
             Assert.Equal(1.0, System.Math.Abs(changed - double.Parse(predicted.Except(fields).Single(), CultureInfo.InvariantCulture)), 3);
-        }
-
-        [Fact]
-        public void AClickOnAVirtualAlignmentFieldTakesTheTypedShim()
-        {
-            StartMeasuring();
-            MeasureClock();
-            AppRun.Click("Results", 3000);
-            AppRun.Click("Virtual alignment", 1000);
-            string Corrections() => string.Join(" ", All<Screens.Results.UI.CorrectionField>(Find<Screens.Results.UI.ResultsUI>()).Select(f => f.text));
-            var before = Corrections();
-            AppRun.Click(".virtual-alignment__field", 100);
-            foreach (var key in new[] { "Num0", "Point", "Num3", "Num2" }) AppRun.Click(key, 50);
-            AppRun.Click("Confirm", 1000);
-            Assert.Contains("Label \"0.32\"", AppRun.Show());
-            Assert.NotEqual(before, Corrections());
         }
 
         private static void Press(ActionButton button, float thenWaitMs = 1000) => ClickOn(All<Button>(button).First(), thenWaitMs);

@@ -19,23 +19,8 @@ namespace Tests
     {
         private static readonly string _rewrite = Environment.GetEnvironmentVariable("ALIGNMENT_URL_REWRITE");
 
-        /// <summary>The dimensions and one primary result, set on the models (the measuring path is another job).</summary>
-        private static ResultMeasurement AddAlignment()
-        {
-            var dimensions = MeasurementSetup.Instance.Dimensions;
-            dimensions.SetFieldValue(DimensionsFields.BetweenUnits, 200);
-            dimensions.SetFieldValue(DimensionsFields.CouplingToVLM, 100);
-            dimensions.SetFieldValue(DimensionsFields.CouplingToFirstFootM, 150);
-            dimensions.SetFieldValue(DimensionsFields.BetweenFeetM, 300);
-            var result = new ResultMeasurement(0.12f, -0.05f, 0.03f, 0.01f,
-                info: new Libraries.TelmeZaAlgorithms.MeasurementMethod.MeasurementInfo());
-            ResultsMeasurement.Instance.AddResult(result, ResultsMeasurement.PhaseType.Primary);
-            AppRun.Wait(300);
-            return result;
-        }
-
         /// <summary>Clicks Report and reads the data the code appended to the page it handed to Application.OpenURL.</summary>
-        private static JObject OpenReport()
+        internal static JObject OpenReport()
         {
             var opened = Application.OpenedUrls.Count;
             AppRun.Click("Report");
@@ -47,7 +32,7 @@ namespace Tests
             return JObject.Parse(page.Substring(start, page.Length - End.Length - start));
         }
 
-        private static void AssertHoldsResult(JObject report, ResultMeasurement result)
+        internal static void AssertHoldsResult(JObject report, ResultMeasurement result)
         {
             Assert.Equal("Report", (string)report["type"]!);
             Assert.Equal(result.VerticalOffset, (float)report["primary"]!["calc"]!["offset"]!["measurements"]!);
@@ -64,21 +49,6 @@ namespace Tests
         private static bool WaitUntil(Func<bool> condition) => AppRun.WaitUntil(condition, 10000);
 
         private static UniWebView WebView() => UnityEngine.Object.FindFirstObjectByType<UniWebView>();
-
-        [Fact]
-        public void ReportFromHomeHoldsTheLastAlignment()
-        {
-            AppRun.Start("basic");
-            var result = AddAlignment();
-            Settings.Instance.SetNewAlignmentDate();
-            // The app sets the date in a click's frame; its save reaction runs after such a frame.
-            EngineLoop.MarkInput();
-            AppRun.Wait(300);
-            AppRun.Start("basic", keepData: true);
-            // Home enables Report once it has read the saved alignment.
-            Assert.True(WaitUntil(() => Host.HostConsole.Find("Report", e => e.enabledInHierarchy) != null));
-            AssertHoldsResult(OpenReport(), result);
-        }
 
         [Fact]
         public void ReportFromResultsHoldsTheAlignment()
