@@ -19,7 +19,7 @@ namespace APP.Geometry.Screens.Result
 
         private const string COLOR_PROP = "_BaseColor";
         private const float HEIGHT_LABEL_OFFSET = 0.008f;
-        private const float HEIGHT_INDICATOR_VISIBLE_EPSILON = 0.000001f;
+        internal const float HEIGHT_INDICATOR_VISIBLE_EPSILON = 0.000001f;
         private Action _unBindLifeTime;
         private readonly struct AnimData
         {

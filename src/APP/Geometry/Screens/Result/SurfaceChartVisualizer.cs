@@ -16,8 +16,6 @@ namespace APP.Geometry.Screens.Result
         [SerializeField] private OrbitCamera _cam;
         [SerializeField] private float _maxHeight = 0.15f;  // the height columns' maximum [m]
 
-        private const float HEIGHT_VISIBLE_EPSILON = 0.000001f;
-
         private ResultVisualizer _resultVisualizer;
         private Mesh _mesh;
 
@@ -63,7 +61,7 @@ namespace APP.Geometry.Screens.Result
             var measured = MeasurementModel.Instance.MeasurementPoints;
             int rows = data.GetLength(0);
             int columns = data.GetLength(1);
-            float scale = _maxHeight / Mathf.Max(maxDz, HEIGHT_VISIBLE_EPSILON);
+            float scale = _maxHeight / Mathf.Max(maxDz, HeightColumnVisualizer.HEIGHT_INDICATOR_VISIBLE_EPSILON);
             var vertices = new Vector3[rows * columns];
             var triangles = new List<int>();
 
