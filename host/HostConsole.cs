@@ -23,7 +23,7 @@ namespace Host
         public HostConsole(TextWriter output) => _out = output;
 
         /// <summary>
-        /// Runs frames faster than real time (a test's or a script's `wait`), pausing three milliseconds a
+        /// Runs frames faster than real time (a test's wait), pausing three milliseconds a
         /// frame so work on other threads (file writes, calculations) keeps up.
         /// </summary>
         public static void RunFor(float milliseconds)
@@ -33,6 +33,18 @@ namespace Host
             {
                 EngineLoop.RunFrame(FrameTime);
                 Thread.Sleep(3);
+            }
+        }
+
+        /// <summary>Runs frames at the frame rate until the milliseconds of real time have passed (the console's `wait`).</summary>
+        private static void RunRealTime(float milliseconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (var frame = 1; clock.ElapsedMilliseconds < milliseconds && !Application.isQuitting; frame++)
+            {
+                EngineLoop.RunFrame(FrameTime);
+                var ahead = (int)(frame * FrameTime * 1000 - clock.ElapsedMilliseconds);
+                if (ahead > 0) Thread.Sleep(ahead);
             }
         }
 
@@ -75,7 +87,7 @@ namespace Host
                     break;
                 case "key": Report(Key(arg), $"no key '{arg}'"); break;
                 case "tap": Report(Tap(arg), $"no object '{arg}'"); break;
-                case "wait": RunFor(float.TryParse(arg, out var ms) ? ms : 1000); break;
+                case "wait": RunRealTime(float.TryParse(arg, out var ms) ? ms : 1000); break;
                 case "menu": Report(Scene.RunContextMenu(arg), $"no menu item '{arg}'"); break;
                 case "page": // a message from the open web page, e.g. page uniwebview://key?v=KEY
                     var webView = UnityEngine.Object.FindFirstObjectByType<UniWebView>();
