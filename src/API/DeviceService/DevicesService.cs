@@ -210,9 +210,9 @@ namespace API.DeviceService
                     VlDeviceType.Both);
             else if (!(vlmConnected || vlmShouldNotConnect) || !(vlsConnected || vlsShouldNotConnect))
             {
-                // Reached when exactly one wanted unit failed; if VLM connected, the failed one is
-                // VLS, otherwise VLM.
-                VlDeviceType device = vlmConnected
+                // Reached when exactly one wanted unit failed; if VLM connected or is not wanted,
+                // the failed one is VLS, otherwise VLM.
+                VlDeviceType device = vlmConnected || vlmShouldNotConnect
                     ? VlDeviceType.Vls
                     : VlDeviceType.Vlm;
 
