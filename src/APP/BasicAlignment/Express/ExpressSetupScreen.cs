@@ -117,21 +117,23 @@ namespace APP.BasicAlignment.Express
         {
             if (_continueButton != null)
             {
-                // Removal waits for the hide animation; the field is cleared afterwards so the
+                // Removal waits for the hide animation; the field is cleared at once so the
                 // next EnsureControlButtons builds a fresh button.
-                _continueButton.Hide().ContinueWith(() =>
+                var continueButton = _continueButton;
+                _continueButton = null;
+                continueButton.Hide().ContinueWith(() =>
                 {
-                    _continueButton.RemoveFromHierarchy();
-                    _continueButton = null;
+                    continueButton.RemoveFromHierarchy();
                 });
             }
 
             if (_updateSmartDistanceBtn != null)
             {
-                _updateSmartDistanceBtn.Hide().ContinueWith(() =>
+                var updateSmartDistanceBtn = _updateSmartDistanceBtn;
+                _updateSmartDistanceBtn = null;
+                updateSmartDistanceBtn.Hide().ContinueWith(() =>
                 {
-                    _updateSmartDistanceBtn.RemoveFromHierarchy();
-                    _updateSmartDistanceBtn = null;
+                    updateSmartDistanceBtn.RemoveFromHierarchy();
                 });
             }
         }
