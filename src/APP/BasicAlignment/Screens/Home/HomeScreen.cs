@@ -236,9 +236,13 @@ namespace APP.BasicAlignment.Screens.Home
 			MeasuringStandView.FindInstance()?.gameObject?.SetActive(true);
 			
 			ShowDefaultUI();
-			await this._homeUI.Hide();
-			this._homeUI.RemoveFromHierarchy();
-			this._homeUI = null;
+			var homeUI = this._homeUI;
+			await homeUI.Hide();
+			homeUI.RemoveFromHierarchy();
+			if (this._homeUI == homeUI)
+			{
+				this._homeUI = null;
+			}
 		}
 
 		private void ShowDefaultUI()
