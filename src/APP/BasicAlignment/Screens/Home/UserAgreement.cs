@@ -66,9 +66,14 @@ namespace APP.BasicAlignment.Screens.Home
             _scrollText.Add(new Label(Licenses.Instance.LoadUserAgreement()));
             _content.Add(_scrollText);
 
-            // The unlock is checked only when the scroller value changes. If the text fits without
-            // scrolling, this event never fires and the button stays disabled.
+            // The unlock is checked when the scroller value changes. If the text fits without
+            // scrolling, the layout check below enables the button instead.
             _scrollText.verticalScroller.valueChanged += HandleEnableUserAgreement;
+            _scrollText.RegisterCallback<GeometryChangedEvent>(_ =>
+            {
+                if (_scrollText.contentContainer.layout.height <= _scrollText.contentViewport.layout.height + 50)
+                    _acceptButton.SetEnabled(true);
+            });
 
             VisualElement gradientFadeOut = new() { pickingMode = PickingMode.Ignore };
             gradientFadeOut.AddToClassList(USSGradientFadeOut);
