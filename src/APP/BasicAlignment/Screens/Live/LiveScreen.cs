@@ -111,6 +111,8 @@ namespace APP.BasicAlignment.Screens.Live
                 await InitializeSmartControlDistance(CancellationToken.None);
             }
 
+            if (!_isLiveAlignment) return;
+
             // Initialize live alignment
             InitializeLiveAlignment();
             
@@ -124,6 +126,7 @@ namespace APP.BasicAlignment.Screens.Live
             // Head rotation is bound after a fixed 300 ms pause, once the live loop and UI have
             // started.
             await UniTask.Delay(300);
+            if (!_isLiveAlignment) return;
             _headsView.BindRotationHeadsToDevices();
         }
 
@@ -529,8 +532,10 @@ namespace APP.BasicAlignment.Screens.Live
             _evaluationResultMeasurement = ResultsCalculationUtils.EvaluateResult(_selectedResult,
                 Models.Tolerances.Instance.SelectedTolerance);
 
-            // Record which base result the next cached live result belongs to; _lastLiveResult
-            // itself is updated in the measurement loop.
+            // Record which base result the next cached live result belongs to; a cached result
+            // from another base is dropped here, and the measurement loop updates it.
+            if (_lastLiveResultSourceId != sourceResultId)
+                _lastLiveResult = null;
             _lastLiveResultSourceId = sourceResultId;
         }
 
