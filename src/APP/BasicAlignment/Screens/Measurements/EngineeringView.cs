@@ -53,6 +53,7 @@ namespace APP.BasicAlignment.Screens.Measurements
         private bool _isSavingMeasurementPointEditMode;
         private bool _isRestoringSavedMeasurementData;
         private string _lastRestoredResultId;
+        private int _chartsUpdateVersion;
 
         public VisualElement MeasuringInformationRoot => _measuringInformation;
 
@@ -108,7 +109,8 @@ namespace APP.BasicAlignment.Screens.Measurements
             
             
             measurementInfo.Add(deviceMeasurementDataUI);
-            measurementInfo.Add(_resultPreview);
+            if (_resultPreview != null)
+                measurementInfo.Add(_resultPreview);
 
             var charts = VisualElementTools.CreateElement(new VisualElement(), USSCharts);
             
@@ -558,6 +560,7 @@ namespace APP.BasicAlignment.Screens.Measurements
 
         private async UniTaskVoid UpdateCharts(CompletedMeasurementData data)
         {
+            var version = ++_chartsUpdateVersion;
             ClearCharts();
             if (!data.HasData)
                 return;
@@ -621,9 +624,11 @@ namespace APP.BasicAlignment.Screens.Measurements
             }
 
             // The sine and point drawing is deferred by 70 ms on the Update loop, after the charts
-            // are cleared and labelled. Because the method is async void, a newer UpdateCharts
-            // call can start during this wait and both will then draw.
+            // are cleared and labelled. A newer UpdateCharts call can start during this wait, so
+            // only the latest call draws.
             await UniTask.Delay(70, false, PlayerLoopTiming.Update);
+            if (version != _chartsUpdateVersion)
+                return;
 
             AddSineWave(_secondChart, MeasurementSeriesIndex, data.Vectors.Item1);
             AddSineWave(_firstChart, MeasurementSeriesIndex, data.Vectors.Item2);
