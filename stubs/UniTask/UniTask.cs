@@ -45,6 +45,9 @@ namespace Cysharp.Threading.Tasks
         /// <summary>Completes with true when cancelled instead of throwing; other failures still throw.</summary>
         public UniTask<bool> SuppressCancellationThrow() => new UniTask<bool>(TaskInterop.SuppressCancellation(_task));
 
+        /// <summary>Lets the task be awaited more than once; a Task already allows that, so it is returned as is.</summary>
+        public UniTask Preserve() => this;
+
         public UniTask ContinueWith(Action continuation) => new UniTask(ContinueCore(_task, continuation));
 
         public UniTask ContinueWith(Func<UniTask> continuation) => new UniTask(ContinueCore(_task, continuation));

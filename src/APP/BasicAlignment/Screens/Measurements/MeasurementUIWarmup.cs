@@ -75,7 +75,7 @@ namespace APP.BasicAlignment.Screens.Measurements
                 return _warmTask;
 
             _isWarming = true;
-            _warmTask = WarmupInternalAsync();
+            _warmTask = WarmupInternalAsync().Preserve();
             return _warmTask;
         }
 
