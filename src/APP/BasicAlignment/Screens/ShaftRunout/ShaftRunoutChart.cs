@@ -193,6 +193,11 @@ namespace APP.BasicAlignment.Screens.ShaftRunout
                 CaptureCurrentAnimationState();
                 StopAnimation();
 
+                if (_samples.Count == 0)
+                {
+                    _displayPoints.Clear();
+                }
+
                 _samples.Add(value);
                 _minimum = minimum;
                 _maximum = maximum;
