@@ -58,14 +58,15 @@ namespace APP.BasicAlignment.Screens.ShaftRunout
 
             // The busy flag is set before awaiting the cancel so clicks that arrive during it are
             // ignored.
+            bool wasOpen = _isOpen;
             _isOpen = false;
             _isBusy = true;
-            UnsubscribeFromMeasurement();
             _view.HideNotification();
             _view.SetInteractionEnabled(false);
 
             if (_measurement.IsRunning) { await _measurement.CancelMeasurement(); }
 
+            if (wasOpen) { UnsubscribeFromMeasurement(); }
             _view.SetMeasuring(false);
             _isBusy = false;
         }
