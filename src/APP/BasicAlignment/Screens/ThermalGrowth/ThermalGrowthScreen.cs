@@ -62,20 +62,24 @@ public class ThermalGrowthScreen : Screen
 
     private async UniTaskVoid HideThermalGrowthUI()
     {
-        if (_thermalGrowthUI is null)
+        var thermalGrowthUI = _thermalGrowthUI;
+        if (thermalGrowthUI is null)
         {
             return;
         }
 
-        await _thermalGrowthUI.Hide();
+        await thermalGrowthUI.Hide();
 
         // Removes only if it is still attached, since it may have been detached during the await.
-        if (_thermalGrowthUI.parent is not null)
+        if (thermalGrowthUI.parent is not null)
         {
-            _ctx.ScreenContentUI.Remove(_thermalGrowthUI);
+            _ctx.ScreenContentUI.Remove(thermalGrowthUI);
         }
 
-        _thermalGrowthUI = null;
+        if (ReferenceEquals(_thermalGrowthUI, thermalGrowthUI))
+        {
+            _thermalGrowthUI = null;
+        }
     }
 }
 
