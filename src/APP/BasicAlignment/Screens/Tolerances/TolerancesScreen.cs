@@ -28,10 +28,11 @@ namespace APP.BasicAlignment.Screens.Tolerances
         /// </summary>
         public override void ExitState()
         {
-            _tolerancesUI.Hide(true).ContinueWith(() =>
+            var ui = _tolerancesUI;
+            ui.Hide(true).ContinueWith(() =>
             {
-                _ctx.ScreenContentUI.Remove(_tolerancesUI);
-                _tolerancesUI = null;
+                _ctx.ScreenContentUI.Remove(ui);
+                if (_tolerancesUI == ui) _tolerancesUI = null;
             });
         }
     }
