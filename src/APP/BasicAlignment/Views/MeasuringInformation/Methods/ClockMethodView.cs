@@ -213,8 +213,10 @@ namespace APP.BasicAlignment.Views.MeasuringInformation.Methods
 		{
 			for (var i = 0; i < _clockLabels.Length; ++i)
 			{
-				// Removes every class on the label, not only the three state classes.
-				_clockLabels[i].ClearClassList();
+				// Removes only the three state classes, keeping any other class on the label.
+				_clockLabels[i].RemoveFromClassList(USSHidden);
+				_clockLabels[i].RemoveFromClassList(USSHighlighted);
+				_clockLabels[i].RemoveFromClassList(USSActive);
 			}
 		}
 
@@ -230,9 +232,11 @@ namespace APP.BasicAlignment.Views.MeasuringInformation.Methods
 				if (label == null)
 					continue;
 
-				// Starts from an empty class list so the label ends up with exactly the saved
+				// Starts with no state classes so the label ends up with exactly the saved
 				// flags.
-				label.ClearClassList();
+				label.RemoveFromClassList(USSHidden);
+				label.RemoveFromClassList(USSHighlighted);
+				label.RemoveFromClassList(USSActive);
 				if (states[i].Hidden)
 					label.AddToClassList(USSHidden);
 				if (states[i].Highlighted)
