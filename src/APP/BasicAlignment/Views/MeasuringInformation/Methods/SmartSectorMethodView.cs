@@ -294,11 +294,11 @@ namespace APP.BasicAlignment.Views.MeasuringInformation.Methods
             }
 
             // When the second point came before the first in enum order, the next point is taken
-            // one step further back, wrapping from N to NE.
+            // one step further back, wrapping from N to NW.
             if (first > second)
             {
                 return second <= SectorsPositions.N
-                    ? SectorsPositions.NE
+                    ? SectorsPositions.NW
                     : OffsetSector(second, -1);
             }
 
