@@ -114,12 +114,13 @@ namespace APP.Calibration.UI.Elements {
         }
 
         /// <summary>
-        /// The source is cleared after completion so the next Show starts a fresh task.
+        /// The source is cleared before completion so the next Show starts a fresh task.
         /// </summary>
         private void CompletePendingShow()
         {
-            _showCompletionSource?.TrySetResult();
+            var source = _showCompletionSource;
             _showCompletionSource = null;
+            source?.TrySetResult();
         }
     }
 }
