@@ -608,6 +608,7 @@ namespace APP.Geometry
         public void OnPointerUp(PointerEventData eventData)
         {
             if (!_pressed) return;
+            _pressed = false;
             // Dimension fields take priority over points lying under them.
             if (TryHandleDimensionFieldClick(eventData)) return;
             TryHandleGridPointClick(eventData);
