@@ -141,7 +141,7 @@ namespace APP.Geometry.Screens.Dimensions
             if (_activeField == null) return;
 
             SetupModel.Instance.SetDimensionValue(_activeField.Axis, _activeField.Id, value);
-            _activeField.SetValue(value.ToString());
+            _activeField.SetValue(value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             NextField();
         }
