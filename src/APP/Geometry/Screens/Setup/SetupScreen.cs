@@ -65,7 +65,7 @@ namespace APP.Geometry.Screens.Setup
 
         private void OnDestroy()
         {
-            foreach (var action in _unBind)
+            foreach (var action in _unBind ?? Array.Empty<Action>())
             {
                 action?.Invoke();
             }
