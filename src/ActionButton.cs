@@ -315,7 +315,7 @@ public partial class ActionButton : VisualElement
         {
             // A one-shot stops 150 ms before one duration, after the first immediate step; e.g.
             // with 500 ms it stops at 350 ms, before the second tick at 400 ms.
-            await Task.Delay(timeMsDuration-150);
+            await Task.Delay(Math.Max(0, timeMsDuration-150));
             StopRotation();
         }
     }
