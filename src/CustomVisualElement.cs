@@ -20,9 +20,9 @@ public abstract class CustomVisualElement : VisualElement
         // A null or empty path adds no sheet, so subclasses can pass null when they need no style.
         if (string.IsNullOrEmpty(styleRes)) return;
 
-        // LoadStyleSheet returns null when the resource is missing, and that null is passed to
-        // styleSheets.Add.
-        styleSheets.Add(LoadStyleSheet(styleRes));
+        // LoadStyleSheet returns null when the resource is missing, and then no sheet is added.
+        var sheet = LoadStyleSheet(styleRes);
+        if (sheet != null) styleSheets.Add(sheet);
     }
 
     private static StyleSheet LoadStyleSheet(string styleRes)
