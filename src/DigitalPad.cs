@@ -130,8 +130,8 @@ public partial class DigitalPad : VisualElement
     /// </summary>
     private void OnConfirmedClicked(ClickEvent evt)
     {
-        // An empty entry is treated as zero before parsing.
-        if (InputLabel.text == "")
+        // An empty entry or a lone minus sign is treated as zero before parsing.
+        if (InputLabel.text == "" || InputLabel.text == "-")
             InputLabel.text = "0.0";
         // A trailing point such as "12." becomes "12.0" before parsing.
         if (InputLabel.text.Last() == '.')
