@@ -11,6 +11,7 @@ public class DimensionFieldTabsController : UIController
     [SerializeField] private UIDocument ui = null;
     private VisualElement _root;
     private DimensionFieldTabs _dimensionFieldTabs;
+    private bool _isEntered;
 
     public static DimensionFieldTabsController Instance { get; private set; }
 
@@ -52,6 +53,7 @@ public class DimensionFieldTabsController : UIController
 
     private void HandleVisibility(bool isEntered)
     {
+        _isEntered = isEntered;
         if (isEntered)
         {
             _root.Add(_dimensionFieldTabs);
@@ -62,7 +64,7 @@ public class DimensionFieldTabsController : UIController
         else
         {
             // Detaches only after the fade-out delay, so the transition can play.
-            _dimensionFieldTabs.FadeOut().ContinueWith(() => _dimensionFieldTabs.RemoveFromHierarchy());
+            _dimensionFieldTabs.FadeOut().ContinueWith(() => { if (!_isEntered) _dimensionFieldTabs.RemoveFromHierarchy(); });
         }
     }
 }
