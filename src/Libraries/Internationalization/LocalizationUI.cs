@@ -46,8 +46,8 @@ namespace Libraries.Internationalization {
 
                 // Only the first character of the translation is tested against the font, so a
                 // text whose later glyphs are missing still shows the translation. An empty
-                // translation would throw here.
-                if (!sceneText.text.font.HasCharacter(localizedText[0]))
+                // translation is assigned as is.
+                if (localizedText.Length > 0 && !sceneText.text.font.HasCharacter(localizedText[0]))
                 {
                     sceneText.text.text = sceneText.fallbackMissingFont;
                 }
