@@ -33,6 +33,8 @@ namespace Libraries.TelmeZaAlgorithms.Geometry
             var p0 = points[indices[0]];
             var p1 = points[indices[1]];
             var fit = FitLineFromTwoPoints(p0, p1);
+            if (double.IsNaN(fit.A) || double.IsInfinity(fit.A))
+                throw new InvalidOperationException("Singular system; line cannot be determined.");
 
             // Every point, base or not, gets the base line's value at its X.
             foreach (var p in points)
