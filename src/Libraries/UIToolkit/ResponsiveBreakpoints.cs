@@ -39,9 +39,9 @@ namespace Libraries.UIToolkit
             
                 Breakpoints[breakpoint.name] = (currentAspect >= breakpoint.aspectRatio);
 
-                // This is rewritten on every loop, so only the last breakpoint in the array
-                // decides IsMobile.
-                IsMobile = breakpoint.name == "mobile" && currentAspect >= breakpoint.aspectRatio;
+                // Only the breakpoint named "mobile" decides IsMobile.
+                if (breakpoint.name == "mobile")
+                    IsMobile = currentAspect >= breakpoint.aspectRatio;
             }
         }
 
