@@ -42,8 +42,9 @@ namespace Models
             {
                 _bitMasks[i] = BitVector32.CreateMask(_bitMasks[i - 1]);
             }
-            // This runs before _feetCount is taken from the argument, so the locked count is first
-            // taken over the default 4 feet.
+            // With stored bits, _feetCount is taken from the argument first, so the locked count is
+            // taken over all the given feet.
+            if (bits > 0) { _feetCount = Math.Max(feetCount, MIN_FEET_COUNT); }
             CreateBitSet(bits);
             // With no stored bits, feetCount is ignored and the default of 4 feet with feet 0 and
             // 1 locked stays in place.
@@ -108,16 +109,16 @@ namespace Models
 
             if (_feetCount > count)
             {
-                // Shrinking resets the counter to 0 even though feet below count - 1 may still be
-                // locked.
+                // Shrinking recounts the feet that stay locked below count.
                 _lockedCount = 0;
-                // Starts at count - 1, so the new last foot is cleared too; for 6 to 4 this clears
-                // indices 3, 4 and 5.
-                for (int j = count - 1; j < _feetCount; j++)
+                // Starts at count, so only removed feet are cleared; for 6 to 4 this clears
+                // indices 4 and 5.
+                for (int j = count; j < _feetCount; j++)
                 {
                     int mask = _bitMasks[j];
                     this._lockedFeetBitSet[mask] = false;
                 }
+                _lockedCount = GetLockedCount();
             }
 
             _feetCount = count;
