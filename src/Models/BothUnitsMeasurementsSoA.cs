@@ -278,14 +278,14 @@ namespace Models
         }
 
         /// <summary>
-        /// Iterates to Count, the longer head, so unequal head counts would index past the shorter
-        /// one. Cos and Sin are truncated to int.
+        /// Iterates to MinCount, the shorter head, so readings past it on the longer head are left
+        /// out. Cos and Sin are truncated to int.
         /// </summary>
         public List<(UnitMeasurement m, UnitMeasurement s)> ToAoS()
         {
-            List<(UnitMeasurement m, UnitMeasurement s)> result = new(Count);
+            List<(UnitMeasurement m, UnitMeasurement s)> result = new(MinCount);
 
-            for (int i = 0; i < Count; i++)
+            for (int i = 0; i < MinCount; i++)
             {
                 UnitMeasurement um = new()
                 {
