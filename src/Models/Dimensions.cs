@@ -93,6 +93,11 @@ namespace Models
                     if (count <= EXTENDED_DIMENSIONS_LENGTH)
                     {
                         if (_isSActive && count == _currentLengthS) { return; }
+                        if (_isSActive)
+                        {
+                            int oldIndex = _availableFields.FindIndex(0, v => v == DimensionsFields.CouplingToFirstFootS);
+                            if (oldIndex >= 0) { _availableFields.RemoveRange(oldIndex, _currentLengthS); }
+                        }
                         // S fields are added by counting up from CouplingToFirstFootS, which needs
                         // FirstToMidS and BetweenFeetS to follow it directly in the enum.
                         int firstFootIndex = (int)DimensionsFields.CouplingToFirstFootS;
