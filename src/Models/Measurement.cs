@@ -376,7 +376,8 @@ namespace Models
 
         protected override void OnDestroy()
         {
-            Instance = null;
+            if (Instance == this)
+                Instance = null;
         }
     }
 }
