@@ -68,7 +68,13 @@ namespace Models
 
             // The reaction tracks the atoms read while saving, so changing Coupling, Rpm or
             // IsRecalculated schedules a save.
-            Atom.Reaction(Lifetime, Save);
+            Atom.Reaction(Lifetime, () =>
+            {
+                _ = Coupling;
+                _ = Rpm;
+                _ = IsRecalculated;
+                Save();
+            });
 
             // Dimension edits go through the filled/snapshot check and only save when completeness
             // or the values actually changed.
@@ -456,6 +462,7 @@ namespace Models
 
         protected override void OnDestroy()
         {
+            if (Instance != this) return;
             Instance = null;
             Dimensions.OnDimensionsChanged -= CheckAndSaveFilled;
 
