@@ -739,6 +739,18 @@ namespace Models
             VLResult<MeasurementProcessResult, Failure> recalculationResult =
                 await MeasurementResultCalculator.RecalculateFromRaw(result, rmseParams);
 
+            results = phase == PhaseType.Control
+                ? ControlResults
+                : PrimaryResults;
+
+            if (!results.ContainsKey(id))
+            {
+                return new Failure(
+                    nameof(EnsureResultActual),
+                    "Result was not found.",
+                    FailureType.Warning);
+            }
+
             if (!recalculationResult.TryPick(out MeasurementProcessResult processResult, out Failure failure))
             {
                 // The failure state is recorded on the stored result so that the UI can show why
@@ -802,6 +814,18 @@ namespace Models
 
             VLResult<MeasurementProcessResult, Failure> recalculationResult =
                 await MeasurementResultCalculator.RecalculateFromRaw(result, rmseParams);
+
+            results = phase == PhaseType.Control
+                ? ControlResults
+                : PrimaryResults;
+
+            if (!results.ContainsKey(id))
+            {
+                return new Failure(
+                    nameof(RecalculateResult),
+                    "Result was not found.",
+                    FailureType.Warning);
+            }
 
             if (!recalculationResult.TryPick(out MeasurementProcessResult processResult, out Failure failure))
             {
