@@ -181,7 +181,7 @@ namespace Models {
       Tolerance last = STANDARDS[^1];
       float fissure = last.AcceptableFissure;
       float offset = last.AcceptableOffset;
-      return new(last.Name, last.Rpm, offset * 2, offset * 2, offset, fissure, last.Id, last.MinRpm, last.MaxRpm);
+      return new(last.Name, last.Rpm, offset * 2, fissure * 2, offset, fissure, last.Id, last.MinRpm, last.MaxRpm);
     }
   }
 
