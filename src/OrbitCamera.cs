@@ -299,17 +299,20 @@ public class OrbitCamera : MonoBehaviour
             // jump.
             _previousPinchDistance = 0f;
             UnityEngine.InputSystem.Controls.TouchControl touch = touches[firstActiveTouchIndex];
+            _inputActive = true;
+            _lastInputTime = Time.time;
             if (touch.phase.ReadValue() == TouchPhase.Moved)
             {
-                _inputActive = true;
-                _lastInputTime = Time.time;
-
                 Vector2 delta = touch.delta.ReadValue();
                 float yawDelta = delta.x * _rotationSpeed;
                 float pitchDelta = delta.y * _rotationSpeed;
                 _currentYaw += yawDelta;
                 _currentPitch -= pitchDelta;
                 _rotationVelocity = new Vector2(yawDelta, -pitchDelta) / Time.deltaTime;
+            }
+            else
+            {
+                _rotationVelocity = Vector2.zero;
             }
 
             return;
@@ -768,11 +771,12 @@ public class OrbitCamera : MonoBehaviour
     {
         Initialize();
 
-        _target = newTarget;
-        if (newRenderer != null)
+        if (newRenderer != null || newTarget != _target)
         {
             _targetRenderer = newRenderer;
         }
+
+        _target = newTarget;
 
         _pivotOffset = Vector3.zero;
         _framingPivotOffset = Vector3.zero;
