@@ -187,9 +187,11 @@ namespace Screens.Results.UI
             _resultMeasurement = resultMeasurement;
             _liveButton = liveButton;
             _virtualAlignmentButton = virtualAlignmentButton;
-            // The shifts are reset to default (null arrays), so the next ToggleVirtualAlignment
-            // reallocates them sized to the current fields.
-            _correctionVirtualShifts = default;
+            // The shifts are reset to zeroed arrays while virtual alignment is active, otherwise to
+            // default (null arrays), so the next ToggleVirtualAlignment reallocates them.
+            _correctionVirtualShifts = _activeVirtualAlignment
+                ? (new double[_correctionsFields.Item1.Length], new double[_correctionsFields.Item2.Length])
+                : default;
 
             var evaluationResultMeasurement = ResultsCalculationUtils.EvaluateResult(_resultMeasurement);
             var feetCorrections = getFeetCorrections();
@@ -352,9 +354,8 @@ namespace Screens.Results.UI
             var equipmentParameters = MeasurementSetup.Instance.ToEquipmentParameters(Settings.Instance.UnitType);
             var feetCorrections = getFeetCorrections();
 
-            // This array has a fixed length of 4. Shift arrays longer than 4 would overrun it
-            // here.
-            FootCorrections[] virtualAlignmentCorrections = new FootCorrections[4];
+            // This array is sized by the shift arrays, so every shift has a slot.
+            FootCorrections[] virtualAlignmentCorrections = new FootCorrections[_correctionVirtualShifts.verticalValue.Length];
 
             // This reads verticalValue without a null check, so it depends on a caller having
             // allocated the shifts. ToggleVirtualAlignment does that before it calls Refresh.
