@@ -234,6 +234,7 @@ using OneOf;
 			RegisterCallback<GeometryChangedEvent>(OnGeometryChanged);
 			RegisterCallback<CustomStyleResolvedEvent>(OnCustomStyleResolved);
 			RegisterCallback<DetachFromPanelEvent>(OnDetachFromPanel);
+			RegisterCallback<AttachToPanelEvent>(_ => { if (Instance == null) Instance = this; });
 			generateVisualContent += OnGenerateVisualContent;
 		}
 
@@ -807,6 +808,8 @@ using OneOf;
 
 	void OnDetachFromPanel(DetachFromPanelEvent evt)
 	{
+		if (Instance == this)
+			Instance = null;
 	}
 
 	void OnGeometryChanged(GeometryChangedEvent evt)
