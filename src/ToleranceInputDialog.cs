@@ -57,8 +57,8 @@ public partial class ToleranceInputDialog : CustomVisualElement
     private const string USSText = "input-dialog-text";
 
     /// <summary>
-    /// The parameterless constructor passes a null controller, yet the button setup dereferences
-    /// the controller, so this path throws when building the buttons.
+    /// The parameterless constructor passes a null controller; the buttons then do nothing when
+    /// pressed.
     /// </summary>
     public ToleranceInputDialog() : this(null,  StyleResource) { }
 
@@ -140,10 +140,9 @@ public partial class ToleranceInputDialog : CustomVisualElement
                                                     USSCardAccentOrange,
                                                     controller));
 
-        // Both buttons require a controller; the null-forgiving operator hides that a null
-        // controller throws here.
-        var btnAddTolerance = new FlatButton(null, controller!.OnAddToleranceButtonPressed, true, FlatButton.Color.Green, "", "buttons/plus-icon");
-        var btnCancel = new FlatButton(null, controller.Hide, true, FlatButton.Color.Gray, USSCancelBtn, "modal-confirm-button-close");
+        // Without a controller both buttons do nothing when pressed.
+        var btnAddTolerance = new FlatButton(null, () => controller?.OnAddToleranceButtonPressed(), true, FlatButton.Color.Green, "", "buttons/plus-icon");
+        var btnCancel = new FlatButton(null, () => controller?.Hide(), true, FlatButton.Color.Gray, USSCancelBtn, "modal-confirm-button-close");
         
       
         var buttonsContainer = CreateVisualElement("Buttons", USSButtonsContainer);
