@@ -408,8 +408,8 @@ namespace UI.Bindings
         }
 
         /// <summary>
-        /// Walks to the owner of the last member and writes only there. If any link is null,
-        /// nothing is written.
+        /// Walks to the owner of the last member and writes there; struct links along the way are
+        /// copied back into their owners. If any link is null, nothing is written.
         /// </summary>
         public void SetValue(object root, object value)
         {
@@ -419,6 +419,7 @@ namespace UI.Bindings
             }
 
             var current = root;
+            var owners = new object[_members.Length];
             for (var i = 0; i < _members.Length - 1; i++)
             {
                 if (current == null)
@@ -426,6 +427,7 @@ namespace UI.Bindings
                     return;
                 }
 
+                owners[i] = current;
                 current = GetMemberValue(current, _members[i]);
             }
 
@@ -435,6 +437,15 @@ namespace UI.Bindings
             }
 
             SetMemberValue(current, _members[^1], value);
+
+            // A struct link is a boxed copy, so it is stored back into its owner.
+            for (var i = _members.Length - 2;
+                 i >= 0 && current.GetType().IsValueType && CanSetMember(_members[i]);
+                 i--)
+            {
+                SetMemberValue(owners[i], _members[i], current);
+                current = owners[i];
+            }
         }
 
         /// <summary>
