@@ -59,11 +59,13 @@ namespace UI.Bindings
 
         public static bool TryGetForElement(VisualElement element, string key, out ILifetimeScope model)
         {
-            // Resolves the panel's visual tree, so an element not yet attached to a panel finds
-            // nothing.
-            var root = element?.panel?.visualTree;
-            if (root != null)
-                return TryGet(root, key, out model);
+            // Walks up from the element through its ancestors, so a model registered on any of them
+            // is found; an element under no registered root finds nothing.
+            for (var root = element; root != null; root = root.parent)
+            {
+                if (TryGet(root, key, out model))
+                    return true;
+            }
 
             model = null;
             return false;
