@@ -44,8 +44,9 @@ namespace UI.Elements
             set
             {
                 _enabled = value;
-                // Only the filler is emptied here; ChargeRate keeps its stored value.
-                if(!_enabled) UpdateFillers(0);
+                // Disabling only empties the filler; ChargeRate keeps its stored value, and enabling
+                // shows it again.
+                UpdateFillers(_enabled ? _chargeRate : 0);
             }
         }
 
@@ -108,6 +109,7 @@ namespace UI.Elements
             if (_visibleValue == visible) return;
             
             _visibleValue = visible;
+            if (visible) _value.text = (_chargeRate * 100).ToString("0");
             _value.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
         }
     }
