@@ -262,13 +262,10 @@ namespace UI.Elements
             if (_max < _min)
                 _max = _min;
 
-            // If a pending value now fits, it is applied and the method returns before
-            // RebuildDropdown runs. When the dropdown is enabled, the list then still reflects the
-            // old range until another change rebuilds it.
-            if (TryApplyPendingValue(notify: true))
-                return;
-
-            ClampValue(notify: true);
+            // If a pending value now fits, it is applied; otherwise the value is clamped. The
+            // dropdown is rebuilt for the new range either way.
+            if (!TryApplyPendingValue(notify: true))
+                ClampValue(notify: true);
             RebuildDropdown();
         }
 
@@ -283,10 +280,8 @@ namespace UI.Elements
             if (_min > _max)
                 _min = _max;
 
-            if (TryApplyPendingValue(notify: true))
-                return;
-
-            ClampValue(notify: true);
+            if (!TryApplyPendingValue(notify: true))
+                ClampValue(notify: true);
             RebuildDropdown();
         }
 
@@ -442,6 +437,7 @@ namespace UI.Elements
                 return;
             }
 
+            _icon.style.display = StyleKeyword.Null;
             var sprite = Resources.Load<Sprite>(_iconPath);
             if (sprite != null)
                 _icon.style.backgroundImage = new StyleBackground(sprite);
@@ -563,10 +559,11 @@ namespace UI.Elements
             // Any earlier registration is removed first, so repeated opens never stack duplicate
             // handlers.
             UnregisterOutsidePointerHandler();
-            // The removal is stored as a closure that captures panel when it runs. If the element
-            // has been detached by then, panel may be null at that call.
-            _unregisterOutsidePointerHandler = () => panel.visualTree.UnregisterCallback<PointerDownEvent>(OnPanelPointerDown);
-            panel.visualTree.RegisterCallback<PointerDownEvent>(OnPanelPointerDown);
+            // The removal is stored as a closure that captures the panel root at registration, so
+            // it still works after the element has been detached.
+            var root = panel.visualTree;
+            _unregisterOutsidePointerHandler = () => root.UnregisterCallback<PointerDownEvent>(OnPanelPointerDown);
+            root.RegisterCallback<PointerDownEvent>(OnPanelPointerDown);
         }
 
         void UnregisterOutsidePointerHandler()
