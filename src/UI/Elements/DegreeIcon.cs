@@ -38,7 +38,8 @@ namespace UI.Elements
             AddToClassList(USSDegreeIcon);
             Setup();
 
-            Degree = degree;
+            _degree = degree;
+            UpdateDegree();
         }
 
         private void Setup()
