@@ -465,10 +465,13 @@ namespace UI.Elements
             ShowScreen(nextScreenElm);
 
             // The 330 ms wait should cover the slide-out transition; hiding the old screen earlier
-            // would cut its animation short. A later SetScreen during this wait can still run, and
-            // this delayed Display None then applies to the element captured here.
+            // would cut its animation short. A later SetScreen during this wait can still run, so
+            // the element captured here is hidden only if it has not become current again.
             await UniTask.Delay(330);
-            prevScreenElm.style.display = DisplayStyle.None;
+            if (_screens[_currentScreen] != prevScreenElm)
+            {
+                prevScreenElm.style.display = DisplayStyle.None;
+            }
         }
 
         private void HideScreen(VisualElement screen, bool isNext)
