@@ -63,6 +63,7 @@ namespace UI.Elements
                 // for the old _quality value.
                 UpdateQuality(value);
                 _quality = value;
+                UpdateValue(_value);
             }
         }
 
@@ -136,7 +137,7 @@ namespace UI.Elements
         public void SetType(VlDeviceType type)
         {
             _type = type;
-            _valueLabel.text = type == VlDeviceType.Vls ? "S" : "M";
+            UpdateValue(_value);
         }
 
         private void UpdateValue(float value)
