@@ -270,10 +270,12 @@ namespace UI.Elements
                 if (_items.Count < _maxItems)
                 {
                     CreateAndShow(request);
+                    TryProcessQueue();
                     return;
                 }
 
                 EnqueuePendingFirst(request);
+                TryProcessQueue();
             });
         }
 
