@@ -76,11 +76,11 @@ namespace UI.Elements
 			InitializeOptions();
 			InitializeIndicator(label);
 
-			SetActive(isActive);
-
-			// Assigned after SetActive, so an initially active selector lays out its ring with the
-			// default spacing, and the first layout is cached.
+			// Assigned before SetActive, so an initially active selector lays out its ring with the
+			// requested spacing, and the first layout is cached.
 			_optionAngularSpacing = optionAngularSpacing;
+
+			SetActive(isActive);
 		}
 
 		public void SetActive(bool isActive)
@@ -138,7 +138,7 @@ namespace UI.Elements
 		private void InitializeIndicator(string label = "")
 		{
 			_indicator = new RoundButton(() => SetActive(!_isActive), label, null,
-				RoundButton.Color.Blue, RoundButton.Size.M, true, _options[_selected].Icon);
+				RoundButton.Color.Blue, RoundButton.Size.M, true, _options.Length > 0 ? _options[_selected].Icon : "");
 
 			_indicator.AddToClassList(USSIndicator);
 			Add(_indicator);
@@ -167,6 +167,11 @@ namespace UI.Elements
 			// hiding and showing use zero sizes.
 			schedule.Execute(() =>
 			{
+				if (_options.Length == 0)
+				{
+					return;
+				}
+
 				// The last option's size is taken as the size of every option.
 				var secondMenu = _optionsContainer.ElementAt(_options.Length - 1).resolvedStyle;
 				_optionSize.Item1 = secondMenu.width;
@@ -176,7 +181,10 @@ namespace UI.Elements
 				_indicatorSize.Item2 = secondMenuIndicator.height;
 			}).StartingIn(100);
 
-			ChangeActiveOption(_selected, _selected);
+			if (_options.Length > 0)
+			{
+				ChangeActiveOption(_selected, _selected);
+			}
 			Add(_optionsContainer);
 		}
 
