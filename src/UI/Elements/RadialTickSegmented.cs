@@ -1560,9 +1560,10 @@ namespace UI.Elements
                 return;
             }
 
-            // Mathf.Repeat maps a negative span into [0, 360). A full 360° span wraps to 0 and is
-            // skipped by the epsilon check, so a sector of exactly 360° selects no ticks here.
-            float span = Mathf.Clamp(Mathf.Repeat(endDeg - startDeg, 360f), 0f, 360f);
+            // Mathf.Repeat maps a negative span into [0, 360). A full 360° span is kept whole
+            // before wrapping, so a sector of exactly 360° selects every tick.
+            float rawSpan = endDeg - startDeg;
+            float span = rawSpan >= 359.99f ? 360f : Mathf.Clamp(Mathf.Repeat(rawSpan, 360f), 0f, 360f);
             if (span <= LENGTH_EPSILON)
             {
                 return;
