@@ -433,8 +433,9 @@ namespace UI.Elements
 
             _resetCts?.Cancel();
             _resetCts?.Dispose();
-            _resetCts = new CancellationTokenSource();
-            var token = _resetCts.Token;
+            var cts = new CancellationTokenSource();
+            _resetCts = cts;
+            var token = cts.Token;
 
             _isResetting = true;
             try
@@ -506,15 +507,22 @@ namespace UI.Elements
             }
             catch (System.OperationCanceledException)
             {
-                RebuildBitsetIfNeeded(true);
-                _needsAnchor = true;
-                MarkDirtyRepaint();
+                if (_resetCts == cts)
+                {
+                    RebuildBitsetIfNeeded(true);
+                    _needsAnchor = true;
+                    MarkDirtyRepaint();
+                }
             }
             finally
             {
-                _isResetting = false;
-                _resetCts?.Dispose();
-                _resetCts = null;
+                if (_resetCts == null || _resetCts == cts)
+                {
+                    _isResetting = false;
+                    _resetCts = null;
+                }
+
+                cts.Dispose();
             }
         }
 
