@@ -149,8 +149,13 @@ hierarchy.Add(_badge);
 
 generateVisualContent += OnGenerateVisualContent;
 // A running animation is stopped once the element leaves its panel, so it no longer writes
-// progress or asks for repaints.
-RegisterCallback<DetachFromPanelEvent>(_ => { StopActiveAnimation(); });
+// progress over time, and the displayed value is moved straight to the target.
+RegisterCallback<DetachFromPanelEvent>(_ =>
+{
+StopActiveAnimation();
+_displayedProgress = _progress;
+MarkDirtyRepaint();
+});
 
 UpdateTitle();
 UpdateColors();
