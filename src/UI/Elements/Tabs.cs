@@ -126,7 +126,7 @@ namespace UI.Elements
         private uint ClampValue(uint value)
         {
             if (_panels.Length == 0)
-                return 0;
+                return value;
 
             var maxIndex = (uint)(_panels.Length - 1);
             return value <= maxIndex ? value : maxIndex;
