@@ -107,10 +107,16 @@ namespace UI.Widgets.SettingsModal
             leftBlock.Add(leftBottomBlock);
             
             // Created once on first enable and reused afterwards. It is attached to this modal's
-            // parent, so it stays visible while the modal is closed. parent must be non-null when
-            // UseDevLog becomes true. This includes the immediate first run if it is already true
-            // at construction.
+            // parent, so it stays visible while the modal is closed. If parent is null when
+            // UseDevLog becomes true (the modal is closed when Home reloads the saved settings),
+            // the log is added once the modal is next attached to a panel.
             VisualElement devLog = null;
+            void AddDevLogOnAttach(AttachToPanelEvent evt)
+            {
+                UnregisterCallback<AttachToPanelEvent>(AddDevLogOnAttach);
+                if (Settings.Instance.UseDevLog && devLog != null)
+                    parent?.Add(devLog);
+            }
             Atom.Reaction(
                 Settings.Instance.Lifetime, 
                 () => Settings.Instance.UseDevLog, 
@@ -119,7 +125,10 @@ namespace UI.Widgets.SettingsModal
                 if (UseDevLog)
                 {
                     devLog ??= new DevLog();
-                    parent.Add(devLog);
+                    if (parent != null)
+                        parent.Add(devLog);
+                    else
+                        RegisterCallback<AttachToPanelEvent>(AddDevLogOnAttach);
                 }
                 else
                     devLog?.RemoveFromHierarchy();
