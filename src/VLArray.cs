@@ -124,7 +124,8 @@ public class VLArray<T>
             // The setter accepts any index below Capacity, not only the next free slot.
             if (idx < _innerArray.Length)
             {
-                _count++;
+                if (idx >= _count)
+                    _count++;
                 _innerArray[idx] = value;
             }
             else
@@ -162,13 +163,13 @@ public class VLArray<T>
     ///     Gets the max value from the collection.
     /// </summary>
     /// <returns>Max value of the collection.</returns>
-    public T Max() => _innerArray.Max();
+    public T Max() => _innerArray.Take(_count).Max();
 
     /// <summary>
     ///     Get the Min value from the collection.
     /// </summary>
     /// <returns>Min value of the collection.</returns>
-    public T Min() => _innerArray.Min();
+    public T Min() => _innerArray.Take(_count).Min();
 
     /// <summary>
     ///     Adds an element to the collection.
@@ -228,7 +229,12 @@ public class VLArray<T>
     ///     resize inner collection to specific cap.
     /// </summary>
     /// <param name="cap">Cap to resize specific values.</param>
-    public void Resize(int cap) => Array.Resize(ref _innerArray, cap);
+    public void Resize(int cap)
+    {
+        Array.Resize(ref _innerArray, cap);
+        if (_count > cap)
+            _count = cap;
+    }
 
     /// <summary>
     ///     Clears the inner size.
