@@ -86,6 +86,7 @@ namespace Views.MeasuringStandView
 
         private void StartInstalling(float startPosX, float endPosX, GameObject arrow)
         {
+            _sequenceAnimation.Stop();
             _plate.localPosition = new Vector3(startPosX, _plate.localPosition.y, _plate.localPosition.z);
             // Reading .material gives this renderer its own material instance, so fading this
             // arrow's alpha leaves other renderers that share the material unchanged.
@@ -105,6 +106,7 @@ namespace Views.MeasuringStandView
                     // A cycle count of -1 repeats the sequence without end, so it keeps running
                     // until Hide stops it. With the arrow blinking 6 yoyo cycles of 0.45 s (2.7
                     // s), one loop lasts about 2.7 + 0.2 + 0.7 + 1 + 0.7 + 0.3 = 5.6 s.
+                    _sequenceAnimation.Stop();
                     _sequenceAnimation = Sequence.Create(-1)
                         .Chain(Tween.MaterialAlpha(arrowMaterial, 1, 0.45f, Ease.Default, 6, CycleMode.Yoyo))
                         .ChainDelay(0.2f)
