@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Cinemachine;
 using Cysharp.Threading.Tasks;
@@ -76,6 +77,8 @@ namespace Views.MeasuringStandView
         private FieldTransition _eFieldTransition;
 
         private Transform[] _dimensionFields;
+
+        private readonly Dictionary<Transform, float> _dimensionFieldScales = new Dictionary<Transform, float>();
 
         [SerializeField]
         private Transform _views;
@@ -239,8 +242,14 @@ namespace Views.MeasuringStandView
             // 0.8 becomes -0.8 when turned around and 0.8 again when turned back.
             foreach (Transform field in _dimensionFields)
             {
+                if (!_dimensionFieldScales.TryGetValue(field, out float magnitude))
+                {
+                    magnitude = Math.Abs(field.localScale.x);
+                    _dimensionFieldScales[field] = magnitude;
+                }
+
                 _sequenceSetup.Group(Tween.Custom(field.localScale.x,
-                    isTurnedAround ? -Math.Abs(field.localScale.x) : Math.Abs(field.localScale.x), duration,
+                    isTurnedAround ? -magnitude : magnitude, duration,
                     value => { field.localScale = new Vector3(value, field.localScale.y, field.localScale.z); }));
             }
 
