@@ -42,9 +42,8 @@ namespace Views.MeasuringStandView.UI
 
 
         /// <summary>
-        /// Parameterless constructor needed by UxmlElement; it passes null sprites, and
-        /// CreatePictureCorrection reads sprite.texture, so the sprites must not be null in this
-        /// path.
+        /// Parameterless constructor needed by UxmlElement; it passes null sprites, which
+        /// CreatePictureCorrection treats as an empty picture.
         /// </summary>
         public MeasuringStandDisplacementUI() : this(null, null, 0, 0, 0, false, EvaluationValueResultMeasurement.Excellent)
         {
@@ -70,7 +69,7 @@ namespace Views.MeasuringStandView.UI
 
             // The spacer shaft is added between the two stands, so child order gives left stand,
             // shaft, right stand.
-            if (Settings.Instance.CouplingType == CouplingType.SpacerShaft)
+            if (Settings.Instance?.CouplingType == CouplingType.SpacerShaft)
             {
                 _spacerShaft = CreateSpacerShaft(
                     isVertical
@@ -124,7 +123,7 @@ namespace Views.MeasuringStandView.UI
 
             // Zero texture height would give an infinite ratio; the texture must have a non-zero
             // size.
-            float aspectRatio = (float)sprite.texture.width / sprite.texture.height;
+            float aspectRatio = sprite != null ? (float)sprite.texture.width / sprite.texture.height : 1f;
 
             float outputHeight = maxHeight;
             float outputWidth = outputHeight * aspectRatio;
@@ -139,7 +138,7 @@ namespace Views.MeasuringStandView.UI
 
             var image = new Image
             {
-                image = sprite.texture,
+                image = sprite != null ? sprite.texture : null,
                 style =
                 {
                     width = outputWidth,
