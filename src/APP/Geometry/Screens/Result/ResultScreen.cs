@@ -231,7 +231,7 @@ namespace APP.Geometry.Screens.Result
 
         private void OnDestroy()
         {
-            foreach (var action in _unBind)
+            foreach (var action in _unBind ?? Array.Empty<Action>())
             {
                 action?.Invoke();
             }
