@@ -137,7 +137,7 @@ namespace APP.Geometry.Screens.Measurement
 
             HideHead();
 
-            foreach (var unbindAction in _unBind)
+            foreach (var unbindAction in _unBind ?? Array.Empty<Action>())
             {
                 unbindAction?.Invoke();
             }
