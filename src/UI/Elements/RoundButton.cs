@@ -188,7 +188,7 @@ namespace UI.Elements
             {
                 // Stops 150 ms before the transition ends, so a one-shot spin runs its step only
                 // once.
-                await Task.Delay(duration - 150);
+                await Task.Delay(Mathf.Max(0, duration - 150));
                 StopRotation();
             }
         }
