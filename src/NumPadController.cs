@@ -159,9 +159,9 @@ public class NumPadController : UIController
     /// <param name="evt">The event arguments.</param>
     public async void OnConfirmedClicked(ClickEvent evt)
     {
-        // Empty text (after Cancel or Backspace) and a trailing dot such as "12." are completed to
-        // "0.0" and "12.0" so the invariant parse below gets a full number.
-        if (_textFieldValue == "")
+        // Empty text (after Cancel or Backspace) or a lone minus, and a trailing dot such as "12."
+        // are completed to "0.0" and "12.0" so the invariant parse below gets a full number.
+        if (_textFieldValue == "" || _textFieldValue == "-")
         {
             _textFieldValue = "0.0";
         }
@@ -171,7 +171,7 @@ public class NumPadController : UIController
             _textFieldValue += "0";
         }
 
-        // A lone "-" or "-." still reaches this parse.
+        // "-." reaches this parse as "-.0", which reads as zero.
         float value = float.Parse(_textFieldValue, CultureInfo.InvariantCulture);
 
         switch (_statesCtx.CurrentState)
