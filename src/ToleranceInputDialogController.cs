@@ -184,11 +184,11 @@ public class ToleranceInputDialogController : UIController
     }
 
     /// <summary>
-    /// Empty becomes "0.0" and a trailing dot gets "0" appended, e.g. "3." becomes "3.0".
+    /// Empty or a lone minus becomes "0.0" and a trailing dot gets "0" appended, e.g. "3." becomes "3.0".
     /// </summary>
     private static string NormaliseValue(string value)
     {
-        if (value == "")
+        if (value == "" || value == "-")
             value = "0.0";
 
         if (value.Last() == '.')
