@@ -143,6 +143,22 @@ namespace Tests
             Assert.Equal(without.HorizontalOffset, withThermal.HorizontalOffset, 6);
         }
 
+        [Fact]
+        public void ThermalGrowthPadConfirmsALoneMinusAsZero()
+        {
+            StartDemoWithDimensions();
+            AppRun.Click("Dimensions", 1500);
+            Settle<APP.BasicAlignment.Screens.DimensionsScreen>();
+            AppRun.Click("Thermal growth", 2500);
+            foreach (var key in new[] { "Num1", "Point", "Num5" }) AppRun.Click(key, 50);
+            AppRun.Click("Confirm");
+            // C, the sign and a backspace leave the minus alone: confirmed, it clears the offset as an
+            // empty pad would.
+            foreach (var key in new[] { "Cancel", "Sign", "Backspace" }) AppRun.Click(key, 50);
+            AppRun.Click("Confirm");
+            Assert.Equal(0, Models.MeasurementSetup.Instance.ThermalGrowth.VerticalOffset);
+        }
+
         /// <summary>Demo, the dimensions, a Clock measurement, then Results and Live alignment with the heads at 12 o'clock.</summary>
         private static void StartLive()
         {
