@@ -96,6 +96,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ALoneMinusOnTheNumPadIsConfirmedAsZero()
+        {
+            StartSetup();
+            AppRun.Click("Dimensions", 1500);
+            // A digit, its sign and a backspace leave the minus alone: confirmed, it is stored as an
+            // empty pad would be, and the next field comes up.
+            foreach (var key in new[] { "Num4", "Sign", "Backspace" }) AppRun.Click(key, 50);
+            Assert.Equal("-", PadText);
+            AppRun.Click("Confirm", 100);
+            Assert.Equal(DimensionsFields.CouplingToVLM, DimensionsScreen.Instance.ActiveFieldName);
+            Assert.Equal(0, MeasurementSetup.Instance.Dimensions.GetField(DimensionsFields.BetweenUnits));
+        }
+
+        [Fact]
         public void CouplingDiameterIsStoredAndLeadsBackToSetup()
         {
             StartSetup();
