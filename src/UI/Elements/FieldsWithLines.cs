@@ -89,8 +89,13 @@ namespace UI.Elements
             for (var i = 0; i < fieldCount; i += 1) CreateField(i);
 
             // Pauses the line and reveal schedules so none of them run after the element leaves
-            // its panel.
-            RegisterCallback<DetachFromPanelEvent>(_ => StopAnimation());
+            // its panel; a show still running is finished at once, so the fields are not left
+            // hidden and disabled when the element is attached again.
+            RegisterCallback<DetachFromPanelEvent>(_ =>
+            {
+                if (_lineAnimation != null || _fieldRevealItems.Count > 0) ShowImmediate();
+                else StopAnimation();
+            });
         }
 
         /// <summary>
