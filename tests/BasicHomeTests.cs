@@ -96,6 +96,16 @@ namespace Tests
         }
 
         [Fact]
+        public void BackRightAfterDemoShowsTheStartButtonsAgain()
+        {
+            AppRun.Start("basic");
+            // Back while the settings page is still sliding in (330 ms).
+            AppRun.Click("Demo", 50);
+            AppRun.Click("Back", 800);
+            Assert.Contains("\"Demo\"", AppRun.Show());
+        }
+
+        [Fact]
         public void NewAlignmentClearsTheSavedSetupAndOpensSetup()
         {
             StartAndConnectUnits();
