@@ -93,6 +93,27 @@ namespace Tests
         }
 
         [Fact]
+        public void TheLaserReadingIsShownAgainOnTheNextPoint()
+        {
+            StartDemo();
+            Assert.True(HostConsole.Tap("DimensionField(Clone)"));
+            AppRun.Wait(500);
+            Type("500");
+            Type("300");
+            AppRun.Wait(1500);
+            Tap("A1");
+            AppRun.Wait(1500);
+            string Reading() => ((Label)HostConsole.Find(".laser-position__value")).text;
+            var shown = Reading();
+            Assert.Matches(@"^-?\d+\.\d\d$", shown);
+            // The heads have not moved, so the next point's screen gets the same reading.
+            AppRun.Click("Back", 1500);
+            Tap("B2");
+            AppRun.Wait(1500);
+            Assert.Equal(shown, Reading());
+        }
+
+        [Fact]
         public void AFlangeGetsItsDiametersAndMeasuresAPoint()
         {
             AppRun.Start("geometry");
