@@ -204,6 +204,24 @@ namespace Tests
         }
 
         [Fact]
+        public void ExpressSetupKeepsItsContinueWhenComingBackAtOnce()
+        {
+            AppRun.Start("basic");
+            AppRun.Wait(1000);
+            AppRun.Click("Express");
+            ReachSetup();
+            // Back while the express setup's buttons are still sliding away.
+            AppRun.Click("Continue", 100);
+            AppRun.Click("Back", 2500);
+            Assert.IsType<APP.BasicAlignment.Express.ExpressSetupScreen>(ScreenManager.Instance.CurrentState);
+            Assert.Contains("Label \"Continue\"", AppRun.Show());
+            Assert.NotNull(HostConsole.Find(".update-smart-distance-btn"));
+            // Back to Home leaves express.
+            AppRun.Click("Back", 1500);
+            Assert.False(APP.BasicAlignment.Express.ExpressService.IsEnabled);
+        }
+
+        [Fact]
         public void ChangedDimensionsAskWhetherToRecalculateTheResults()
         {
             AppRun.Start("basic");
