@@ -197,6 +197,21 @@ namespace Tests
         }
 
         [Fact]
+        public void BackFromExpressAtOnceShowsHomeAgain()
+        {
+            AppRun.Start("basic");
+            AppRun.Wait(1000);
+            AppRun.Click("Express", 0);
+            AppRun.WaitUntil(() => ScreenManager.Instance.CurrentState is APP.BasicAlignment.Express.ExpressSetupScreen);
+            // Back while Home's panel is still sliding away.
+            AppRun.Click("Back", 2500);
+            Assert.IsType<APP.BasicAlignment.Screens.Home.HomeScreen>(ScreenManager.Instance.CurrentState);
+            Assert.Contains("\"Demo\"", AppRun.Show());
+            // The panel shown is the new one: the one that slid away is gone.
+            Assert.Null(HostConsole.Find(".home--hidden"));
+        }
+
+        [Fact]
         public void ShutDownTurnsTheUnitsOffAndQuits()
         {
             StartAndConnectUnits();
