@@ -69,6 +69,8 @@ namespace APP.BasicAlignment.Screens.Measurements
         private IDisposable _periodicTasksSuspension;
         private bool _isNavigatingAway;
         private bool _isResultsTableRequested;
+        // Bumped on every enter and exit, so an entry resuming after its exit stops.
+        private int _lifecycleVersion;
 
         public MeasurementUI MeasurementUIScreen
         {
@@ -86,11 +88,13 @@ namespace APP.BasicAlignment.Screens.Measurements
 
         public override async UniTask EnterState()
         {
+            int lifecycleVersion = ++_lifecycleVersion;
             _measuringInformationView = MeasuringInformationView.Instance;
             PrepareSidebar();
 
             _pollingAccumulationTime = (1, 1);
             await base.EnterState();
+            if (lifecycleVersion != _lifecycleVersion) return;
 
             MeasuringStandView.Instance.SetupControl.HideUI();
             MeasuringStandView.Instance.CameraControl.SetActiveCamera(MeasuringStandView.Cameras.Type.Measurement);
@@ -102,6 +106,7 @@ namespace APP.BasicAlignment.Screens.Measurements
             // Showing the measurement UI is not awaited, so its 300 ms delay and fade-in run
             // alongside the frame waits and model reset below.
             await UniTask.DelayFrame(3, delayTiming: PlayerLoopTiming.Update);
+            if (lifecycleVersion != _lifecycleVersion) return;
 
             // Resetting the measurement model before binding means the first Effects() run sees a
             // clean stage and step list.
@@ -109,6 +114,7 @@ namespace APP.BasicAlignment.Screens.Measurements
             AnimateSceneOnEnter();
 
             await UniTask.DelayFrame(3, delayTiming: PlayerLoopTiming.Update);
+            if (lifecycleVersion != _lifecycleVersion) return;
             // Binding comes after the second frame wait, so reactions start only once the scene
             // animation and view refresh have begun.
             BindModels();
@@ -119,6 +125,7 @@ namespace APP.BasicAlignment.Screens.Measurements
 
         public override void ExitState()
         {
+            _lifecycleVersion++;
             // Scene animation is undone first, then every model reaction is unbound, so no effect
             // fires against a view that is hiding.
             AnimateSceneOnExit();
