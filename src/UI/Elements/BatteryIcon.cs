@@ -58,7 +58,8 @@ namespace UI.Elements
             AddToClassList(USSBatteryIcon);
 
             SetupCorpus();
-            ChargeRate = chargeRate;
+            _chargeRate = chargeRate;
+            UpdateChargeRate(_chargeRate);
         }
 
         private void SetupCorpus()
