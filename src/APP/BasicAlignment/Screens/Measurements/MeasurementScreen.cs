@@ -203,8 +203,7 @@ namespace APP.BasicAlignment.Screens.Measurements
 
                 // Only the results list of the current phase counts: primary results in the
                 // primary phase, control results otherwise.
-                var hasResults = (resultsModel.IsPrimary ? resultsModel.PrimaryResults.Count : resultsModel.ControlResults.Count) > 0;
-                return hasResults;
+                return (resultsModel.IsPrimary ? resultsModel.PrimaryResults.Count : resultsModel.ControlResults.Count) > 0;
             }
 
             public static bool Table() {
@@ -213,8 +212,7 @@ namespace APP.BasicAlignment.Screens.Measurements
 
                 if(measurementModel.IsLoading) return false;
 
-                var hasResults = (resultsModel.IsPrimary ? resultsModel.PrimaryResults.Count : resultsModel.ControlResults.Count) > 0;
-                return hasResults;
+                return (resultsModel.IsPrimary ? resultsModel.PrimaryResults.Count : resultsModel.ControlResults.Count) > 0;
             }
         }
 

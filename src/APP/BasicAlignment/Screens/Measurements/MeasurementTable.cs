@@ -581,9 +581,7 @@ namespace APP.BasicAlignment.Screens.Measurements
         };
 
         private VisualElement CreateThermalCellWithIcon() {
-            var thermalCell = new VisualElement().CreateElement(USS.CELL, USS.CELL_S_STANDALONE, USS.DARKEN, USS.ITEM_THERMAL);
-
-            return thermalCell;
+            return new VisualElement().CreateElement(USS.CELL, USS.CELL_S_STANDALONE, USS.DARKEN, USS.ITEM_THERMAL);
         }
         
         private async UniTaskVoid RemoveItem(string id) {
