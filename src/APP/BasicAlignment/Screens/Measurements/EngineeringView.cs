@@ -1161,9 +1161,9 @@ namespace APP.BasicAlignment.Screens.Measurements
                 for (var i = 0; i < _rows.Count; i++)
                 {
                     var row = _rows[i];
-                    // Item6 and Item7 are M_HasValue and S_HasValue. A row counts as usable when
-                    // either unit has a value and the row is not excluded.
-                    if ((row.Item6 || row.Item7) && !row.IsExcluded)
+                    // A row counts as usable when either unit has a value and the row is not
+                    // excluded.
+                    if ((row.M_HasValue || row.S_HasValue) && !row.IsExcluded)
                         count++;
                 }
 
