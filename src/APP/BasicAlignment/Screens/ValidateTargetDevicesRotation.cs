@@ -85,8 +85,8 @@ namespace APP.BasicAlignment.Screens
             }
 
             IsEntered = true;
-            DevicesRotationValidator setting = DevicesRotationValidator.Instance;
-            setting.ClearAccuracy(Measurement.Instance.CurrentMethod, true);
+            DevicesRotationValidator validator = DevicesRotationValidator.Instance;
+            validator.ClearAccuracy(Measurement.Instance.CurrentMethod, true);
 
             if (_IsBindingHeadsToDevices)
             {
