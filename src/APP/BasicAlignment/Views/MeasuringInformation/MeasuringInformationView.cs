@@ -433,12 +433,12 @@ namespace APP.BasicAlignment.Views.MeasuringInformation
             _currentMethod = MeasurementMethodType.Oclock;
         }
 
-        private void FadeIn(float duration = 0.5f) {
+        private void FadeIn(float duration = APPEAR_ANIMATION_DURATION) {
             // Scales from zero back to the scale captured in Awake. FadeOut scales to zero.
             Tween.Scale(transform, Vector2.zero, _initialScale, duration, Ease.Default);
         }
 
-        private Tween FadeOut(float duration = 0.5f) {
+        private Tween FadeOut(float duration = APPEAR_ANIMATION_DURATION) {
             return Tween.Scale(transform, Vector2.zero, duration, Ease.InBack);
         }
 
