@@ -56,7 +56,7 @@ namespace Libraries.TelmeZaAlgorithms.MeasurementMethod
 			{
 				// Maps the start position into the range -180 to 180. Negative input becomes 0,
 				// 270 becomes -90, and values above 360 are normalized.
-				_startPosition = (int?)(value == null
+				_startPosition = (value == null
 					? null : value switch
 					{
 						< 0 => 0,
@@ -279,7 +279,7 @@ namespace Libraries.TelmeZaAlgorithms.MeasurementMethod
 		{
 			var info = GetMeasurementInfo();
 			// The point ratio is capped at 1.
-			info.PointsCount = Math.Min((float)info.PointsCount / (float)_maxPoints, 1);
+			info.PointsCount = Math.Min(info.PointsCount / (float)_maxPoints, 1);
 
 			if (MinimalDistanceBetweenTargetSteps > 0)
 			{
