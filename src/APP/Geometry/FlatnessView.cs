@@ -39,7 +39,7 @@ namespace APP.Geometry
             _platformMeshCollider.enabled = false;
             _flangePointSpacing = CalculateFlangePointSpacing();
 
-            _pointsPool = new PrefilledObjectPool<Transform>(_pointPrefab, _pointsContainer, SetupModel.MAX_LENGTH * 180);
+            _pointsPool = new PrefilledObjectPool<Transform>(_pointPrefab, _pointsContainer, SetupModel.MAX_LENGTH * SetupModel.MAX_FLANGE_POINTS_PER_CIRCLE);
             _dimensionFieldPool = new PrefilledObjectPool<DimensionField>(_dimensionFieldPrefab, _dimensionFieldsContainer, 1000);
             _dimensionPointPool = new PrefilledObjectPool<Transform>(_dimensionPointPrefab, _dimensionPointsContainer, 1000);
 

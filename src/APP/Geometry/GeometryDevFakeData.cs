@@ -521,7 +521,7 @@ namespace APP.Geometry {
 
         private static async UniTask CreateCustomFlangeFakeDataAsync(ScreenManager screenManager, FakeDataRequest request) {
             // At least three points per circle, as in the plane minimum, and at most 180.
-            int pointsPerCircle = Mathf.Clamp(request.PointsPerCircle, 3, 180);
+            int pointsPerCircle = Mathf.Clamp(request.PointsPerCircle, SetupModel.MIN_FLANGE_POINTS_PER_CIRCLE, SetupModel.MAX_FLANGE_POINTS_PER_CIRCLE);
             int circleCount = Mathf.Clamp(request.CircleCount, SetupModel.MIN_LENGTH, SetupModel.MAX_LENGTH);
             float diameterStart = Mathf.Max(1f, request.DiameterStart);
             float diameterStep = Mathf.Max(1f, request.DiameterStep);

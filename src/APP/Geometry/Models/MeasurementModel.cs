@@ -188,7 +188,7 @@ namespace APP.Geometry.Models
             // The grid is always allocated at full size (SetupModel.MAX_LENGTH rows of 180
             // columns) and is never reallocated; the setup lengths only choose the part in use.
             float?[][] measurementPoints = new float?[SetupModel.MAX_LENGTH][];
-            for (int i = 0; i < SetupModel.MAX_LENGTH; i++) measurementPoints[i] = new float?[180];
+            for (int i = 0; i < SetupModel.MAX_LENGTH; i++) measurementPoints[i] = new float?[SetupModel.MAX_FLANGE_POINTS_PER_CIRCLE];
 
             return measurementPoints;
         }
