@@ -225,12 +225,11 @@ namespace Models
         /// </summary>
         public float GetAccuracy(MeasurementMethodType method, bool isLive)
         {
-            var acc = method switch
+            return method switch
             {
                 MeasurementMethodType.Oclock => ACCURACY,
                 _ => isLive ? LIVE_ACCURACY : ACCURACY_DISABLED
             };
-            return acc;
         }
 
     }

@@ -243,13 +243,11 @@ namespace Models
             if (!filteredSigmasResult.TryPick(out var filteredSigmas, out var filteredError))
                 return filteredError;
 
-            var snapshot = new RmseSigmaSnapshot(
+            return new RmseSigmaSnapshot(
                 rawSigmas.sigmaM,
                 rawSigmas.sigmaS,
                 filteredSigmas.sigmaM,
                 filteredSigmas.sigmaS);
-
-            return snapshot;
         }
 
         public static VLResult<(int[] indexes, double sigmaM, double sigmaS), Failure> CalculateRMSEExclusions(
