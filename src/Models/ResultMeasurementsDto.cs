@@ -56,7 +56,7 @@ namespace Models
 		/// </summary>
 		public static ResultMeasurementDto FromResultMeasurement(ResultMeasurement measurement)
 		{
-			var dto = new ResultMeasurementDto
+			return new ResultMeasurementDto
 			{
 				Id = measurement.Id,
 				VerticalOffset = measurement.VerticalOffset,
@@ -77,8 +77,6 @@ namespace Models
 				CalculationContextHash = measurement.CalculationContextHash ?? "",
 				ExcludedMeasurementPointIndexes = measurement.ExcludedMeasurementPointIndexes ?? Array.Empty<int>()
 			};
-			
-			return dto;
 		}
 
 		/// <summary>
@@ -87,7 +85,7 @@ namespace Models
 		/// </summary>
 		public ResultMeasurement ToResultMeasurement()
 		{
-			var measurement = new ResultMeasurement
+			return new ResultMeasurement
 			{
 				Id = Id,
 				VerticalOffset = VerticalOffset,
@@ -106,8 +104,6 @@ namespace Models
 				HasThermalGrowth = HasThermalGrowth,
 				ExcludedMeasurementPointIndexes = ExcludedMeasurementPointIndexes ?? Array.Empty<int>()
 			};
-
-			return measurement;
 		}
 	}
 }

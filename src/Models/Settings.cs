@@ -123,7 +123,7 @@ namespace Models
 
 		private SettingsDto ToDto()
 		{
-			var dto = new SettingsDto
+			return new SettingsDto
 			{
 				unitType = UnitType,
 				useDevLog = UseDevLog,
@@ -138,8 +138,6 @@ namespace Models
 				methodSettingsIsDistanceMeterEnabled = CurrentMethodSettings.IsDistanceRangeEnabled,
 				valuePrecision = _valuesPrecision
 			};
-
-			return dto;
 		}
 
 		private void SetDataFromDto(SettingsDto dto)

@@ -548,15 +548,12 @@ namespace API.DeviceService
             // Recoverable failures are service or unit errors, GATT failures, timeouts, and
             // commands that did not complete. Everything else, including a null failure, is not
             // recoverable.
-            bool isRecoverableFailure =
-                failure is DeviceServiceError
+            return failure is DeviceServiceError
                 || failure is UnitError
                 || (failure is BleFailure bleFailure
                     && (bleFailure.Code == BleErrorCode.GattFailure
                         || bleFailure.Code == BleErrorCode.Timeout))
                 || failure?.Name == "UnitCommandNotCompleted";
-
-            return isRecoverableFailure;
         }
 
         public static async UniTask<VLResult<(MeasureData Measure, uint AccumulationTime, CommandStatus Status), Failure>> Measure(
