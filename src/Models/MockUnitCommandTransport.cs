@@ -81,21 +81,24 @@ namespace Models
             // payload, and any other ID fails instead of being silently accepted.
             return command.ID switch
             {
-                10 =>
+                UnitCommands.GET_INCLINOMETER_AXES_COMMAND_ID =>
                     await GetInclinometerAxes(command, expectedResponseDataLength),
-                36 => RunMeasurement(command, expectedResponseDataLength),
-                43 =>
+                UnitCommands.RUN_MEASUREMENT_COMMAND_ID => RunMeasurement(command, expectedResponseDataLength),
+                UnitCommands.GET_BATTERY_PERCENT_COMMAND_ID =>
                     await GetBatteryPercent(command, expectedResponseDataLength),
-                27 =>
+                UnitCommands.GET_FIRMWARE_VERSION_COMMAND_ID =>
                     GetFirmwareVersion(command, expectedResponseDataLength),
-                38 =>
+                UnitCommands.GET_UNIT_ID_COMMAND_ID =>
                     GetUnitId(command, expectedResponseDataLength),
-                19 or 21 =>
+                UnitCommands.GET_AXES_SHIFT_CORRECTION_COMMAND_ID or UnitCommands.GET_ORTHOGONALITY_CORRECTION_COMMAND_ID =>
                     GetZeroCorrection(command, expectedResponseDataLength),
-                254 => await GetDistance(command, expectedResponseDataLength),
-                41 =>
+                UnitCommands.GET_DISTANCE_COMMAND_ID => await GetDistance(command, expectedResponseDataLength),
+                UnitCommands.CONTINUOUS_MEASUREMENT_COMMAND_ID =>
                     await RunContinuousMeasurement(command, expectedResponseDataLength),
-                1 or 6 or 7 or 9 or 12 or 44 or 45 or 46 =>
+                UnitCommands.GET_STATUS_COMMAND_ID or UnitCommands.LASER_ON_COMMAND_ID or UnitCommands.LASER_OFF_COMMAND_ID
+                    or UnitCommands.SET_ADC_SCALE_COMMAND_ID or UnitCommands.SET_LED_COMMAND_ID
+                    or UnitCommands.SET_LCD_CONFIG_COMMAND_ID or UnitCommands.SET_LDM_POWER_COMMAND_ID
+                    or UnitCommands.SET_ANGLE_FILTER_COMMAND_ID =>
                     CreateNoOpSuccess(expectedResponseDataLength),
                 _ => new Failure("MockUnitCommandNotSupported",
                     $"Mock unit command '0x{command.ID:X2}' is not supported.", FailureType.Error)
@@ -282,15 +285,15 @@ namespace Models
 
             return command.FirstDataByte switch
             {
-                1 =>
+                UnitCommands.START_CONTINUOUS_MEASUREMENT_SUBCOMMAND_ID =>
                     await StartContinuousMeasurement(command, expectedResponseDataLength),
-                2 =>
+                UnitCommands.GET_CONTINUOUS_MEASUREMENT_STATE_SUBCOMMAND_ID =>
                     await GetContinuousMeasurementState(command, expectedResponseDataLength),
-                3 =>
+                UnitCommands.STOP_CONTINUOUS_MEASUREMENT_SUBCOMMAND_ID =>
                     await StopContinuousMeasurement(command, expectedResponseDataLength),
-                4 =>
+                UnitCommands.GET_CONTINUOUS_MEASUREMENT_DATA_SUBCOMMAND_ID =>
                     await GetContinuousMeasurementData(command, expectedResponseDataLength),
-                5 =>
+                UnitCommands.SET_CONTINUOUS_MEASUREMENT_FILTER_SUBCOMMAND_ID =>
                     await SetContinuousMeasurementFilter(command, expectedResponseDataLength),
                 _ => new Failure("MockContinuousMeasurementSubcommandNotSupported",
                     $"Mock continuous measurement subcommand '0x{command.FirstDataByte:X2}' is not supported.",

@@ -553,7 +553,7 @@ namespace API.DeviceService
                 || (failure is BleFailure bleFailure
                     && (bleFailure.Code == BleErrorCode.GattFailure
                         || bleFailure.Code == BleErrorCode.Timeout))
-                || failure?.Name == "UnitCommandNotCompleted";
+                || failure?.Name == UnitCommands.UnitCommands.UNIT_COMMAND_NOT_COMPLETED_FAILURE_NAME;
         }
 
         public static async UniTask<VLResult<(MeasureData Measure, uint AccumulationTime, CommandStatus Status), Failure>> Measure(
@@ -662,7 +662,7 @@ namespace API.DeviceService
 
             // A final reading that is still saturated is measured once more at accumulation time
             // 1. That extra reading replaces the result without any level check.
-            if (selectedMeasurement.Response.Data.MLevel == 255
+            if (selectedMeasurement.Response.Data.MLevel == MEASUREMENT_OVERFLOW_LEVEL
                 && selectedMeasurement.AccumulationTime != 1)
             {
                 var filterResult = await UnitCommands.UnitCommands.RunMeasurement(
