@@ -218,10 +218,10 @@ namespace Models
             var source = session.OutputData;
             // Blocks hold 50 samples each: block 0 covers indices 0 to 49, block 1 covers 50 to
             // 99. A block past the end comes back empty with DataCount 0 rather than failing.
-            var startIndex = blockId * 50;
+            var startIndex = blockId * FinalMeasureDataPackage.MAX_DATA_COUNT;
             // With 120 samples, block 2 starts at 100 and returns 20; block 3 starts at 120 and
             // returns 0. The cast of this count to byte is safe because it never exceeds 50.
-            var remainingCount = startIndex >= source.Count ? 0 : Math.Min(50, source.Count - startIndex);
+            var remainingCount = startIndex >= source.Count ? 0 : Math.Min(FinalMeasureDataPackage.MAX_DATA_COUNT, source.Count - startIndex);
             var package = new FinalMeasureDataPackage
             {
                 PackageId = blockId,

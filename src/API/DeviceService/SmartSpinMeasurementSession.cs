@@ -467,7 +467,7 @@ namespace API.DeviceService
             for (int attempt = 0;; attempt++)
             {
                 VLResult<FinalMeasureDataPackage, Failure> result = await DeviceOperations.ReadContinuousMeasurementData(
-                    device, blockIndex, 604, cancellationToken);
+                    device, blockIndex, FinalMeasureDataPackage.SIZE_OF, cancellationToken);
                 if (result.TryPick(out FinalMeasureDataPackage package, out Failure failure))
                 {
                     return package;
@@ -528,7 +528,7 @@ namespace API.DeviceService
         {
             // Ceiling division into 50-point blocks: 0 points gives 0 blocks, 50 gives 1 and 120
             // gives 3.
-            return (pointsCount + 50 - 1) / 50;
+            return (pointsCount + FinalMeasureDataPackage.MAX_DATA_COUNT - 1) / FinalMeasureDataPackage.MAX_DATA_COUNT;
         }
 
         private static int GetReceivedPointsCount(int pointsCount, int blocksCount, int blockIndex)
@@ -540,13 +540,13 @@ namespace API.DeviceService
 
             if (blockIndex < blocksCount - 1)
             {
-                return 50;
+                return FinalMeasureDataPackage.MAX_DATA_COUNT;
             }
 
             // Only the last block can be partial. For 120 points it holds 20, and for 100 points
             // it holds a full 50.
-            int remainder = pointsCount % 50;
-            return remainder == 0 ? 50 : remainder;
+            int remainder = pointsCount % FinalMeasureDataPackage.MAX_DATA_COUNT;
+            return remainder == 0 ? FinalMeasureDataPackage.MAX_DATA_COUNT : remainder;
         }
 
         private static bool IsFinished(MeasureStatus status)

@@ -685,8 +685,8 @@ namespace API.UnitCommands
             int responseDataLength = blockDataCount - RESPONSE_FRAME_OVERHEAD_LENGTH;
             int measurementDataLength = responseDataLength - FINAL_MEASUREMENT_PACKAGE_HEADER_LENGTH;
             if (measurementDataLength < 0
-                || measurementDataLength % 12 != 0
-                || measurementDataLength / 12 > 50)
+                || measurementDataLength % SingleMeasureData.BYTES != 0
+                || measurementDataLength / SingleMeasureData.BYTES > FinalMeasureDataPackage.MAX_DATA_COUNT)
                 return new Failure("GetContinuousMeasurementDataError", $"Invalid response length '{blockDataCount}'.");
 
             // The length passed here is the same responseDataLength checked above, so the frame
