@@ -183,13 +183,13 @@ namespace Models
 
             // Count is taken before RemoveClearedPoints, so it reflects the filled slots before
             // trimming to pointsCount.
-            int wasardPointsCount = _measuredPointsBoundaries.Count(boundary => boundary != null);
+            int measuredPointsCount = _measuredPointsBoundaries.Count(boundary => boundary != null);
             bool isBoundariesArrayCleared = _measuredPointsBoundaries.RemoveClearedPoints(pointsCount);
 
             // A new sector is added only when points are wanted, nothing was just trimmed and
             // fewer sectors exist than requested; e.g. 2 stored, pointsCount 3 adds one at the
             // current VLM angle.
-            if (pointsCount == 0 || isBoundariesArrayCleared == true || wasardPointsCount >= pointsCount) return;
+            if (pointsCount == 0 || isBoundariesArrayCleared == true || measuredPointsCount >= pointsCount) return;
 
             switch (currentMethod)
             {

@@ -310,10 +310,10 @@ namespace Models
 
         public ParsedResponse<MeasureData> CreateMeasurement(Device device)
         {
-            var mackDevice = GetMockDevice(device);
+            var mockDevice = GetMockDevice(device);
             var (angle, measure) =
-                CalculateMockMeasurement(mackDevice,
-                    TelmeZaAlgorithms.NormalizeAngle(mackDevice.rotation));
+                CalculateMockMeasurement(mockDevice,
+                    TelmeZaAlgorithms.NormalizeAngle(mockDevice.rotation));
 
             return new ParsedResponse<MeasureData>
             {
@@ -421,27 +421,27 @@ namespace Models
             };
         }
 
-        private (double angle, double measure) CalculateMockMeasurement(MockDevice mack, double sampleAngle)
+        private (double angle, double measure) CalculateMockMeasurement(MockDevice mockDevice, double sampleAngle)
         {
             var normalizedSampleAngle = TelmeZaAlgorithms.NormalizeAngle(sampleAngle);
             // An amplitude jitter is applied only with probability rndAmplitudeProbability. It is
             // uniform in the range ±rndAmplitudeFactor.
-            var rdnAmplitude = _randContinuous.NextDouble() <= mack.rndAmplitudeProbability
-                ? _randContinuous.NextDouble() * mack.rndAmplitudeFactor * 2 - mack.rndAmplitudeFactor
+            var rdnAmplitude = _randContinuous.NextDouble() <= mockDevice.rndAmplitudeProbability
+                ? _randContinuous.NextDouble() * mockDevice.rndAmplitudeFactor * 2 - mockDevice.rndAmplitudeFactor
                 : 0;
-            var amplitude = mack.amplitude + rdnAmplitude;
+            var amplitude = mockDevice.amplitude + rdnAmplitude;
             // The result is a sine wave around laserValue. With amplitude 1, phase 0 and a 90
             // degree sample angle, the measure is laserValue + 1.
-            var radians = TelmeZaAlgorithms.NormalizeAngle(normalizedSampleAngle + mack.phase) * Math.PI / 180;
-            var measure = mack.laserValue + amplitude * Math.Sin(radians);
+            var radians = TelmeZaAlgorithms.NormalizeAngle(normalizedSampleAngle + mockDevice.phase) * Math.PI / 180;
+            var measure = mockDevice.laserValue + amplitude * Math.Sin(radians);
 
             // Occasionally a uniform spike of ±laserSpikeFactor is added, to mimic outliers.
-            if (_randContinuous.NextDouble() <= mack.laserSpikeProbability)
-                measure += _randContinuous.NextDouble() * mack.laserSpikeFactor * 2 - mack.laserSpikeFactor;
+            if (_randContinuous.NextDouble() <= mockDevice.laserSpikeProbability)
+                measure += _randContinuous.NextDouble() * mockDevice.laserSpikeFactor * 2 - mockDevice.laserSpikeFactor;
 
             // The noise is applied to the reported angle only, after the measure has been computed
             // from the exact angle.
-            var angleNoise = _randContinuous.NextDouble() * mack.rndPhaseFactor * 2 - mack.rndPhaseFactor;
+            var angleNoise = _randContinuous.NextDouble() * mockDevice.rndPhaseFactor * 2 - mockDevice.rndPhaseFactor;
             return (TelmeZaAlgorithms.NormalizeAngle(normalizedSampleAngle + angleNoise), measure);
         }
 
