@@ -112,7 +112,7 @@ namespace API.UnitCommands
             return ParseStatus(await SendCommandUntilDone(
                 unit,
                 new Command(SET_ADC_SCALE_COMMAND_ID, new List<byte>() { scaleValue.LowByte, scaleValue.HighByte }),
-                0,
+                EMPTY_RESPONSE_DATA_LENGTH,
                 cancellationToken));
         }
 
@@ -143,7 +143,7 @@ namespace API.UnitCommands
                 requestData.Add(yValue.LowByte);
             }
 
-            return ParseStatus(await SendCommandUntilDone(unit, new Command(SET_CORRECTION_PARAMETERS_COMMAND_ID, requestData), 0, cancellationToken));
+            return ParseStatus(await SendCommandUntilDone(unit, new Command(SET_CORRECTION_PARAMETERS_COMMAND_ID, requestData), EMPTY_RESPONSE_DATA_LENGTH, cancellationToken));
         }
 
         public static async UniTask<VLResult<ParsedResponse<List<(short X, short Y)>>, Failure>> GetCorrectionParameters(
@@ -218,7 +218,7 @@ namespace API.UnitCommands
             byte commandId,
             sbyte value,
             CancellationToken cancellationToken
-        ) => ParseStatus(await SendCommandUntilDone(unit, new Command(commandId, new List<byte>() { unchecked((byte)value) }), 0, cancellationToken));
+        ) => ParseStatus(await SendCommandUntilDone(unit, new Command(commandId, new List<byte>() { unchecked((byte)value) }), EMPTY_RESPONSE_DATA_LENGTH, cancellationToken));
 
         public static async UniTask<VLResult<ParsedResponse<float>, Failure>> GetBatteryVoltage(UnitClient unit, CancellationToken cancellationToken)
         {
