@@ -22,7 +22,7 @@ namespace API.SaveSystem
 
         public PersistentMemoryRepository(T dto, ModelMode mode = ModelMode.Normal)
         {
-            _saveFileName = SetSaveFileType(dto);
+            _saveFileName = GetSaveFileName(dto);
             Mode = mode;
         }
 
@@ -30,7 +30,7 @@ namespace API.SaveSystem
         /// The file name comes from the runtime type of the given DTO; any other DTO type throws
         /// when constructed.
         /// </summary>
-        private static string SetSaveFileType(T type) => type switch
+        private static string GetSaveFileName(T dto) => dto switch
         {
             Setup => "measurement_setup",
             Settings => "settings",
