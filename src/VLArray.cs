@@ -95,8 +95,7 @@ public class VLArray<T>
 
             // This makes a copy of the slice, so writing to the returned span does not change the
             // inner array.
-            var values = RuntimeHelpers.GetSubArray(_innerArray, range);
-            return values;
+            return RuntimeHelpers.GetSubArray(_innerArray, range);
         }
     }
 

@@ -503,8 +503,7 @@ namespace UI.Bindings
                 return prop;
             }
 
-            var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public);
-            return field;
+            return type.GetField(name, BindingFlags.Instance | BindingFlags.Public);
         }
 
         private static Type GetMemberType(MemberInfo member)

@@ -614,9 +614,7 @@ namespace UI.Elements
             var icon = new VisualElement().CreateElement<VisualElement>(USSMessageIcon);
             icon.style.backgroundImage =
                 new StyleBackground(Resources.Load<Texture2D>("buttons/confirm"));
-            var message = CreateMessage(I18n.Current.home.messages.Success, icon);
-
-            return message;
+            return CreateMessage(I18n.Current.home.messages.Success, icon);
         }
 
         private VisualElement CreateScanningMessage()
@@ -626,9 +624,7 @@ namespace UI.Elements
                 new StyleBackground(Resources.Load<Texture2D>("buttons/restart-icon-btn"));
             icon.SetLoopAnimationRotation(true);
 
-            var message = CreateMessage(I18n.Current.home.messages.Scanning, icon);
-
-            return message;
+            return CreateMessage(I18n.Current.home.messages.Scanning, icon);
         }
 
         private VisualElement CreateConnectingMessage()
@@ -638,9 +634,7 @@ namespace UI.Elements
                 new StyleBackground(Resources.Load<Texture2D>("buttons/restart-icon-btn"));
             icon.SetLoopAnimationRotation(true);
 
-            var message = CreateMessage(I18n.Current.home.messages.Connecting, icon);
-
-            return message;
+            return CreateMessage(I18n.Current.home.messages.Connecting, icon);
         }
 
         private VisualElement CreateErrorMessage(string message = "")
