@@ -33,7 +33,7 @@ namespace UI.Elements
                 // Outline is an extra class on top of Star, so active and outline can combine.
                 if (type == Type.Outline)
                 {
-	                star.AddToClassList(USS.StartOutline);
+	                star.AddToClassList(USS.StarOutline);
                 }
                 
                 Add(star);
@@ -82,7 +82,7 @@ namespace UI.Elements
 	        public const string Root = "accuracy-stars";
 	        public const string Star = "accuracy-star";
 	        public const string StarActive = "accuracy-star--active";
-	        public const string StartOutline = "accuracy-star--outline";
+	        public const string StarOutline = "accuracy-star--outline";
         }
 
 	}

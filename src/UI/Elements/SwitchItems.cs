@@ -19,7 +19,7 @@ namespace UI.Elements
         }
 
         private const string StyleResource = "SwitchItems";
-        private const string USSSwitchOptions = "switch-items";
+        private const string USSSwitchItems = "switch-items";
         private const string USSOption = "switch-items__option";
         private const string USSOptionActive = "active";
         private const string USSTrack = "switch-items__track";
@@ -118,7 +118,7 @@ namespace UI.Elements
             _iconOptionsCsv = string.Join(IconOptionsSeparator, _iconOptions);
 
             styleSheets.Add(Resources.Load<StyleSheet>(style));
-            AddToClassList(USSSwitchOptions);
+            AddToClassList(USSSwitchItems);
 
             if (!string.IsNullOrEmpty(className))
                 AddToClassList(className);

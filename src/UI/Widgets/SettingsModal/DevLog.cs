@@ -10,7 +10,7 @@ namespace UI.Widgets.SettingsModal
     /// </summary>
     public sealed class DevLog : VisualElement
     {
-        private const string USSInclinometerSetting = "dev-log";
+        private const string USSDevLog = "dev-log";
 
         private readonly VisualElement _content;
         public static DevLog Instance { get; private set; }

@@ -8,7 +8,7 @@ namespace UI.Widgets.SettingsModal
 {
     public sealed class ToggleSetting : VisualElement
     {
-        private const string USSDevLogSetting = "toggle-setting";
+        private const string USSToggleSetting = "toggle-setting";
 
         /// <summary>
         /// getter gives the initial state and is also observed by the reaction, so outside changes
@@ -17,7 +17,7 @@ namespace UI.Widgets.SettingsModal
         public ToggleSetting(string name, UniMob.Lifetime lifetimeModel, Func<bool> getter, Action<bool> setter)
         {
             {
-                AddToClassList(USSDevLogSetting);
+                AddToClassList(USSToggleSetting);
                 Label label = new Label(name);
                 label.AddToClassList("settings-modal-setting__caption");
                 Switch toggle = new Switch(getter.Invoke(), value =>
