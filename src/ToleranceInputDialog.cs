@@ -98,8 +98,8 @@ public partial class ToleranceInputDialog : CustomVisualElement
         
         // The green "excellent" cards; their container name is what GetToleranceFields queries for
         // indices 2 and 3.
-        var accelLsAlignFileContainer = CreateVisualElement("AlignedShaftOffsetField", USSToleranceField);
-        AddChildToElement(accelLsAlignFileContainer,
+        var excellentCardsContainer = CreateVisualElement("AlignedShaftOffsetField", USSToleranceField);
+        AddChildToElement(excellentCardsContainer,
                                  CreateToleranceCard("GreatOffsetCard",
                                                     USSIconOffset,
                                                     dialogI18n.OffsetLbl,
@@ -108,7 +108,7 @@ public partial class ToleranceInputDialog : CustomVisualElement
                                                     "ExcellentOffset",
                                                     USSCardAccentGreen,
                                                     controller));
-        AddChildToElement(accelLsAlignFileContainer,
+        AddChildToElement(excellentCardsContainer,
                                  CreateToleranceCard("GreatFissureCard",
                                                     USSIconFissure,
                                                     dialogI18n.FissureLbl,
@@ -120,8 +120,8 @@ public partial class ToleranceInputDialog : CustomVisualElement
 
         // The orange "acceptable" cards, queried for indices 0 and 1. Value element names repeat
         // across both containers, so lookups must go through the container first.
-        var accelLsMsAlignFileContainer = CreateVisualElement("ShaftOffsetField", USSToleranceField);
-        AddChildToElement(accelLsMsAlignFileContainer,
+        var acceptableCardsContainer = CreateVisualElement("ShaftOffsetField", USSToleranceField);
+        AddChildToElement(acceptableCardsContainer,
                                  CreateToleranceCard("AcceptableOffsetCard",
                                                     USSIconOffset,
                                                     dialogI18n.OffsetLbl,
@@ -130,7 +130,7 @@ public partial class ToleranceInputDialog : CustomVisualElement
                                                     "AcceptableOffset",
                                                     USSCardAccentOrange,
                                                     controller));
-        AddChildToElement(accelLsMsAlignFileContainer,
+        AddChildToElement(acceptableCardsContainer,
                                  CreateToleranceCard("AcceptableFissureCard",
                                                     USSIconFissure,
                                                     dialogI18n.FissureLbl,
@@ -150,8 +150,8 @@ public partial class ToleranceInputDialog : CustomVisualElement
         
         AddChildToElement(editToleranceContainer, toleranceFieldRow);
         AddChildToElement(editToleranceContainer, rpmFieldRow);
-        AddChildToElement(editToleranceContainer, accelLsAlignFileContainer);
-        AddChildToElement(editToleranceContainer, accelLsMsAlignFileContainer);
+        AddChildToElement(editToleranceContainer, excellentCardsContainer);
+        AddChildToElement(editToleranceContainer, acceptableCardsContainer);
         
         // Buttons are added before the header and content, so they come first in hierarchy order;
         // layout order depends on the style sheet.

@@ -173,12 +173,12 @@ namespace UI.Elements
 				}
 
 				// The last option's size is taken as the size of every option.
-				var secondMenu = _optionsContainer.ElementAt(_options.Length - 1).resolvedStyle;
-				_optionSize.Item1 = secondMenu.width;
-				_optionSize.Item2 = secondMenu.height;
-				var secondMenuIndicator = _indicator!.resolvedStyle;
-				_indicatorSize.Item1 = secondMenuIndicator.width;
-				_indicatorSize.Item2 = secondMenuIndicator.height;
+				var lastOptionStyle = _optionsContainer.ElementAt(_options.Length - 1).resolvedStyle;
+				_optionSize.Item1 = lastOptionStyle.width;
+				_optionSize.Item2 = lastOptionStyle.height;
+				var indicatorStyle = _indicator!.resolvedStyle;
+				_indicatorSize.Item1 = indicatorStyle.width;
+				_indicatorSize.Item2 = indicatorStyle.height;
 			}).StartingIn(100);
 
 			if (_options.Length > 0)
