@@ -118,8 +118,8 @@ namespace Tests
                 .GetMethod("ToEquipmentParameters", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .Invoke(Models.MeasurementSetup.Instance, new object[] { Models.Settings.Instance.UnitType });
 
-        [Fact]
-        public void ThermalGrowthEntryShiftsTheResults()
+        /// <summary>Opens thermal growth from Dimensions and confirms a vertical offset of 1.5 on its pad.</summary>
+        private static void EnterThermalGrowthOffset()
         {
             StartDemoWithDimensions();
             AppRun.Click("Dimensions", 1500);
@@ -127,6 +127,12 @@ namespace Tests
             AppRun.Click("Thermal growth", 2500);
             foreach (var key in new[] { "Num1", "Point", "Num5" }) AppRun.Click(key, 50);
             AppRun.Click("Confirm");
+        }
+
+        [Fact]
+        public void ThermalGrowthEntryShiftsTheResults()
+        {
+            EnterThermalGrowthOffset();
             Assert.Contains("ResultField \"+1.50\"", AppRun.Show());
 
             var setup = Models.MeasurementSetup.Instance;
@@ -146,12 +152,7 @@ namespace Tests
         [Fact]
         public void ThermalGrowthPadConfirmsALoneMinusAsZero()
         {
-            StartDemoWithDimensions();
-            AppRun.Click("Dimensions", 1500);
-            Settle<APP.BasicAlignment.Screens.DimensionsScreen>();
-            AppRun.Click("Thermal growth", 2500);
-            foreach (var key in new[] { "Num1", "Point", "Num5" }) AppRun.Click(key, 50);
-            AppRun.Click("Confirm");
+            EnterThermalGrowthOffset();
             // C, the sign and a backspace leave the minus alone: confirmed, it clears the offset as an
             // empty pad would.
             foreach (var key in new[] { "Cancel", "Sign", "Backspace" }) AppRun.Click(key, 50);

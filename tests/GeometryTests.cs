@@ -64,11 +64,7 @@ namespace Tests
             AppRun.Wait(500);
             Assert.Contains("\"Counter\"", AppRun.Show());
 
-            Assert.True(HostConsole.Tap("DimensionField(Clone)"));
-            AppRun.Wait(500);
-            Type("500");
-            Type("300");
-            AppRun.Wait(1500);
+            EnterDimensions();
             Assert.True(SetupModel.Instance.IsDimensionsFilled);
 
             foreach (var (name, h, v) in new[] { ("A1", 0, 0), ("A2", 1, 0), ("B1", 0, 1), ("B2", 1, 1) })
@@ -96,11 +92,7 @@ namespace Tests
         public void TheLaserReadingIsShownAgainOnTheNextPoint()
         {
             StartDemo();
-            Assert.True(HostConsole.Tap("DimensionField(Clone)"));
-            AppRun.Wait(500);
-            Type("500");
-            Type("300");
-            AppRun.Wait(1500);
+            EnterDimensions();
             Tap("A1");
             AppRun.Wait(1500);
             string Reading() => ((Label)HostConsole.Find(".laser-position__value")).text;
@@ -222,11 +214,7 @@ namespace Tests
         public void AMeasuredPointIsSavedAndContinueRestoresIt()
         {
             StartDemo();
-            Assert.True(HostConsole.Tap("DimensionField(Clone)"));
-            AppRun.Wait(500);
-            Type("500");
-            Type("300");
-            AppRun.Wait(1500);
+            EnterDimensions();
             Assert.True(HostConsole.Tap("B2"));
             AppRun.Wait(1000);
             AppRun.Click("Measure", 100);
@@ -291,6 +279,16 @@ namespace Tests
             AppRun.Start("geometry");
             AppRun.Click("Demo");
             AppRun.Click("Continue", 1500);
+        }
+
+        /// <summary>Enters the plane's two dimensions, 500 and 300, on Setup's number pad.</summary>
+        private static void EnterDimensions()
+        {
+            Assert.True(HostConsole.Tap("DimensionField(Clone)"));
+            AppRun.Wait(500);
+            Type("500");
+            Type("300");
+            AppRun.Wait(1500);
         }
 
         /// <summary>From Setup through a tapped point's Measurement screen to Result.</summary>
