@@ -257,6 +257,19 @@ namespace Tests
             Assert.Equal(1.0, System.Math.Abs(changed - double.Parse(predicted.Except(fields).Single(), CultureInfo.InvariantCulture)), 3);
         }
 
+        [Fact]
+        public void ResultFieldShowsANewRatingOfTheSameValueAndTheUnitsOfANewType()
+        {
+            AppRun.Start("basic");
+            var field = new Screens.Results.UI.ResultField(EvaluationValueResultMeasurement.Excellent, 0.05f, Screens.Results.UI.ResultField.Type.Offset);
+            // The same value rated anew (a live value crossing the tolerance within its rounding).
+            field.SetValue(EvaluationValueResultMeasurement.Bad, 0.05f);
+            Assert.True(field.ClassListContains("results-field--bad"));
+            // A coupling change turns the offset field into an angularity field, in angularity units.
+            field.ChangeType(Screens.Results.UI.ResultField.Type.Fissure);
+            Assert.Equal(MeasurementSetup.Instance.FormatFissureUnits(Settings.Instance.UnitType), field.Q(null, "results-field__unit-text").Q<Label>().text);
+        }
+
         private static void Press(ActionButton button, float thenWaitMs = 1000) => ClickOn(All<Button>(button).First(), thenWaitMs);
 
         [Fact]

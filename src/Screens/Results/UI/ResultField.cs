@@ -47,6 +47,7 @@ namespace Screens.Results.UI
         private VisualElement _leftIcon;
         private VisualElement _backgroundIcon;
         private VisualElement _unit;
+        private Label _unitText;
 
         private string _valueStr;
         private float _value;
@@ -114,7 +115,7 @@ namespace Screens.Results.UI
             // Единицы измерения
             _unit = new VisualElement();
             // Offset fields use length units; every other type uses the fissure units.
-            var unitText = new Label(
+            _unitText = new Label(
                 _type == Type.Offset
                     ? MeasurementSetup.Instance.FormatUnits()
                     : MeasurementSetup.Instance.FormatFissureUnits(Settings.Instance.UnitType)
@@ -126,7 +127,7 @@ namespace Screens.Results.UI
             rightCorner.AddToClassList(USSFieldUnitTextRightCorner);
 
             _unit.Add(leftCorner);
-            _unit.Add(unitText);
+            _unit.Add(_unitText);
             _unit.Add(rightCorner);
             Add(_unit);
 
@@ -136,7 +137,7 @@ namespace Screens.Results.UI
 
         public void ChangeType(Type newType)
         {
-            // Classes are removed and added again only when the type really changes;
+            // Classes and the unit text change only when the type really changes;
             // SetDisplacement then applies the offset or fissure pose for the new type.
             if (_type == newType)
                 return;
@@ -150,6 +151,9 @@ namespace Screens.Results.UI
             // Инициализировать заного что можно
             ApplyTypeSpecificClasses();
             ApplyIconTypeClasses();
+            _unitText.text = _type == Type.Offset
+                ? MeasurementSetup.Instance.FormatUnits()
+                : MeasurementSetup.Instance.FormatFissureUnits(Settings.Instance.UnitType);
 
             // Обновить смещение фона если есть
             SetDisplacement();
@@ -190,9 +194,8 @@ namespace Screens.Results.UI
 
             var valueStr = Settings.Instance.PrintWithPrecision(value);
 
-            // An unchanged formatted value also skips the status update, so a new status with the
-            // same text is not applied.
-            if (_valueStr == valueStr)
+            // An unchanged formatted value with an unchanged status changes nothing.
+            if (_valueStr == valueStr && _status == status)
                 return;
 
             text = valueStr;
