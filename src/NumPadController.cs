@@ -113,7 +113,7 @@ public class NumPadController : UIController
                 if (unitsLabel != null)
                 {
                     unitsLabel.text = ctx.Rpm;
-                    _textFieldValue = Models.MeasurementSetup.Instance.Rpm.ToString();
+                    _textFieldValue = Models.MeasurementSetup.Instance.Rpm.ToString(CultureInfo.InvariantCulture);
                 }
                 break;
             case CouplingScreen:
@@ -122,7 +122,7 @@ public class NumPadController : UIController
                     unitsLabel.text = Models.Settings.Instance.UnitType == Libraries.TelmeZaAlgorithms.Units.Mm ? ctx.settings.units.Mm : ctx.settings.units.Inch;
                     // Falls back to "0" when the stored coupling does not read back as an
                     // invariant-culture float.
-                    _textFieldValue = float.TryParse(MeasurementSetup.Instance.Coupling.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out float couplingValue) ? MeasurementSetup.Instance.FormatCoupling() : "0";
+                    _textFieldValue = float.TryParse(MeasurementSetup.Instance.Coupling.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out float couplingValue) ? MeasurementSetup.Instance.FormatCoupling() : "0";
                 }
                 break;
             default:

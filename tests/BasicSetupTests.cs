@@ -112,13 +112,27 @@ namespace Tests
         [Fact]
         public void CouplingDiameterIsStoredAndLeadsBackToSetup()
         {
-            StartSetup();
-            AppRun.Click("Dimensions", 1500);
-            AppRun.Click("Coupling", 1500);
-            Enter("120");
-            AppRun.Wait(1500);
-            Assert.Equal(120f, MeasurementSetup.Instance.Coupling);
-            Assert.IsType<APP.BasicAlignment.Screens.Setup.SetupScreen>(ScreenManager.Instance.CurrentState);
+            // A locale with a decimal comma.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                StartSetup();
+                AppRun.Click("Dimensions", 1500);
+                AppRun.Click("Coupling", 1500);
+                Enter("12.5");
+                AppRun.Wait(1500);
+                Assert.Equal(12.5f, MeasurementSetup.Instance.Coupling);
+                Assert.IsType<APP.BasicAlignment.Screens.Setup.SetupScreen>(ScreenManager.Instance.CurrentState);
+                // Opened again, the pad shows the stored diameter.
+                AppRun.Click("Dimensions", 1500);
+                AppRun.Click("Coupling", 1500);
+                Assert.Equal("12.5", PadText);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
