@@ -165,6 +165,10 @@ namespace Tests
             AppRun.Click("0.05");
             Assert.Equal(ToleranceGOST.Accuracy.High, tolerances.SelectedAccuracyGOST);
             AppRun.Click("Standard");
+            // Past 6000 rpm the last range is doubled; with a 50 mm coupling its 0.16 angularity reads 0.08, converted once.
+            MeasurementSetup.Instance.Rpm = 7000;
+            MeasurementSetup.Instance.Coupling = 50;
+            Assert.Equal(0.08f, tolerances.SelectedTolerance.AcceptableFissure, 5);
             AppRun.Click("3000 - 4000");
             Assert.Equal(Models.Tolerances.ToleranceType.Standard, tolerances.SelectedToleranceType);
             Assert.Equal(0.08f, tolerances.SelectedTolerance.AcceptableOffset);

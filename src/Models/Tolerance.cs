@@ -12,7 +12,7 @@ namespace Models
         public float Rpm;
         public int MinRpm;
         public int MaxRpm;
-        [SerializeField] private float _acceptableFissure;
+        [SerializeField] internal float _acceptableFissure;
         public float AcceptableOffset;
         [SerializeField] private float _excellentFissure;
         public float ExcellentOffset;

@@ -179,7 +179,8 @@ namespace Models {
       }
       // Для более высоких оборотов "скольжение"
       Tolerance last = STANDARDS[^1];
-      float fissure = last.AcceptableFissure;
+      // The stored (raw) fissure: the new tolerance converts it on read, as every tolerance does.
+      float fissure = last._acceptableFissure;
       float offset = last.AcceptableOffset;
       return new(last.Name, last.Rpm, offset * 2, fissure * 2, offset, fissure, last.Id, last.MinRpm, last.MaxRpm);
     }
