@@ -140,6 +140,9 @@ public class ToleranceInputDialogController : UIController
         IsDialogVisible = false;
         DialogVisibilityChanged?.Invoke(false);
         await UniTask.Delay(TimeSpan.FromMilliseconds(500));
+        // Shown again during the exit transition: the dialog stays.
+        if (IsDialogVisible)
+            return;
         _root.Remove(_dialog);
         _root.Remove(_numPad);
     }

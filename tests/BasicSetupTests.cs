@@ -182,6 +182,9 @@ namespace Tests
             AppRun.Click("Tolerances", 1500);
             AppRun.Click("Standard");
             AppRun.Click(".standard__add-button", 600);
+            // Cancelled and opened again at once, the dialog stays open.
+            AppRun.Click(".cancel-button", 100);
+            AppRun.Click(".standard__add-button", 600);
             AppRun.Set("ToleranceLabel", "Pump");
             AppRun.Click("AcceptableOffset", 50);
             foreach (var key in new[] { "Num0", "Point", "Num3", "Confirm", "Cancel" }) AppRun.Click(key, 50);
