@@ -530,6 +530,8 @@ namespace UnityEngine.UIElements
         }
 
         public bool Remove(StyleSheet styleSheet) => _owner.StyleSheetList != null && _owner.StyleSheetList.Remove(styleSheet);
+
+        public int count => _owner.StyleSheetList?.Count ?? 0;
     }
 
     public sealed class CustomStyleProperty<T>

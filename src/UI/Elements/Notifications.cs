@@ -288,28 +288,31 @@ namespace UI.Elements
             item.ShowSchedule?.Pause();
             item.ShowSchedule = null;
 
-            // An item that never became visible has no fade-out transition to wait for, so it is
-            // removed immediately.
-            if (!item.IsVisible)
+            // An item that never became visible, is out of a panel or has no style sheet to give
+            // it a transition has no fade-out to wait for, so it is removed immediately.
+            if (!item.IsVisible || item.Root.panel == null || styleSheets.count == 0)
             {
                 CompleteRemoval(item, onRemoved);
                 return;
             }
 
-            EventCallback<TransitionEndEvent> onTransitionEnd = null;
-            onTransitionEnd = evt =>
+            EventCallback<EventBase> onFadeEnd = null;
+            onFadeEnd = evt =>
             {
                 // TransitionEndEvent bubbles up from children and fires once per property; only
-                // the root's own event ends the removal, and the handler unregisters itself so
-                // removal happens once.
+                // the root's own event ends the removal, as does its detaching mid-fade (the
+                // transition then never ends), and the handler unregisters itself so removal
+                // happens once.
                 if (evt.target != item.Root)
                     return;
 
-                item.Root.UnregisterCallback(onTransitionEnd);
+                item.Root.UnregisterCallback<TransitionEndEvent>(onFadeEnd);
+                item.Root.UnregisterCallback<DetachFromPanelEvent>(onFadeEnd);
                 CompleteRemoval(item, onRemoved);
             };
 
-            item.Root.RegisterCallback(onTransitionEnd);
+            item.Root.RegisterCallback<TransitionEndEvent>(onFadeEnd);
+            item.Root.RegisterCallback<DetachFromPanelEvent>(onFadeEnd);
             item.Root.RemoveFromClassList(USS.NotificationVisible);
         }
 
