@@ -272,8 +272,8 @@ namespace Models
                 return;
             }
             // Inputs longer than the arrays are cut short and shorter ones leave the remaining
-            // entries unchanged; a null base with a valid M throws here.
-            for (int i = 0; i < dimensionsBase.Length; i++)
+            // entries unchanged; a null base reads as an empty one.
+            for (int i = 0; i < (dimensionsBase?.Length ?? 0); i++)
             {
                 if (i >= _dimensionsBase.Length) { break; }
                 _dimensionsBase[i] = dimensionsBase[i];
