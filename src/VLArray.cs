@@ -65,14 +65,13 @@ public class VLArray<T>
     /// <returns>Is fill was successful.</returns>
     public bool FillFromList(List<T> list)
     {
-        // The check uses the current capacity, but the backing array is then replaced by a copy
-        // sized exactly to the list.
+        // The list is copied into the backing array, which keeps its capacity.
         if (_innerArray.Length < list.Count)
         {
             return false;
         }
 
-        _innerArray = list.ToArray();
+        list.CopyTo(_innerArray);
         _count = list.Count;
         return true;
     }
